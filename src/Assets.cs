@@ -1,4 +1,3 @@
-using TheEndMod.Props;
 using RoR2.ExpansionManagement;
 using UnityEngine;
 using UnityEngine.AddressableAssets;

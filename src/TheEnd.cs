@@ -16,7 +16,6 @@ using TheEndMod.Enderman;
 using TheEndMod.Mobs;
 using TheEndMod.Awakening;
 using TheEndMod.Items;
-using TheEndMod.Mobs.Buff;
 using TheEndMod.Skins;
 using UnityEngine;
 using UnityEngine.AddressableAssets;

@@ -431,7 +431,7 @@ namespace TheEndMod.Awakening
             pillarTotal = EndIsland.pillars.Count;
             pillarAlive = EndCrystals.AliveCount;
             yield return new WaitForSeconds(1f);
-            EndEncounter.SpawnDragon(summoned: true);
+            EndEncounter.SpawnDragon(entrance: true);
             phase = Phase.DragonFight;
             dragonArrivedTime = Time.fixedTime;
             Sync(true);

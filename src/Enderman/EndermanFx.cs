@@ -1,6 +1,7 @@
 using RoR2;
 using UnityEngine;
 using EntityStates;
+using EntityStates.ImpMonster;
 
 namespace TheEndMod.Enderman
 {

@@ -61,7 +61,7 @@ namespace TheEndMod.Mobs
             return go;
         }
 
-        public HurtBox HurtBox(Transform part, Vector3 center, Vector3 size, bool main, bool sniper = false)
+        public HurtBox HurtBox(Transform part, Vector3 center, Vector3 size, bool isMain = false, bool isSniper = false)
         {
             // Hurtboxes live on the precise-entity layer so hit detection can find them.
             var go = new GameObject("HurtBox") { layer = RoR2.LayerIndex.entityPrecise.intVal };
@@ -70,12 +70,12 @@ namespace TheEndMod.Mobs
             go.AddComponent<BoxCollider>().size = size;
             var hb = go.AddComponent<HurtBox>();
             hb.healthComponent = hc;
-            hb.isBullseye = main;
-            hb.isSniperTarget = sniper;
+            hb.isBullseye = isMain;
+            hb.isSniperTarget = isSniper;
             hb.damageModifier = RoR2.HurtBox.DamageModifier.Normal;
             // The main hurtbox goes to the front because Finish takes index 0 as the group's main
             // hurtbox.
-            if (main) hurtBoxes.Insert(0, hb); else hurtBoxes.Add(hb);
+            if (isMain) hurtBoxes.Insert(0, hb); else hurtBoxes.Add(hb);
             return hb;
         }
 

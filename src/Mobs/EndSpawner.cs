@@ -109,7 +109,7 @@ namespace TheEndMod.Mobs
             ground.GetNodePosition(nodes[0], out pos); return true;
         }
 
-        public static void Poof(Vector3 at, float scale)
+        public static void Poof(Vector3 at, float scale = 2f)
         {
             if (Enderman.EndermanBody.blinkEffect) EffectManager.SpawnEffect(Enderman.EndermanBody.blinkEffect, new EffectData { origin = at, scale = scale }, true);
         }

@@ -252,7 +252,7 @@ namespace TheEndMod.Mobs
             else { axis = new Vector3(0f, 0f, Mathf.Sign(d.z)); step = z; }
             // A leg lasts as long as the bullet needs to close that axis gap at bullet speed, held
             // between 0.25s and 1.1s. An 11-unit gap gives 1s.
-            stepTimer = Mathf.Clamp(step / BulletSpeed, 0.25f, 1.1f);
+            stepTimer = Mathf.Clamp(step / Shulker.BulletSpeed, 0.25f, 1.1f);
         }
     }
     #endregion

@@ -96,6 +96,8 @@ namespace TheEndMod
             EndAwakening.Init();
             EndEncounter.Init();
             DragonSkins.Init();
+            // The typed commands reach the game's console through DevConsole's one command.
+            CommandHelper.AddToConsoleWhenReady();
         }
     }
 

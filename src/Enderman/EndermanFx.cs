@@ -34,7 +34,7 @@ namespace TheEndMod.Enderman
         {
             base.OnEnter();
             EndermanFx.Poof(characterBody ? characterBody.corePosition : transform.position, 3f);
-            EndermanFx.Sound(ImpMonster.BlinkState.endSoundString, gameObject);
+            EndermanFx.Sound(BlinkState.endSoundString, gameObject);
         }
 
         public override void FixedUpdate()

@@ -139,8 +139,8 @@ namespace TheEndMod.Items
             go.transform.SetParent(parent, false);
             go.transform.localPosition = pos ?? Vector3.zero;
             go.transform.localRotation = rot ?? Quaternion.identity;
-            // 0.0625 is one sixteenth, so box sizes given in pixel units become one unit per 16
-            // pixels.
+            // 0.0625 is one sixteenth, so a 16-texel texture spans 16 pixel units of box, one texel
+            // per pixel.
             var b = new MeshUtil.BoxBuilder(0.0625f);
             build(b);
             go.AddComponent<MeshFilter>().sharedMesh = b.ToMesh("mesh" + name);

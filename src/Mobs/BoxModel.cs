@@ -8,7 +8,7 @@ namespace TheEndMod.Mobs
 {
     /// <summary>
     /// Builds a mob's whole visual tree in one place: one Transform per body part, one MeshRenderer each with a
-    /// mesh baked in pixels (a pixel is 1/16 of a unit, then the model's own scale), hurtboxes that follow
+    /// mesh baked in pixels (a pixel is one mesh unit, then the model's own scale), hurtboxes that follow
     /// the parts, and a child locator so attacks and effects can grab a named transform.
     /// </summary>
     internal sealed class BoxModel
@@ -19,15 +19,15 @@ namespace TheEndMod.Mobs
         private readonly List<Renderer> renderers = new List<Renderer>();
         private readonly List<HurtBox> hurtBoxes = new List<HurtBox>();
 
-        // a pixel is 1/16 of a unit in mesh space
+        // texture tiling for BoxBuilder: a 16-texel texture per 16 pixels, one texel per pixel
         public const float Px = 1f / 16f;
 
         public BoxModel(Transform modelBase, string name, float pixelScale, HealthComponent hc, Material defaultMat)
         {
             var go = new GameObject(name);
             go.transform.SetParent(modelBase, false);
-            // Parts are authored in pixels, so a pixel ends up Px times pixelScale units, e.g.
-            // 1/16 × 0.075 ≈ 0.0047.
+            // Parts are authored in pixels and the meshes keep those units, so a pixel ends up
+            // pixelScale units, e.g. 0.075.
             go.transform.localScale = Vector3.one * pixelScale;
             this.root = go.transform;
             this.hc = hc;

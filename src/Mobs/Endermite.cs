@@ -16,8 +16,8 @@ namespace TheEndMod.Mobs
         public static GameObject bodyPrefab;
         public static GameObject masterPrefab;
         /// <summary>
-        /// With Px, one authored pixel is about 0.0047 units, so the roughly 12-pixel-long body is
-        /// about 0.06 units before body scale.
+        /// One authored pixel is 0.075 units, so the 14-pixel-long body (tail to head) is about 1 unit
+        /// before body scale.
         /// </summary>
         public const float PixelScale = 0.075f;
 

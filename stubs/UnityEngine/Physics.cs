@@ -1,0 +1,375 @@
+// Stand-in for Unity's physics: colliders (their world box is the axis-aligned box around the
+// shape as placed by the transform), Rigidbody as plain data (nothing integrates it), LayerMask, and
+// the queries (Raycast, SphereCast, OverlapSphere...) tested against the enabled colliders' world
+// boxes on active objects, nearest hit first. No engine moves or collides anything.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public enum QueryTriggerInteraction
+    {
+        UseGlobal,
+        Ignore,
+        Collide
+    }
+
+    [Flags]
+    public enum RigidbodyConstraints
+    {
+        None = 0,
+        FreezePositionX = 2,
+        FreezePositionY = 4,
+        FreezePositionZ = 8,
+        FreezeRotationX = 16,
+        FreezeRotationY = 32,
+        FreezeRotationZ = 64,
+        FreezePosition = 14,
+        FreezeRotation = 112,
+        FreezeAll = 126
+    }
+
+    public enum RigidbodyInterpolation
+    {
+        None,
+        Interpolate,
+        Extrapolate
+    }
+
+    public enum CollisionDetectionMode
+    {
+        Discrete,
+        Continuous,
+        ContinuousDynamic,
+        ContinuousSpeculative
+    }
+
+    public enum ForceMode
+    {
+        Force = 0,
+        Impulse = 1,
+        VelocityChange = 2,
+        Acceleration = 5
+    }
+
+    [Serializable]
+    public partial struct LayerMask
+    {
+        [SerializeField] private int m_Mask;
+
+        // Layer names; the game's stand-in part may name its own layers here.
+        internal static readonly string[] names = new string[32];
+
+        static LayerMask()
+        {
+            names[0] = "Default";
+            names[1] = "TransparentFX";
+            names[2] = "Ignore Raycast";
+            names[4] = "Water";
+            names[5] = "UI";
+        }
+
+        public int value { get { return m_Mask; } set { m_Mask = value; } }
+
+        public static implicit operator int(LayerMask mask) => mask.m_Mask;
+        public static implicit operator LayerMask(int value) => new LayerMask { m_Mask = value };
+
+        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? names[layer] ?? "" : "";
+        public static int NameToLayer(string layerName) => Array.IndexOf(names, layerName);
+        public static int GetMask(params string[] layerNames)
+        {
+            int mask = 0;
+            foreach (string n in layerNames)
+            {
+                int l = NameToLayer(n);
+                if (l >= 0) mask |= 1 << l;
+            }
+            return mask;
+        }
+    }
+
+    public partial class Collider : Component
+    {
+        [SerializeField] private bool m_Enabled = true;
+        [SerializeField] private bool m_IsTrigger;
+
+        public bool enabled { get { return m_Enabled; } set { m_Enabled = value; } }
+        public bool isTrigger { get { return m_IsTrigger; } set { m_IsTrigger = value; } }
+        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>(true);
+
+        // The shape's box in the transform's own space.
+        internal virtual Bounds LocalBox => new Bounds(Vector3.zero, Vector3.zero);
+
+        public Bounds bounds
+        {
+            get
+            {
+                Bounds local = LocalBox;
+                Matrix4x4 m = transform.localToWorldMatrix;
+                Vector3 c = local.center, e = local.extents;
+                var b = new Bounds(m.MultiplyPoint3x4(c), Vector3.zero);
+                for (int i = 0; i < 8; i++)
+                {
+                    var corner = new Vector3((i & 1) == 0 ? -e.x : e.x, (i & 2) == 0 ? -e.y : e.y, (i & 4) == 0 ? -e.z : e.z);
+                    b.Encapsulate(m.MultiplyPoint3x4(c + corner));
+                }
+                return b;
+            }
+        }
+
+        public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
+    }
+
+    public partial class BoxCollider : Collider
+    {
+        [SerializeField] private Vector3 m_Center;
+        [SerializeField] private Vector3 m_Size = Vector3.one;
+
+        public Vector3 center { get { return m_Center; } set { m_Center = value; } }
+        public Vector3 size { get { return m_Size; } set { m_Size = value; } }
+        internal override Bounds LocalBox => new Bounds(m_Center, m_Size);
+    }
+
+    public partial class SphereCollider : Collider
+    {
+        [SerializeField] private Vector3 m_Center;
+        [SerializeField] private float m_Radius = 0.5f;
+
+        public Vector3 center { get { return m_Center; } set { m_Center = value; } }
+        public float radius { get { return m_Radius; } set { m_Radius = value; } }
+
+        internal override Bounds LocalBox
+        {
+            get
+            {
+                // A sphere stays a sphere: scaled by the largest axis of the lossy scale.
+                Vector3 s = transform.lossyScale;
+                float k = Mathf.Max(Mathf.Abs(s.x), Mathf.Max(Mathf.Abs(s.y), Mathf.Abs(s.z)));
+                float r = m_Radius * k;
+                return new Bounds(m_Center, new Vector3(Div(r, s.x), Div(r, s.y), Div(r, s.z)) * 2f);
+            }
+        }
+
+        internal static float Div(float a, float b) => Mathf.Abs(b) < 1e-8f ? 0f : a / Mathf.Abs(b);
+    }
+
+    public partial class CapsuleCollider : Collider
+    {
+        [SerializeField] private Vector3 m_Center;
+        [SerializeField] private float m_Radius = 0.5f;
+        [SerializeField] private float m_Height = 2f;
+        [SerializeField] private int m_Direction = 1;
+
+        public Vector3 center { get { return m_Center; } set { m_Center = value; } }
+        public float radius { get { return m_Radius; } set { m_Radius = value; } }
+        public float height { get { return m_Height; } set { m_Height = value; } }
+        public int direction { get { return m_Direction; } set { m_Direction = value; } }
+
+        internal override Bounds LocalBox
+        {
+            get
+            {
+                var size = new Vector3(m_Radius * 2f, m_Radius * 2f, m_Radius * 2f);
+                size[Mathf.Clamp(m_Direction, 0, 2)] = Mathf.Max(m_Height, m_Radius * 2f);
+                return new Bounds(m_Center, size);
+            }
+        }
+    }
+
+    public partial class MeshCollider : Collider
+    {
+        [SerializeField] private Mesh m_Mesh;
+        [SerializeField] private bool m_Convex;
+
+        public Mesh sharedMesh { get { return m_Mesh; } set { m_Mesh = value; } }
+        public bool convex { get { return m_Convex; } set { m_Convex = value; } }
+        internal override Bounds LocalBox => m_Mesh ? m_Mesh.bounds : base.LocalBox;
+    }
+
+    public partial class Rigidbody : Component
+    {
+        [SerializeField] private float m_Mass = 1f;
+        [SerializeField] private float m_Drag;
+        [SerializeField] private float m_AngularDrag = 0.05f;
+        [SerializeField] private bool m_UseGravity = true;
+        [SerializeField] private bool m_IsKinematic;
+        [SerializeField] private RigidbodyInterpolation m_Interpolate;
+        [SerializeField] private RigidbodyConstraints m_Constraints;
+        [SerializeField] private CollisionDetectionMode m_CollisionDetection;
+
+        public Vector3 velocity { get; set; }
+        public Vector3 angularVelocity { get; set; }
+        public float mass { get { return m_Mass; } set { m_Mass = value; } }
+        public float drag { get { return m_Drag; } set { m_Drag = value; } }
+        public float angularDrag { get { return m_AngularDrag; } set { m_AngularDrag = value; } }
+        public bool useGravity { get { return m_UseGravity; } set { m_UseGravity = value; } }
+        public bool isKinematic { get { return m_IsKinematic; } set { m_IsKinematic = value; } }
+        public RigidbodyInterpolation interpolation { get { return m_Interpolate; } set { m_Interpolate = value; } }
+        public RigidbodyConstraints constraints { get { return m_Constraints; } set { m_Constraints = value; } }
+        public CollisionDetectionMode collisionDetectionMode { get { return m_CollisionDetection; } set { m_CollisionDetection = value; } }
+
+        public Vector3 position { get { return transform.position; } set { transform.position = value; } }
+        public Quaternion rotation { get { return transform.rotation; } set { transform.rotation = value; } }
+        public void MovePosition(Vector3 position) { transform.position = position; }
+        public void MoveRotation(Quaternion rot) { transform.rotation = rot; }
+
+        public void AddForce(Vector3 force) { AddForce(force, ForceMode.Force); }
+        public void AddForce(Vector3 force, ForceMode mode)
+        {
+            switch (mode)
+            {
+                case ForceMode.Force: velocity += force / m_Mass * Time.fixedDeltaTime; break;
+                case ForceMode.Impulse: velocity += force / m_Mass; break;
+                case ForceMode.VelocityChange: velocity += force; break;
+                case ForceMode.Acceleration: velocity += force * Time.fixedDeltaTime; break;
+            }
+        }
+    }
+
+    public partial struct RaycastHit
+    {
+        public Vector3 point { get; set; }
+        public Vector3 normal { get; set; }
+        public float distance { get; set; }
+        public Collider collider { get; internal set; }
+        public Transform transform => collider ? collider.transform : null;
+        public Rigidbody rigidbody => collider ? collider.attachedRigidbody : null;
+    }
+
+    public static partial class Physics
+    {
+        public const int IgnoreRaycastLayer = 4;
+        public const int DefaultRaycastLayers = ~IgnoreRaycastLayer;
+        public const int AllLayers = ~0;
+
+        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
+        public static bool queriesHitTriggers { get; set; } = true;
+
+        // The enabled colliders on active objects that the mask and trigger rule let through.
+        private static IEnumerable<Collider> Candidates(int layerMask, QueryTriggerInteraction triggers)
+        {
+            bool withTriggers = triggers == QueryTriggerInteraction.Collide
+                || (triggers == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
+            foreach (GameObject go in GameObject.all.ToArray())
+            {
+                if (!go.live || (layerMask & (1 << go.layer)) == 0) continue;
+                foreach (Component c in go.components)
+                {
+                    if (c is Collider col && !col.destroyed && col.enabled && (withTriggers || !col.isTrigger)) yield return col;
+                }
+            }
+        }
+
+        // Ray against a box grown by radius; false when the ray starts inside it.
+        private static bool Cast(Bounds box, Vector3 origin, Vector3 dir, float radius, float maxDistance, out float distance, out Vector3 normal)
+        {
+            box.Expand(radius * 2f);
+            distance = 0f;
+            normal = Vector3.zero;
+            if (box.Contains(origin)) return false;
+            float tEnter = float.NegativeInfinity, tExit = float.PositiveInfinity;
+            Vector3 lo = box.min, hi = box.max;
+            for (int axis = 0; axis < 3; axis++)
+            {
+                float o = origin[axis], d = dir[axis];
+                if (Mathf.Abs(d) < 1e-9f)
+                {
+                    if (o < lo[axis] || o > hi[axis]) return false;
+                    continue;
+                }
+                float t1 = (lo[axis] - o) / d, t2 = (hi[axis] - o) / d;
+                float n = -1f;
+                if (t1 > t2) { float t = t1; t1 = t2; t2 = t; n = 1f; }
+                if (t1 > tEnter)
+                {
+                    tEnter = t1;
+                    normal = Vector3.zero;
+                    normal[axis] = n;
+                }
+                tExit = Mathf.Min(tExit, t2);
+            }
+            if (tEnter > tExit || tEnter < 0f || tEnter > maxDistance) return false;
+            distance = tEnter;
+            return true;
+        }
+
+        private static List<RaycastHit> CastAll(Vector3 origin, Vector3 direction, float radius, float maxDistance, int layerMask, QueryTriggerInteraction triggers)
+        {
+            var hits = new List<RaycastHit>();
+            if (direction.sqrMagnitude < 1e-12f) return hits;
+            Vector3 dir = direction.normalized;
+            foreach (Collider col in Candidates(layerMask, triggers))
+            {
+                Bounds box = col.bounds;
+                if (!Cast(box, origin, dir, radius, maxDistance, out float d, out Vector3 n)) continue;
+                Vector3 at = origin + dir * d;
+                hits.Add(new RaycastHit { point = radius > 0f ? box.ClosestPoint(at) : at, normal = n, distance = d, collider = col });
+            }
+            hits.Sort((a, b) => a.distance.CompareTo(b.distance));
+            return hits;
+        }
+
+        private static bool First(List<RaycastHit> hits, out RaycastHit hitInfo)
+        {
+            hitInfo = hits.Count > 0 ? hits[0] : default;
+            return hits.Count > 0;
+        }
+
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
+            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => First(CastAll(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
+        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
+            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => CastAll(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction).Count > 0;
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
+            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
+            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => CastAll(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction).ToArray();
+        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity,
+            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
+        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo,
+            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Raycast(start, end - start, out hitInfo, (end - start).magnitude, layerMask, queryTriggerInteraction);
+        public static bool Linecast(Vector3 start, Vector3 end,
+            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Raycast(start, end - start, (end - start).magnitude, layerMask, queryTriggerInteraction);
+
+        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
+            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => First(CastAll(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
+        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
+            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => SphereCast(ray.origin, radius, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
+        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity,
+            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => CastAll(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction).ToArray();
+        public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = float.PositiveInfinity,
+            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => SphereCastAll(ray.origin, radius, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
+
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Candidates(layerMask, queryTriggerInteraction).Where(c => c.bounds.SqrDistance(position) <= radius * radius).ToArray();
+        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => OverlapSphere(position, radius, layerMask, queryTriggerInteraction).Length > 0;
+        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = AllLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            // The box's own world box, as for colliders.
+            var query = new Bounds(center, Vector3.zero);
+            for (int i = 0; i < 8; i++)
+            {
+                query.Encapsulate(center + orientation * new Vector3((i & 1) == 0 ? -halfExtents.x : halfExtents.x,
+                    (i & 2) == 0 ? -halfExtents.y : halfExtents.y, (i & 4) == 0 ? -halfExtents.z : halfExtents.z));
+            }
+            return Candidates(layerMask, queryTriggerInteraction).Where(c => c.bounds.Intersects(query)).ToArray();
+        }
+        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents)
+            => OverlapBox(center, halfExtents, Quaternion.identity);
+    }
+}

@@ -1,0 +1,103 @@
+// Stand-in for Unity's scene management: scenes by handle, the active scene, LoadScene (the previous
+// scene's objects go, DontDestroyOnLoad ones stay) and the sceneLoaded event.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine.Events;
+
+namespace UnityEngine.SceneManagement
+{
+    public enum LoadSceneMode
+    {
+        Single,
+        Additive
+    }
+
+    public partial struct Scene : IEquatable<Scene>
+    {
+        private readonly int m_Handle;
+
+        internal Scene(int handle) { m_Handle = handle; }
+
+        public int handle => m_Handle;
+        public string name => SceneManager.names.TryGetValue(m_Handle, out string n) ? n : null;
+        public bool isLoaded => SceneManager.loaded.Contains(m_Handle);
+        public bool IsValid() => SceneManager.names.ContainsKey(m_Handle);
+        public int rootCount => GetRootGameObjects().Length;
+
+        public GameObject[] GetRootGameObjects()
+        {
+            int h = m_Handle;
+            return GameObject.all.Where(g => !g.destroyed && g.transform.parentRaw == null && g.sceneHandle == h).ToArray();
+        }
+
+        public static bool operator ==(Scene a, Scene b) => a.m_Handle == b.m_Handle;
+        public static bool operator !=(Scene a, Scene b) => a.m_Handle != b.m_Handle;
+        public bool Equals(Scene o) => m_Handle == o.m_Handle;
+        public override bool Equals(object o) => o is Scene s && Equals(s);
+        public override int GetHashCode() => m_Handle;
+    }
+
+    public static partial class SceneManager
+    {
+        internal const int DontDestroyOnLoadHandle = -1;
+        internal static readonly Dictionary<int, string> names = new Dictionary<int, string>
+        {
+            { DontDestroyOnLoadHandle, "DontDestroyOnLoad" },
+            { 1, "Startup" }
+        };
+        internal static readonly HashSet<int> loaded = new HashSet<int> { DontDestroyOnLoadHandle, 1 };
+        internal static int activeHandle = 1;
+        private static int lastHandle = 1;
+
+        // Set by the game's stand-in part: places the loaded scene's own root objects.
+        internal static Action<Scene> populateScene;
+
+        public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
+        public static event UnityAction<Scene> sceneUnloaded;
+        public static event UnityAction<Scene, Scene> activeSceneChanged;
+
+        public static int sceneCount => loaded.Count - 1;
+        public static Scene GetActiveScene() => new Scene(activeHandle);
+        public static Scene GetSceneByName(string name)
+            => new Scene(names.Where(p => p.Value == name && loaded.Contains(p.Key)).Select(p => p.Key).FirstOrDefault());
+
+        public static void LoadScene(string sceneName) { LoadScene(sceneName, LoadSceneMode.Single); }
+        public static void LoadScene(string sceneName, LoadSceneMode mode)
+        {
+            Scene previous = GetActiveScene();
+            if (mode == LoadSceneMode.Single)
+            {
+                foreach (int h in loaded.Where(h => h != DontDestroyOnLoadHandle).ToArray())
+                {
+                    foreach (GameObject go in new Scene(h).GetRootGameObjects()) Object.DestroyImmediate(go);
+                    loaded.Remove(h);
+                    sceneUnloaded?.Invoke(new Scene(h));
+                }
+            }
+            int handle = ++lastHandle;
+            names[handle] = sceneName;
+            loaded.Add(handle);
+            var scene = new Scene(handle);
+            if (mode == LoadSceneMode.Single)
+            {
+                activeHandle = handle;
+                activeSceneChanged?.Invoke(previous, scene);
+            }
+            int before = activeHandle;
+            activeHandle = handle;
+            populateScene?.Invoke(scene);
+            activeHandle = before;
+            sceneLoaded?.Invoke(scene, mode);
+        }
+
+        public static bool SetActiveScene(Scene scene)
+        {
+            if (!scene.isLoaded) return false;
+            Scene previous = GetActiveScene();
+            activeHandle = scene.handle;
+            activeSceneChanged?.Invoke(previous, scene);
+            return true;
+        }
+    }
+}

@@ -35,7 +35,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         public AsyncOperationStatus Status => op != null ? op.status : AsyncOperationStatus.None;
         public bool IsDone => op != null;
         public bool IsValid() => op != null && op.valid;
-        public float PercentComplete => op != null ? 1f : 0f;
         public Task<TObject> Task => System.Threading.Tasks.Task.FromResult(Result);
         public TObject WaitForCompletion() => Result;
 
@@ -75,7 +74,6 @@ namespace UnityEngine.AddressableAssets
         public AssetReference() { }
         public AssetReference(string guid) { m_AssetGUID = guid ?? ""; }
 
-        public string AssetGUID => m_AssetGUID;
         public virtual object RuntimeKey => m_AssetGUID;
         public virtual bool RuntimeKeyIsValid() => !string.IsNullOrEmpty(m_AssetGUID);
         public AsyncOperationHandle<TObject> LoadAssetAsync<TObject>() => Addressables.LoadAssetAsync<TObject>(this);
@@ -93,12 +91,6 @@ namespace UnityEngine.AddressableAssets
     public partial class AssetReferenceScene : AssetReference
     {
         public AssetReferenceScene(string guid) : base(guid) { }
-    }
-
-    [Serializable]
-    public partial class AssetReferenceGameObject : AssetReferenceT<GameObject>
-    {
-        public AssetReferenceGameObject(string guid) : base(guid) { }
     }
 }
 

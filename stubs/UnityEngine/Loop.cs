@@ -20,9 +20,8 @@ namespace Host
         internal sealed class Invocation
         {
             public readonly string method;
-            public float due;
-            public readonly float repeat;
-            public Invocation(string method, float due, float repeat) { this.method = method; this.due = due; this.repeat = repeat; }
+            public readonly float due;
+            public Invocation(string method, float due) { this.method = method; this.due = due; }
         }
 
         internal static void ScheduleDestroy(UnityEngine.Object obj, float delay)
@@ -33,10 +32,10 @@ namespace Host
         // Runs one frame of 0.02 s.
         public static void Step()
         {
+            DestroyDue();
             Time.frameCount++;
             Time.time += FrameTime;
             Time.fixedTime = Time.time;
-            Time.unscaledTime = Time.time;
 
             MonoBehaviour[] all = behaviours.ToArray();
             foreach (MonoBehaviour b in all)
@@ -59,12 +58,17 @@ namespace Host
                 foreach (Invocation inv in b.invokes.ToArray())
                 {
                     if (Time.time + 1e-5f < inv.due || b.destroyed) continue;
-                    if (inv.repeat > 0f) inv.due += inv.repeat;
-                    else b.invokes.Remove(inv);
+                    b.invokes.Remove(inv);
                     Lifecycle.Send(b, inv.method);
                 }
             }
 
+            DestroyDue();
+        }
+
+        // Destroys asked for between frames take effect before the next frame starts anything.
+        private static void DestroyDue()
+        {
             foreach (var d in pendingDestroys.ToArray())
             {
                 if (Time.time + 1e-5f < d.due) continue;
@@ -139,7 +143,7 @@ namespace UnityEngine
         internal static Component Create(Type type, GameObject go)
         {
             var c = (Component)Activator.CreateInstance(type, true);
-            c.Attach(go);
+            c.BindTo(go);
             if (c is MonoBehaviour mb) Host.Loop.behaviours.Add(mb);
             return c;
         }
@@ -262,12 +266,9 @@ namespace UnityEngine
 
         public static float time { get; internal set; }
         public static float fixedTime { get; internal set; }
-        public static float unscaledTime { get; internal set; }
         public static int frameCount { get; internal set; }
         public static float deltaTime => Host.Loop.FrameTime;
-        public static float unscaledDeltaTime => Host.Loop.FrameTime;
         public static float fixedDeltaTime => Host.Loop.FrameTime;
-        public static float timeScale { get; set; } = 1f;
         public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
     }
 
@@ -282,8 +283,5 @@ namespace UnityEngine
         public static void LogError(object message) { Print(message); }
         public static void LogError(object message, Object context) { Print(message); }
         public static void LogException(Exception exception) { Print(exception); }
-        public static void LogFormat(string format, params object[] args) { Print(string.Format(format, args)); }
-        public static void LogWarningFormat(string format, params object[] args) { Print(string.Format(format, args)); }
-        public static void LogErrorFormat(string format, params object[] args) { Print(string.Format(format, args)); }
     }
 }

@@ -31,15 +31,8 @@ namespace UnityEngine.Networking
     public sealed partial class NetworkIdentity : Behaviour
     {
         [NonSerialized] internal NetworkInstanceId m_NetId;
-        [SerializeField] private bool m_ServerOnly;
-        [SerializeField] private bool m_LocalPlayerAuthority;
 
         public NetworkInstanceId netId => m_NetId;
-        public bool isServer => NetworkServer.active && !m_NetId.IsEmpty();
-        public bool isClient => NetworkClient.active;
-        public bool hasAuthority => true;
-        public bool serverOnly { get { return m_ServerOnly; } set { m_ServerOnly = value; } }
-        public bool localPlayerAuthority { get { return m_LocalPlayerAuthority; } set { m_LocalPlayerAuthority = value; } }
     }
 
     public partial class NetworkBehaviour : MonoBehaviour
@@ -51,17 +44,12 @@ namespace UnityEngine.Networking
         public bool isServer => NetworkServer.active;
         public bool isClient => NetworkClient.active;
         public bool hasAuthority => true;
-        public bool localPlayerAuthority => true;
         public uint syncVarDirtyBits => m_DirtyBits;
 
         public void SetDirtyBit(uint dirtyBit) { m_DirtyBits |= dirtyBit; }
-        public void ClearAllDirtyBits() { m_DirtyBits = 0; }
 
         public virtual bool OnSerialize(NetworkWriter writer, bool initialState) => false;
         public virtual void OnDeserialize(NetworkReader reader, bool initialState) { }
-        public virtual void OnStartServer() { }
-        public virtual void OnStartClient() { }
-        public virtual void OnNetworkDestroy() { }
     }
 
     public static partial class NetworkServer
@@ -78,22 +66,6 @@ namespace UnityEngine.Networking
             if (!id.netId.IsEmpty() && spawned.ContainsKey(id.netId.Value)) return;
             id.m_NetId = new NetworkInstanceId(++lastNetId);
             spawned[id.m_NetId.Value] = obj;
-            foreach (NetworkBehaviour b in obj.GetComponentsInChildren<NetworkBehaviour>(true)) b.OnStartServer();
-            foreach (NetworkBehaviour b in obj.GetComponentsInChildren<NetworkBehaviour>(true)) b.OnStartClient();
-        }
-
-        public static void UnSpawn(GameObject obj)
-        {
-            NetworkIdentity id = obj ? obj.GetComponent<NetworkIdentity>() : null;
-            if (id == null || !spawned.Remove(id.netId.Value)) return;
-            foreach (NetworkBehaviour b in obj.GetComponentsInChildren<NetworkBehaviour>(true)) b.OnNetworkDestroy();
-            id.m_NetId = default;
-        }
-
-        public static void Destroy(GameObject obj)
-        {
-            UnSpawn(obj);
-            Object.Destroy(obj);
         }
 
         public static GameObject FindLocalObject(NetworkInstanceId netId)
@@ -117,46 +89,27 @@ namespace UnityEngine.Networking
 
         public NetworkWriter() { w = new BinaryWriter(stream, Encoding.UTF8, true); }
 
-        public short Position => (short)stream.Position;
         public byte[] ToArray() => stream.ToArray();
-        public byte[] AsArray() => stream.ToArray();
 
         public void Write(byte value) { w.Write(value); }
-        public void Write(sbyte value) { w.Write(value); }
         public void Write(bool value) { w.Write(value); }
-        public void Write(char value) { w.Write((ushort)value); }
-        public void Write(short value) { w.Write(value); }
-        public void Write(ushort value) { w.Write(value); }
         public void Write(int value) { w.Write(value); }
         public void Write(uint value) { w.Write(value); }
-        public void Write(long value) { w.Write(value); }
-        public void Write(ulong value) { w.Write(value); }
         public void Write(float value) { w.Write(value); }
-        public void Write(double value) { w.Write(value); }
         public void Write(string value)
         {
             byte[] bytes = Encoding.UTF8.GetBytes(value ?? "");
             w.Write((ushort)bytes.Length);
             w.Write(bytes);
         }
-        public void Write(Vector2 value) { Write(value.x); Write(value.y); }
         public void Write(Vector3 value) { Write(value.x); Write(value.y); Write(value.z); }
-        public void Write(Vector4 value) { Write(value.x); Write(value.y); Write(value.z); Write(value.w); }
         public void Write(Quaternion value) { Write(value.x); Write(value.y); Write(value.z); Write(value.w); }
         public void Write(Color value) { Write(value.r); Write(value.g); Write(value.b); Write(value.a); }
-        public void Write(Color32 value) { Write(value.r); Write(value.g); Write(value.b); Write(value.a); }
         public void Write(NetworkInstanceId value) { WritePackedUInt32(value.Value); }
         public void Write(GameObject value)
         {
             NetworkIdentity id = value ? value.GetComponent<NetworkIdentity>() : null;
             WritePackedUInt32(id ? id.netId.Value : 0u);
-        }
-        public void Write(NetworkIdentity value) { WritePackedUInt32(value ? value.netId.Value : 0u); }
-        public void Write(byte[] buffer, int count) { w.Write(buffer, 0, count); }
-        public void WriteBytesFull(byte[] buffer)
-        {
-            WritePackedUInt32((uint)(buffer?.Length ?? 0));
-            if (buffer != null) w.Write(buffer);
         }
 
         // Variable length: 7 bits a byte, high bit set while more follow.
@@ -186,45 +139,25 @@ namespace UnityEngine.Networking
         }
         public NetworkReader(NetworkWriter writer) : this(writer.ToArray()) { }
 
-        public uint Position => (uint)stream.Position;
-        public int Length => (int)stream.Length;
-
         public byte ReadByte() => r.ReadByte();
-        public sbyte ReadSByte() => r.ReadSByte();
         public bool ReadBoolean() => r.ReadBoolean();
-        public char ReadChar() => (char)r.ReadUInt16();
-        public short ReadInt16() => r.ReadInt16();
-        public ushort ReadUInt16() => r.ReadUInt16();
         public int ReadInt32() => r.ReadInt32();
         public uint ReadUInt32() => r.ReadUInt32();
-        public long ReadInt64() => r.ReadInt64();
-        public ulong ReadUInt64() => r.ReadUInt64();
         public float ReadSingle() => r.ReadSingle();
-        public double ReadDouble() => r.ReadDouble();
         public string ReadString()
         {
             int n = r.ReadUInt16();
             return Encoding.UTF8.GetString(r.ReadBytes(n));
         }
-        public Vector2 ReadVector2() => new Vector2(ReadSingle(), ReadSingle());
         public Vector3 ReadVector3() => new Vector3(ReadSingle(), ReadSingle(), ReadSingle());
-        public Vector4 ReadVector4() => new Vector4(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
         public Quaternion ReadQuaternion() => new Quaternion(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
         public Color ReadColor() => new Color(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
-        public Color32 ReadColor32() => new Color32(ReadByte(), ReadByte(), ReadByte(), ReadByte());
         public NetworkInstanceId ReadNetworkId() => new NetworkInstanceId(ReadPackedUInt32());
         public GameObject ReadGameObject()
         {
             uint id = ReadPackedUInt32();
             return id == 0 ? null : NetworkServer.FindLocalObject(new NetworkInstanceId(id));
         }
-        public NetworkIdentity ReadNetworkIdentity()
-        {
-            GameObject go = ReadGameObject();
-            return go ? go.GetComponent<NetworkIdentity>() : null;
-        }
-        public byte[] ReadBytes(int count) => r.ReadBytes(count);
-        public byte[] ReadBytesAndSize() => r.ReadBytes((int)ReadPackedUInt32());
 
         public uint ReadPackedUInt32() => (uint)ReadPackedUInt64();
         public ulong ReadPackedUInt64()
@@ -241,56 +174,5 @@ namespace UnityEngine.Networking
             while ((b & 0x80) != 0);
             return value;
         }
-    }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed partial class SyncVarAttribute : Attribute
-    {
-        public string hook;
-    }
-
-    [AttributeUsage(AttributeTargets.Method)]
-    public sealed partial class ServerAttribute : Attribute
-    {
-    }
-
-    [AttributeUsage(AttributeTargets.Method)]
-    public sealed partial class ServerCallbackAttribute : Attribute
-    {
-    }
-
-    [AttributeUsage(AttributeTargets.Method)]
-    public sealed partial class ClientAttribute : Attribute
-    {
-    }
-
-    [AttributeUsage(AttributeTargets.Method)]
-    public sealed partial class ClientCallbackAttribute : Attribute
-    {
-    }
-
-    [AttributeUsage(AttributeTargets.Method)]
-    public sealed partial class ClientRpcAttribute : Attribute
-    {
-        public int channel;
-    }
-
-    [AttributeUsage(AttributeTargets.Method)]
-    public sealed partial class CommandAttribute : Attribute
-    {
-        public int channel;
-    }
-
-    [AttributeUsage(AttributeTargets.Method)]
-    public sealed partial class TargetRpcAttribute : Attribute
-    {
-        public int channel;
-    }
-
-    [AttributeUsage(AttributeTargets.Class)]
-    public sealed partial class NetworkSettingsAttribute : Attribute
-    {
-        public int channel;
-        public float sendInterval = 0.1f;
     }
 }

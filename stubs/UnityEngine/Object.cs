@@ -19,7 +19,6 @@ namespace UnityEngine
 
         public virtual string name { get { return m_Name; } set { m_Name = value ?? ""; } }
         public HideFlags hideFlags { get { return m_HideFlags; } set { m_HideFlags = value; } }
-        public int GetInstanceID() => instanceId;
 
         private static bool Alive(Object o) => (object)o != null && !o.destroyed;
 
@@ -115,7 +114,7 @@ namespace UnityEngine
             this.name = name;
             sceneHandle = SceneManagement.SceneManager.activeHandle;
             m_Transform = new Transform();
-            m_Transform.Attach(this);
+            m_Transform.BindTo(this);
             components.Add(m_Transform);
             all.Add(this);
             if (activate) live = true;
@@ -150,13 +149,6 @@ namespace UnityEngine
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type type)
         {
-            foreach (RequireComponent req in type.GetCustomAttributes(typeof(RequireComponent), true))
-            {
-                foreach (Type r in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
-                {
-                    if (r != null && !GetComponent(r)) AddComponent(r);
-                }
-            }
             Component c = Lifecycle.Create(type, this);
             components.Add(c);
             if (type == typeof(ParticleSystem) && !GetComponent<ParticleSystemRenderer>()) AddComponent<ParticleSystemRenderer>();
@@ -169,11 +161,6 @@ namespace UnityEngine
         {
             foreach (Component c in components) if (type.IsInstanceOfType(c) && !c.destroyed) return c;
             return null;
-        }
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null && (object)component is Component c && c;
         }
         public T[] GetComponents<T>() => components.Where(c => !c.destroyed).OfType<T>().ToArray();
         public void GetComponents<T>(List<T> results)
@@ -199,7 +186,6 @@ namespace UnityEngine
 
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => GetComponentsInParent<T>(includeInactive).FirstOrDefault();
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
         public T[] GetComponentsInParent<T>(bool includeInactive)
         {
             var found = new List<T>();
@@ -240,9 +226,6 @@ namespace UnityEngine
             }
             return all.FirstOrDefault(g => g.live && g.name == name);
         }
-        public static GameObject FindWithTag(string tag) => all.FirstOrDefault(g => g.live && g.m_Tag == tag);
-        public static GameObject FindGameObjectWithTag(string tag) => FindWithTag(tag);
-        public static GameObject[] FindGameObjectsWithTag(string tag) => all.Where(g => g.live && g.m_Tag == tag).ToArray();
 
         internal override void DestroyNow()
         {
@@ -254,17 +237,14 @@ namespace UnityEngine
     {
         [NonSerialized] private GameObject m_GameObject;
 
-        internal void Attach(GameObject go) { m_GameObject = go; }
+        internal void BindTo(GameObject go) { m_GameObject = go; }
 
         public GameObject gameObject => m_GameObject;
         public Transform transform => m_GameObject?.transform;
         public override string name { get { return m_GameObject?.name ?? base.name; } set { if (m_GameObject != null) m_GameObject.name = value; } }
-        public string tag { get { return m_GameObject.tag; } set { m_GameObject.tag = value; } }
-        public bool CompareTag(string t) => m_GameObject.CompareTag(t);
 
         public T GetComponent<T>() => m_GameObject.GetComponent<T>();
         public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => m_GameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
         public void GetComponents<T>(List<T> results) { m_GameObject.GetComponents(results); }
         public Component[] GetComponents(Type type) => m_GameObject.GetComponents(type);
@@ -276,8 +256,6 @@ namespace UnityEngine
         public void GetComponentsInChildren<T>(List<T> results) { m_GameObject.GetComponentsInChildren(false, results); }
         public T GetComponentInParent<T>() => m_GameObject.GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => m_GameObject.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>() => m_GameObject.GetComponentsInParent<T>(false);
-        public T[] GetComponentsInParent<T>(bool includeInactive) => m_GameObject.GetComponentsInParent<T>(includeInactive);
 
         internal override void DestroyNow()
         {
@@ -344,15 +322,9 @@ namespace UnityEngine
             coroutines.Clear();
         }
 
-        public void Invoke(string methodName, float time) { invokes.Add(new Host.Loop.Invocation(methodName, Time.time + time, -1f)); }
-        public void InvokeRepeating(string methodName, float time, float repeatRate)
-        {
-            invokes.Add(new Host.Loop.Invocation(methodName, Time.time + time, repeatRate));
-        }
+        public void Invoke(string methodName, float time) { invokes.Add(new Host.Loop.Invocation(methodName, Time.time + time)); }
         public void CancelInvoke() { invokes.Clear(); }
         public void CancelInvoke(string methodName) { invokes.RemoveAll(i => i.method == methodName); }
-        public bool IsInvoking() => invokes.Count > 0;
-        public bool IsInvoking(string methodName) => invokes.Any(i => i.method == methodName);
 
         public static void print(object message) { Debug.Log(message); }
     }
@@ -380,41 +352,8 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) { this.seconds = seconds; }
     }
 
-    public sealed partial class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        private readonly DateTime until;
-        public WaitForSecondsRealtime(float time) { until = DateTime.UtcNow.AddSeconds(time); }
-        public override bool keepWaiting => DateTime.UtcNow < until;
-    }
-
-    public sealed partial class WaitForFixedUpdate : YieldInstruction
-    {
-    }
-
     public sealed partial class WaitForEndOfFrame : YieldInstruction
     {
-    }
-
-    public abstract partial class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public void Reset() { }
-    }
-
-    public sealed partial class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> predicate;
-        public WaitUntil(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting => !predicate();
-    }
-
-    public sealed partial class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> predicate;
-        public WaitWhile(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting => predicate();
     }
 
     // A running coroutine: a stack of enumerators (nested IEnumerators run inside their caller).
@@ -504,73 +443,8 @@ namespace UnityEngine
         Self
     }
 
-    public enum SendMessageOptions
-    {
-        RequireReceiver,
-        DontRequireReceiver
-    }
-
     [AttributeUsage(AttributeTargets.Field)]
     public sealed partial class SerializeField : Attribute
     {
-    }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed partial class HideInInspector : Attribute
-    {
-    }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed partial class TooltipAttribute : Attribute
-    {
-        public readonly string tooltip;
-        public TooltipAttribute(string tooltip) { this.tooltip = tooltip; }
-    }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed partial class HeaderAttribute : Attribute
-    {
-        public readonly string header;
-        public HeaderAttribute(string header) { this.header = header; }
-    }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed partial class RangeAttribute : Attribute
-    {
-        public readonly float min;
-        public readonly float max;
-        public RangeAttribute(float min, float max) { this.min = min; this.max = max; }
-    }
-
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public sealed partial class RequireComponent : Attribute
-    {
-        public Type m_Type0;
-        public Type m_Type1;
-        public Type m_Type2;
-        public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2) { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3)
-        {
-            m_Type0 = requiredComponent; m_Type1 = requiredComponent2; m_Type2 = requiredComponent3;
-        }
-    }
-
-    [AttributeUsage(AttributeTargets.Class)]
-    public sealed partial class DisallowMultipleComponent : Attribute
-    {
-    }
-
-    [AttributeUsage(AttributeTargets.Class)]
-    public sealed partial class ExecuteAlways : Attribute
-    {
-    }
-
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public sealed partial class CreateAssetMenuAttribute : Attribute
-    {
-        public string menuName { get; set; }
-        public string fileName { get; set; }
-        public int order { get; set; }
     }
 }

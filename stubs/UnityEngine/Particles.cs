@@ -90,9 +90,7 @@ namespace UnityEngine
             public MinMaxCurve rateOverDistance = 0f;
             public bool shapeEnabled = true;
             public ParticleSystemShapeType shapeType = ParticleSystemShapeType.Cone;
-            public float shapeRadius = 1f;
             public Vector3 shapePosition;
-            public Vector3 shapeRotation;
             public Vector3 shapeScale = Vector3.one;
             public bool noiseEnabled;
             public MinMaxCurve noiseStrength = 1f;
@@ -116,8 +114,6 @@ namespace UnityEngine
         public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
 
         public bool isPlaying => playing ?? (settings.playOnAwake && gameObject.activeInHierarchy);
-        public bool isStopped => !isPlaying;
-        public bool isEmitting => isPlaying && settings.emissionEnabled;
 
         public void Play() { Play(true); }
         public void Play(bool withChildren) { ForEach(withChildren, p => p.playing = true); }
@@ -168,22 +164,7 @@ namespace UnityEngine
 
             public ParticleSystemCurveMode mode { get { return m_Mode; } set { m_Mode = value; } }
             public float constant { get { return m_ConstantMax; } set { m_ConstantMax = value; } }
-            public float constantMin { get { return m_ConstantMin; } set { m_ConstantMin = value; } }
-            public float constantMax { get { return m_ConstantMax; } set { m_ConstantMax = value; } }
-            public float curveMultiplier { get { return m_CurveMultiplier; } set { m_CurveMultiplier = value; } }
             public AnimationCurve curve { get { return m_CurveMax; } set { m_CurveMax = value; } }
-
-            public float Evaluate(float time) => Evaluate(time, 0.5f);
-            public float Evaluate(float time, float lerpFactor)
-            {
-                switch (m_Mode)
-                {
-                    case ParticleSystemCurveMode.TwoConstants: return Mathf.Lerp(m_ConstantMin, m_ConstantMax, lerpFactor);
-                    case ParticleSystemCurveMode.Curve:
-                    case ParticleSystemCurveMode.TwoCurves: return m_CurveMax != null ? m_CurveMax.Evaluate(time) * m_CurveMultiplier : 0f;
-                    default: return m_ConstantMax;
-                }
-            }
 
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
@@ -222,11 +203,7 @@ namespace UnityEngine
 
             public ParticleSystemGradientMode mode { get { return m_Mode; } set { m_Mode = value; } }
             public Color color { get { return m_ColorMax; } set { m_ColorMax = value; } }
-            public Color colorMin { get { return m_ColorMin; } set { m_ColorMin = value; } }
-            public Color colorMax { get { return m_ColorMax; } set { m_ColorMax = value; } }
             public Gradient gradient { get { return m_GradientMax; } set { m_GradientMax = value; } }
-            public Gradient gradientMin { get { return m_GradientMin; } set { m_GradientMin = value; } }
-            public Gradient gradientMax { get { return m_GradientMax; } set { m_GradientMax = value; } }
 
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
             public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
@@ -270,9 +247,7 @@ namespace UnityEngine
 
             public bool enabled { get { return S.shapeEnabled; } set { S.shapeEnabled = value; } }
             public ParticleSystemShapeType shapeType { get { return S.shapeType; } set { S.shapeType = value; } }
-            public float radius { get { return S.shapeRadius; } set { S.shapeRadius = value; } }
             public Vector3 position { get { return S.shapePosition; } set { S.shapePosition = value; } }
-            public Vector3 rotation { get { return S.shapeRotation; } set { S.shapeRotation = value; } }
             public Vector3 scale { get { return S.shapeScale; } set { S.shapeScale = value; } }
         }
 
@@ -314,10 +289,8 @@ namespace UnityEngine
     {
         [SerializeField] private ParticleSystemRenderMode m_RenderMode;
         [SerializeField] private float m_SortingFudge;
-        [SerializeField] private Material m_TrailMaterial;
 
         public ParticleSystemRenderMode renderMode { get { return m_RenderMode; } set { m_RenderMode = value; } }
         public float sortingFudge { get { return m_SortingFudge; } set { m_SortingFudge = value; } }
-        public Material trailMaterial { get { return m_TrailMaterial; } set { m_TrailMaterial = value; } }
     }
 }

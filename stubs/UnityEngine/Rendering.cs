@@ -37,12 +37,6 @@ namespace UnityEngine.Rendering
         Front,
         Back
     }
-
-    public enum IndexFormat
-    {
-        UInt16,
-        UInt32
-    }
 }
 
 namespace UnityEngine
@@ -71,13 +65,6 @@ namespace UnityEngine
         Directional,
         Point,
         Area
-    }
-
-    public enum LightShadows
-    {
-        None,
-        Hard,
-        Soft
     }
 
     [Flags]
@@ -157,8 +144,6 @@ namespace UnityEngine
 
         public Color color { get { return GetColor("_Color"); } set { SetColor("_Color", value); } }
         public Texture mainTexture { get { return GetTexture("_MainTex"); } set { SetTexture("_MainTex", value); } }
-        public Vector2 mainTextureOffset { get { return GetTextureOffset("_MainTex"); } set { SetTextureOffset("_MainTex", value); } }
-        public Vector2 mainTextureScale { get { return GetTextureScale("_MainTex"); } set { SetTextureScale("_MainTex", value); } }
 
         public bool HasProperty(string name)
             => floats.ContainsKey(name) || colors.ContainsKey(name) || vectors.ContainsKey(name) || textures.ContainsKey(name)
@@ -207,9 +192,7 @@ namespace UnityEngine
     {
         private Vector3[] m_Vertices = new Vector3[0];
         private Vector3[] m_Normals = new Vector3[0];
-        private Vector4[] m_Tangents = new Vector4[0];
         private Vector2[] m_UV = new Vector2[0];
-        private Vector2[] m_UV2 = new Vector2[0];
         private Color[] m_Colors = new Color[0];
         private Matrix4x4[] m_Bindposes = new Matrix4x4[0];
         private List<int[]> m_Submeshes = new List<int[]> { new int[0] };
@@ -221,21 +204,16 @@ namespace UnityEngine
         {
             return new Mesh
             {
-                m_Vertices = m_Vertices, m_Normals = m_Normals, m_Tangents = m_Tangents, m_UV = m_UV, m_UV2 = m_UV2,
-                m_Colors = m_Colors, m_Bindposes = m_Bindposes, m_Bounds = m_Bounds, indexFormat = indexFormat,
+                m_Vertices = m_Vertices, m_Normals = m_Normals, m_UV = m_UV, 
+                m_Colors = m_Colors, m_Bindposes = m_Bindposes, m_Bounds = m_Bounds,
                 m_Submeshes = m_Submeshes.Select(s => (int[])s.Clone()).ToList()
             };
         }
 
-        public IndexFormat indexFormat { get; set; }
-        public int vertexCount => m_Vertices.Length;
         public Vector3[] vertices { get { return (Vector3[])m_Vertices.Clone(); } set { m_Vertices = (Vector3[])value.Clone(); } }
         public Vector3[] normals { get { return (Vector3[])m_Normals.Clone(); } set { m_Normals = (Vector3[])value.Clone(); } }
-        public Vector4[] tangents { get { return (Vector4[])m_Tangents.Clone(); } set { m_Tangents = (Vector4[])value.Clone(); } }
         public Vector2[] uv { get { return (Vector2[])m_UV.Clone(); } set { m_UV = (Vector2[])value.Clone(); } }
-        public Vector2[] uv2 { get { return (Vector2[])m_UV2.Clone(); } set { m_UV2 = (Vector2[])value.Clone(); } }
         public Color[] colors { get { return (Color[])m_Colors.Clone(); } set { m_Colors = (Color[])value.Clone(); } }
-        public Color32[] colors32 { get { return m_Colors.Select(c => (Color32)c).ToArray(); } set { m_Colors = value.Select(c => (Color)c).ToArray(); } }
         public Matrix4x4[] bindposes { get { return (Matrix4x4[])m_Bindposes.Clone(); } set { m_Bindposes = (Matrix4x4[])value.Clone(); } }
         public Bounds bounds { get { return m_Bounds; } set { m_Bounds = value; } }
         public int subMeshCount
@@ -267,7 +245,6 @@ namespace UnityEngine
         public void SetUVs(int channel, List<Vector2> uvs)
         {
             if (channel == 0) m_UV = uvs.ToArray();
-            else if (channel == 1) m_UV2 = uvs.ToArray();
         }
         public void SetUVs(int channel, Vector2[] uvs) { SetUVs(channel, uvs.ToList()); }
         public void SetTriangles(List<int> tris, int submesh) { SetTriangles(tris.ToArray(), submesh, true); }
@@ -279,22 +256,18 @@ namespace UnityEngine
             m_Submeshes[submesh] = (int[])tris.Clone();
             if (calculateBounds) RecalculateBounds();
         }
-        public int[] GetTriangles(int submesh) => (int[])m_Submeshes[submesh].Clone();
 
         public void Clear()
         {
             m_Vertices = new Vector3[0];
             m_Normals = new Vector3[0];
-            m_Tangents = new Vector4[0];
             m_UV = new Vector2[0];
-            m_UV2 = new Vector2[0];
             m_Colors = new Color[0];
             m_Submeshes = new List<int[]> { new int[0] };
             m_Bounds = default;
         }
 
         public void MarkDynamic() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
 
         public void RecalculateBounds()
         {
@@ -304,22 +277,6 @@ namespace UnityEngine
             m_Bounds = b;
         }
 
-        // Area-weighted face normals summed per vertex.
-        public void RecalculateNormals()
-        {
-            var n = new Vector3[m_Vertices.Length];
-            foreach (int[] tris in m_Submeshes)
-            {
-                for (int i = 0; i + 2 < tris.Length; i += 3)
-                {
-                    Vector3 a = m_Vertices[tris[i]], b = m_Vertices[tris[i + 1]], c = m_Vertices[tris[i + 2]];
-                    Vector3 f = Vector3.Cross(b - a, c - a);
-                    n[tris[i]] += f; n[tris[i + 1]] += f; n[tris[i + 2]] += f;
-                }
-            }
-            for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
-            m_Normals = n;
-        }
     }
 
     public partial class Renderer : Component
@@ -328,14 +285,11 @@ namespace UnityEngine
         [SerializeField] private Material[] m_Materials = new Material[0];
         [SerializeField] private ShadowCastingMode m_CastShadows = ShadowCastingMode.On;
         [SerializeField] private bool m_ReceiveShadows = true;
-        [SerializeField] private int m_SortingOrder;
         [NonSerialized] private readonly HashSet<Material> instances = new HashSet<Material>();
 
         public bool enabled { get { return m_Enabled; } set { m_Enabled = value; } }
         public ShadowCastingMode shadowCastingMode { get { return m_CastShadows; } set { m_CastShadows = value; } }
         public bool receiveShadows { get { return m_ReceiveShadows; } set { m_ReceiveShadows = value; } }
-        public int sortingOrder { get { return m_SortingOrder; } set { m_SortingOrder = value; } }
-        public bool isVisible => false;
 
         public Material sharedMaterial
         {
@@ -430,15 +384,10 @@ namespace UnityEngine
     {
         [SerializeField] private Mesh m_Mesh;
         [SerializeField] private Transform[] m_Bones = new Transform[0];
-        [SerializeField] private Transform m_RootBone;
         [SerializeField] private Bounds m_LocalBounds;
-        [SerializeField] private bool m_UpdateWhenOffscreen;
 
         public Mesh sharedMesh { get { return m_Mesh; } set { m_Mesh = value; if (value) m_LocalBounds = value.bounds; } }
         public Transform[] bones { get { return (Transform[])m_Bones.Clone(); } set { m_Bones = (Transform[])value.Clone(); } }
-        public Transform rootBone { get { return m_RootBone; } set { m_RootBone = value; } }
-        public Bounds localBounds { get { return m_LocalBounds; } set { m_LocalBounds = value; } }
-        public bool updateWhenOffscreen { get { return m_UpdateWhenOffscreen; } set { m_UpdateWhenOffscreen = value; } }
         internal override Bounds LocalBounds => m_LocalBounds;
     }
 
@@ -449,11 +398,8 @@ namespace UnityEngine
         [SerializeField] private bool m_Loop;
         [SerializeField] private float m_StartWidth = 1f;
         [SerializeField] private float m_EndWidth = 1f;
-        [SerializeField] private float m_WidthMultiplier = 1f;
         [SerializeField] private Color m_StartColor = Color.white;
         [SerializeField] private Color m_EndColor = Color.white;
-        [SerializeField] private int m_NumCapVertices;
-        [SerializeField] private int m_NumCornerVertices;
 
         public int positionCount
         {
@@ -462,22 +408,12 @@ namespace UnityEngine
         }
         public void SetPosition(int index, Vector3 position) { m_Positions[index] = position; }
         public Vector3 GetPosition(int index) => m_Positions[index];
-        public void SetPositions(Vector3[] positions) { m_Positions = (Vector3[])positions.Clone(); }
-        public int GetPositions(Vector3[] positions)
-        {
-            int n = Math.Min(positions.Length, m_Positions.Length);
-            Array.Copy(m_Positions, positions, n);
-            return n;
-        }
         public bool useWorldSpace { get { return m_UseWorldSpace; } set { m_UseWorldSpace = value; } }
         public bool loop { get { return m_Loop; } set { m_Loop = value; } }
         public float startWidth { get { return m_StartWidth; } set { m_StartWidth = value; } }
         public float endWidth { get { return m_EndWidth; } set { m_EndWidth = value; } }
-        public float widthMultiplier { get { return m_WidthMultiplier; } set { m_WidthMultiplier = value; } }
         public Color startColor { get { return m_StartColor; } set { m_StartColor = value; } }
         public Color endColor { get { return m_EndColor; } set { m_EndColor = value; } }
-        public int numCapVertices { get { return m_NumCapVertices; } set { m_NumCapVertices = value; } }
-        public int numCornerVertices { get { return m_NumCornerVertices; } set { m_NumCornerVertices = value; } }
 
         internal override bool WorldSpace => m_UseWorldSpace;
         internal override Bounds LocalBounds
@@ -487,7 +423,7 @@ namespace UnityEngine
                 if (m_Positions.Length == 0) return base.LocalBounds;
                 var b = new Bounds(m_Positions[0], Vector3.zero);
                 foreach (Vector3 p in m_Positions) b.Encapsulate(p);
-                b.Expand(Math.Max(m_StartWidth, m_EndWidth) * m_WidthMultiplier);
+                b.Expand(Math.Max(m_StartWidth, m_EndWidth));
                 return b;
             }
         }
@@ -495,26 +431,11 @@ namespace UnityEngine
 
     public partial class TrailRenderer : Renderer
     {
-        [SerializeField] private float m_Time = 5f;
-        [SerializeField] private float m_StartWidth = 1f;
-        [SerializeField] private float m_EndWidth = 1f;
-        [SerializeField] private float m_WidthMultiplier = 1f;
         [SerializeField] private Color m_StartColor = Color.white;
         [SerializeField] private Color m_EndColor = Color.white;
-        [SerializeField] private float m_MinVertexDistance = 0.1f;
-        [SerializeField] private bool m_Emitting = true;
-        [SerializeField] private bool m_Autodestruct;
 
-        public float time { get { return m_Time; } set { m_Time = value; } }
-        public float startWidth { get { return m_StartWidth; } set { m_StartWidth = value; } }
-        public float endWidth { get { return m_EndWidth; } set { m_EndWidth = value; } }
-        public float widthMultiplier { get { return m_WidthMultiplier; } set { m_WidthMultiplier = value; } }
         public Color startColor { get { return m_StartColor; } set { m_StartColor = value; } }
         public Color endColor { get { return m_EndColor; } set { m_EndColor = value; } }
-        public float minVertexDistance { get { return m_MinVertexDistance; } set { m_MinVertexDistance = value; } }
-        public bool emitting { get { return m_Emitting; } set { m_Emitting = value; } }
-        public bool autodestruct { get { return m_Autodestruct; } set { m_Autodestruct = value; } }
-        public void Clear() { }
     }
 
     public sealed partial class Light : Behaviour
@@ -523,23 +444,16 @@ namespace UnityEngine
         [SerializeField] private Color m_Color = Color.white;
         [SerializeField] private float m_Intensity = 1f;
         [SerializeField] private float m_Range = 10f;
-        [SerializeField] private float m_SpotAngle = 30f;
-        [SerializeField] private LightShadows m_Shadows;
-        [SerializeField] private float m_ShadowStrength = 1f;
 
         public LightType type { get { return m_Type; } set { m_Type = value; } }
         public Color color { get { return m_Color; } set { m_Color = value; } }
         public float intensity { get { return m_Intensity; } set { m_Intensity = value; } }
         public float range { get { return m_Range; } set { m_Range = value; } }
-        public float spotAngle { get { return m_SpotAngle; } set { m_SpotAngle = value; } }
-        public LightShadows shadows { get { return m_Shadows; } set { m_Shadows = value; } }
-        public float shadowStrength { get { return m_ShadowStrength; } set { m_ShadowStrength = value; } }
     }
 
     public sealed partial class Camera : Behaviour
     {
         [SerializeField] private float m_FieldOfView = 60f;
-        [SerializeField] private float m_NearClip = 0.3f;
         [SerializeField] private float m_FarClip = 1000f;
         [SerializeField] private int m_CullingMask = -1;
         [SerializeField] private CameraClearFlags m_ClearFlags = CameraClearFlags.Skybox;
@@ -547,12 +461,9 @@ namespace UnityEngine
         [SerializeField] private float m_Depth;
         [SerializeField] private RenderingPath m_RenderingPath = RenderingPath.UsePlayerSettings;
         [SerializeField] private bool m_AllowHDR = true;
-        [SerializeField] private bool m_Orthographic;
-        [SerializeField] private float m_OrthographicSize = 5f;
         [NonSerialized] private RenderTexture m_TargetTexture;
 
         public float fieldOfView { get { return m_FieldOfView; } set { m_FieldOfView = value; } }
-        public float nearClipPlane { get { return m_NearClip; } set { m_NearClip = value; } }
         public float farClipPlane { get { return m_FarClip; } set { m_FarClip = value; } }
         public int cullingMask { get { return m_CullingMask; } set { m_CullingMask = value; } }
         public CameraClearFlags clearFlags { get { return m_ClearFlags; } set { m_ClearFlags = value; } }
@@ -560,12 +471,10 @@ namespace UnityEngine
         public float depth { get { return m_Depth; } set { m_Depth = value; } }
         public RenderingPath renderingPath { get { return m_RenderingPath; } set { m_RenderingPath = value; } }
         public bool allowHDR { get { return m_AllowHDR; } set { m_AllowHDR = value; } }
-        public bool orthographic { get { return m_Orthographic; } set { m_Orthographic = value; } }
-        public float orthographicSize { get { return m_OrthographicSize; } set { m_OrthographicSize = value; } }
         public RenderTexture targetTexture { get { return m_TargetTexture; } set { m_TargetTexture = value; } }
 
         // The first enabled, active camera tagged MainCamera.
-        public static Camera main => Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"));
+        public static Camera main => Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.enabled && c.gameObject.CompareTag("MainCamera"));
 
         // Nothing is drawn: a solid-colour camera only clears its target to the background colour.
         public void Render()
@@ -664,17 +573,6 @@ namespace UnityEngine
             float slope = timeEnd != timeStart ? (valueEnd - valueStart) / (timeEnd - timeStart) : 0f;
             return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, slope), new Keyframe(timeEnd, valueEnd, slope, 0f));
         }
-        public static AnimationCurve Constant(float timeStart, float timeEnd, float value)
-            => new AnimationCurve(new Keyframe(timeStart, value), new Keyframe(timeEnd, value));
-        public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd)
-            => new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
-
-        public int AddKey(float time, float value)
-        {
-            m_Keys = m_Keys.Concat(new[] { new Keyframe(time, value) }).OrderBy(k => k.time).ToArray();
-            return Array.FindIndex(m_Keys, k => k.time == time);
-        }
-
         // Hermite interpolation between the keys around time, with their tangents; clamped outside.
         public float Evaluate(float time)
         {

@@ -23,7 +23,6 @@ namespace UnityEngine.SceneManagement
         public string name => SceneManager.names.TryGetValue(m_Handle, out string n) ? n : null;
         public bool isLoaded => SceneManager.loaded.Contains(m_Handle);
         public bool IsValid() => SceneManager.names.ContainsKey(m_Handle);
-        public int rootCount => GetRootGameObjects().Length;
 
         public GameObject[] GetRootGameObjects()
         {
@@ -54,50 +53,30 @@ namespace UnityEngine.SceneManagement
         internal static Action<Scene> populateScene;
 
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
-        public static event UnityAction<Scene> sceneUnloaded;
-        public static event UnityAction<Scene, Scene> activeSceneChanged;
 
-        public static int sceneCount => loaded.Count - 1;
         public static Scene GetActiveScene() => new Scene(activeHandle);
-        public static Scene GetSceneByName(string name)
-            => new Scene(names.Where(p => p.Value == name && loaded.Contains(p.Key)).Select(p => p.Key).FirstOrDefault());
 
         public static void LoadScene(string sceneName) { LoadScene(sceneName, LoadSceneMode.Single); }
         public static void LoadScene(string sceneName, LoadSceneMode mode)
         {
-            Scene previous = GetActiveScene();
             if (mode == LoadSceneMode.Single)
             {
                 foreach (int h in loaded.Where(h => h != DontDestroyOnLoadHandle).ToArray())
                 {
                     foreach (GameObject go in new Scene(h).GetRootGameObjects()) Object.DestroyImmediate(go);
                     loaded.Remove(h);
-                    sceneUnloaded?.Invoke(new Scene(h));
                 }
             }
             int handle = ++lastHandle;
             names[handle] = sceneName;
             loaded.Add(handle);
             var scene = new Scene(handle);
-            if (mode == LoadSceneMode.Single)
-            {
-                activeHandle = handle;
-                activeSceneChanged?.Invoke(previous, scene);
-            }
+            if (mode == LoadSceneMode.Single) activeHandle = handle;
             int before = activeHandle;
             activeHandle = handle;
             populateScene?.Invoke(scene);
             activeHandle = before;
             sceneLoaded?.Invoke(scene, mode);
-        }
-
-        public static bool SetActiveScene(Scene scene)
-        {
-            if (!scene.isLoaded) return false;
-            Scene previous = GetActiveScene();
-            activeHandle = scene.handle;
-            activeSceneChanged?.Invoke(previous, scene);
-            return true;
         }
     }
 }

@@ -186,7 +186,6 @@ namespace UnityEngine
         }
 
         public Color GetPixel(int x, int y) { Readable(); return Texel(x, y); }
-        public Color GetPixelBilinear(float u, float v) { Readable(); return Sample(u, v); }
         public Color[] GetPixels() { Readable(); return (Color[])pixels.Clone(); }
         public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
         {
@@ -227,12 +226,6 @@ namespace UnityEngine
         {
             bool alpha = pixels.Any(c => c.a < 1f);
             m_Format = alpha ? TextureFormat.DXT5 : TextureFormat.DXT1;
-        }
-
-        public bool Reinitialize(int width, int height)
-        {
-            Allocate(width, height);
-            return true;
         }
 
         // Reads from the active render texture into this texture.
@@ -276,7 +269,6 @@ namespace UnityEngine
         public RenderTextureFormat format { get; set; }
         public bool Create() => true;
         public void Release() { }
-        public bool IsCreated() => true;
 
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0,
             RenderTextureFormat format = RenderTextureFormat.Default, RenderTextureReadWrite readWrite = RenderTextureReadWrite.Default)

@@ -15,8 +15,7 @@ namespace RoR2
     {
         Human,
         Golem,
-        BeetleQueen,
-        Count
+        BeetleQueen
     }
 
     public partial class CharacterBody : MonoBehaviour
@@ -34,7 +33,7 @@ namespace RoR2
         }
 
         // What an item does while a body holds it; stack is how many it holds.
-        public class ItemBehavior : MonoBehaviour
+        public partial class ItemBehavior : MonoBehaviour
         {
             public CharacterBody body;
             public int stack;
@@ -61,10 +60,10 @@ namespace RoR2
         public float baseMaxShield, levelMaxShield;
         public float baseMoveSpeed = 7f, levelMoveSpeed;
         public float baseAcceleration = 80f;
-        public float baseJumpPower = 15f, levelJumpPower;
+        public float baseJumpPower = 15f;
         public float baseDamage = 12f, levelDamage;
-        public float baseAttackSpeed = 1f, levelAttackSpeed;
-        public float baseCrit = 1f, levelCrit;
+        public float baseAttackSpeed = 1f;
+        public float baseCrit = 1f;
         public float baseArmor, levelArmor;
         public float sprintingSpeedMultiplier = 1.45f;
 
@@ -80,7 +79,7 @@ namespace RoR2
         public float crit { get; private set; }
         public float armor { get; private set; }
 
-        // Counts down from SetAimTimer: while above zero the body keeps facing its aim.
+        // How much longer the body means to keep facing its aim (SetAimTimer); counts down.
         [NonSerialized]
         public float aimTimer;
 
@@ -228,11 +227,11 @@ namespace RoR2
             maxShield = baseMaxShield + levelMaxShield * up;
             regen = baseRegen + levelRegen * up;
             damage = (baseDamage + levelDamage * up) * (1f + 0.1f * boostDamage);
-            attackSpeed = baseAttackSpeed + levelAttackSpeed * up;
-            crit = baseCrit + levelCrit * up;
+            attackSpeed = baseAttackSpeed;
+            crit = baseCrit;
             armor = baseArmor + levelArmor * up;
             acceleration = baseAcceleration;
-            jumpPower = baseJumpPower + levelJumpPower * up;
+            jumpPower = baseJumpPower;
             moveSpeed = (baseMoveSpeed + levelMoveSpeed * up) * (sprinting ? sprintingSpeedMultiplier : 1f);
 
             // SmallArmorBoost hardens, Cripple halves speed and softens.

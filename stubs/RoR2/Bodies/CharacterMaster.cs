@@ -1,7 +1,7 @@
 // Stand-in for the game's masters: CharacterMaster (the mind and inventory behind a body, which
 // spawns that body), Inventory (item stacks and the equipment, telling the body when they change),
-// MasterSummon (a live master and its body from a master prefab), DeathRewards (the gold and
-// experience a kill is worth) and MasterSuicideOnTimer (a master that ends after a while).
+// MasterSummon (a live master and its body from a master prefab), DeathRewards (the experience
+// a kill is worth to the killer's team, and the boss reward settings) and MasterSuicideOnTimer (a master that ends after a while).
 using System;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -16,15 +16,12 @@ namespace RoR2
         // Set by MasterSummon.useAmbientLevel: the body's level follows the run's ambient level.
         [NonSerialized]
         public bool useAmbientLevel;
-        [NonSerialized]
-        public uint money;
 
         private GameObject bodyInstance;
 
         public Inventory inventory => GetComponent<Inventory>();
 
         public CharacterBody GetBody() => bodyInstance ? bodyInstance.GetComponent<CharacterBody>() : null;
-        public GameObject GetBodyObject() => bodyInstance ? bodyInstance : null;
 
         // A live copy of bodyPrefab whose feet stand on position.
         public CharacterBody SpawnBody(Vector3 position, Quaternion rotation)
@@ -140,7 +137,7 @@ namespace RoR2
         }
     }
 
-    // What a kill is worth: goldReward to the killer's master, expReward to the killer's team.
+    // What a kill is worth: expReward goes to the killer's team (gold has no use in the stand-in).
     // The boss fields are read by the boss group that drops the reward.
     public partial class DeathRewards : MonoBehaviour
     {
@@ -153,7 +150,6 @@ namespace RoR2
 
         internal void Grant(DamageReport report)
         {
-            if (report.attackerMaster) report.attackerMaster.money += goldReward;
             if (report.attackerTeamIndex != TeamIndex.None) TeamManager.instance.GiveTeamExperience(report.attackerTeamIndex, expReward);
         }
     }

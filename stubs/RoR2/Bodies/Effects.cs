@@ -27,8 +27,6 @@ namespace RoR2
         public GameObject prefab;
         public EffectIndex index = EffectIndex.Invalid;
 
-        public EffectDef() { }
-
         public EffectDef(GameObject effectPrefab)
         {
             prefab = effectPrefab;
@@ -87,8 +85,6 @@ namespace RoR2
     public static partial class EffectCatalog
     {
         private static readonly List<EffectDef> defs = new List<EffectDef>();
-
-        public static int effectCount => defs.Count;
 
         // Numbers the effects registered with the content (ContentManager.effectDefs).
         public static void Init()

@@ -11,11 +11,9 @@ namespace RoR2
     public enum DamageType : uint
     {
         Generic = 0,
-        NonLethal = 1u << 0,
-        BypassArmor = 1u << 1,
-        BypassOneShotProtection = 1u << 2,
-        DoT = 1u << 3,
-        AOE = 1u << 4
+        BypassArmor = 1u << 0,
+        BypassOneShotProtection = 1u << 1,
+        DoT = 1u << 2
     }
 
     [Serializable]
@@ -64,26 +62,18 @@ namespace RoR2
         public readonly DamageInfo damageInfo;
         public readonly HealthComponent victim;
         public readonly CharacterBody victimBody;
-        public readonly CharacterMaster victimMaster;
         public readonly TeamIndex victimTeamIndex;
-        public readonly GameObject attacker;
         public readonly CharacterBody attackerBody;
         public readonly CharacterMaster attackerMaster;
         public readonly TeamIndex attackerTeamIndex;
-        public readonly float damageDealt;
-        public readonly float combinedHealthBeforeDamage;
 
-        public DamageReport(DamageInfo damageInfo, HealthComponent victim, float damageDealt, float combinedHealthBeforeDamage)
+        public DamageReport(DamageInfo damageInfo, HealthComponent victim)
         {
             this.damageInfo = damageInfo;
             this.victim = victim;
-            this.damageDealt = damageDealt;
-            this.combinedHealthBeforeDamage = combinedHealthBeforeDamage;
             victimBody = victim ? victim.body : null;
-            victimMaster = victimBody ? victimBody.master : null;
             victimTeamIndex = victimBody && victimBody.teamComponent ? victimBody.teamComponent.teamIndex : TeamIndex.None;
-            attacker = damageInfo.attacker;
-            attackerBody = attacker ? attacker.GetComponent<CharacterBody>() : null;
+            attackerBody = damageInfo.attacker ? damageInfo.attacker.GetComponent<CharacterBody>() : null;
             attackerMaster = attackerBody ? attackerBody.master : null;
             attackerTeamIndex = attackerBody && attackerBody.teamComponent ? attackerBody.teamComponent.teamIndex : TeamIndex.None;
         }
@@ -193,19 +183,17 @@ namespace RoR2
                 damage *= armor >= 0f ? 100f / (100f + armor) : 2f - 100f / (100f - armor);
             }
 
-            float before = combinedHealth;
             float left = damage;
             float fromShield = Mathf.Min(shield, left);
             shield -= fromShield;
             left -= fromShield;
             health -= left;
-            if (damageInfo.damageType.Has(DamageType.NonLethal) && health < 1f) health = Mathf.Min(1f, before);
 
             CharacterBody attackerBody = damageInfo.attacker ? damageInfo.attacker.GetComponent<CharacterBody>() : null;
             if (body) body.MarkInCombat();
             if (attackerBody) attackerBody.MarkInCombat();
 
-            var report = new DamageReport(damageInfo, this, before - combinedHealth, before);
+            var report = new DamageReport(damageInfo, this);
             foreach (var receiver in GetComponents<IOnTakeDamageServerReceiver>()) receiver.OnTakeDamageServer(report);
             GlobalEventManager.ServerDamageDealt(report);
             if (health <= 0f) Die(report);
@@ -231,10 +219,7 @@ namespace RoR2
                 damageType = DamageType.BypassArmor | DamageType.BypassOneShotProtection,
                 procCoefficient = 0f
             };
-            float before = combinedHealth;
-            health = 0f;
-            shield = 0f;
-            Die(new DamageReport(info, this, before, before));
+            Die(new DamageReport(info, this));
         }
 
         private void Die(DamageReport report)

@@ -83,10 +83,7 @@ namespace RoR2
     {
         public enum DamageModifier
         {
-            Normal,
-            SniperTarget,
-            Weak,
-            Barrier
+            Normal
         }
 
         public HealthComponent healthComponent;

@@ -23,15 +23,9 @@ namespace RoR2
     {
         public byte a;
 
-        public static readonly TeamMask none = default;
         public static readonly TeamMask all = new TeamMask { a = (byte)((1 << (int)TeamIndex.Count) - 1) };
 
         public bool HasTeam(TeamIndex team) => team >= 0 && team < TeamIndex.Count && (a & (1 << (int)team)) != 0;
-
-        public void AddTeam(TeamIndex team)
-        {
-            if (team >= 0 && team < TeamIndex.Count) a |= (byte)(1 << (int)team);
-        }
 
         public void RemoveTeam(TeamIndex team)
         {

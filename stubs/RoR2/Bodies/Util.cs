@@ -54,7 +54,6 @@ namespace RoR2
 
         public int mask => 1 << intVal;
 
-        public static readonly LayerIndex defaultLayer = new LayerIndex { intVal = 0 };
         public static readonly LayerIndex body = new LayerIndex { intVal = 8 };
         public static readonly LayerIndex entityPrecise = new LayerIndex { intVal = 9 };
         public static readonly LayerIndex projectile = new LayerIndex { intVal = 10 };

@@ -13,9 +13,7 @@ namespace RoR2
     public enum SceneType
     {
         Invalid = -1,
-        Menu,
-        Stage,
-        Intermission
+        Stage
     }
 
     public partial class SceneDef : ScriptableObject

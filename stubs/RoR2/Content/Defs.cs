@@ -37,13 +37,10 @@ namespace RoR2
 
     public enum ItemTag
     {
-        Any,
         Damage,
-        Healing,
         Utility,
         OnKillEffect,
-        SprintRelated,
-        WorldUnique
+        SprintRelated
     }
 
     public static partial class ColorCatalog
@@ -51,11 +48,6 @@ namespace RoR2
         public enum ColorIndex
         {
             None,
-            Tier1Item,
-            Tier2Item,
-            Tier3Item,
-            LunarItem,
-            BossItem,
             Equipment
         }
     }
@@ -63,7 +55,6 @@ namespace RoR2
     public partial class ItemTierDef : ScriptableObject
     {
         public ItemTier tier;
-        public ColorCatalog.ColorIndex colorIndex;
     }
 
     public partial class ItemDef : ScriptableObject
@@ -84,8 +75,6 @@ namespace RoR2
 
         // Items with no tier def (the host's hidden stat items) have no tier.
         public ItemTier tier => _itemTierDef ? _itemTierDef.tier : ItemTier.NoTier;
-
-        public bool ContainsTag(ItemTag tag) => tag == ItemTag.Any || Array.IndexOf(tags, tag) >= 0;
     }
 
     public partial class EquipmentDef : ScriptableObject

@@ -12,7 +12,6 @@ using KinematicCharacterController;
 using RoR2;
 using RoR2.CharacterAI;
 using RoR2.Projectile;
-using RoR2.Skills;
 using UnityEngine;
 using UnityEngine.Networking;
 using Object = UnityEngine.Object;
@@ -29,7 +28,7 @@ namespace Host
             if (string.IsNullOrEmpty(address)) return null;
             if (!loaded.TryGetValue(address, out Object asset))
             {
-                asset = Build(address, FileName(address), type);
+                asset = Build(address, FileName(address));
                 loaded[address] = asset;
             }
             return asset && (type == null || type.IsInstanceOfType(asset)) ? asset : null;
@@ -42,7 +41,7 @@ namespace Host
             return dot > 0 ? file.Substring(0, dot) : file;
         }
 
-        private static Object Build(string address, string name, Type type)
+        private static Object Build(string address, string name)
         {
             switch (address)
             {
@@ -57,24 +56,23 @@ namespace Host
                 case "RoR2/Base/BeetleQueen/BeetleQueenAcid.prefab": return Acid(name);
                 case "RoR2/Base/Imp/ImpBlinkEffect.prefab":
                 case "RoR2/Base/Imp/ImpactImpSwipe.prefab":
-                case "RoR2/Base/Common/VFX/OmniExplosionVFX.prefab": return Effect(name, true);
-                case "RoR2/Base/Lemurian/ChargeMegaFireball.prefab": return Effect(name, false, "SmokeBillboard", "FlameTrails, World", "Core");
-                case "RoR2/Base/Golem/ChargeGolem.prefab": return Effect(name, false, "Core");
-                case "RoR2/Base/Lemurian/FlamebreathEffect.prefab": return Effect(name, false, "Smoke", "Flames");
-                case "RoR2/Base/BeetleQueen/MuzzleFlashBeetleSpit.prefab": return Effect(name, false, "Bugs", "Flash");
-                case "RoR2/Base/Mage/MageFlamethrowerEffect.prefab": return Effect(name, false, "Flames");
+                case "RoR2/Base/Common/VFX/OmniExplosionVFX.prefab": return Effect(name, 0f);
+                case "RoR2/Base/Lemurian/ChargeMegaFireball.prefab": return Effect(name, 3f, "SmokeBillboard", "FlameTrails, World", "Core");
+                case "RoR2/Base/Golem/ChargeGolem.prefab": return Effect(name, 3f, "Core");
+                case "RoR2/Base/Lemurian/FlamebreathEffect.prefab": return Effect(name, 3f, "Smoke", "Flames");
+                case "RoR2/Base/BeetleQueen/MuzzleFlashBeetleSpit.prefab": return Effect(name, 0.5f, "Bugs");
+                case "RoR2/Base/Mage/MageFlamethrowerEffect.prefab": return Effect(name, 3f, "Flames");
                 case "RoR2/Base/PortalShop/PortalShop.prefab": return Portal(name);
-                case "RoR2/Base/Common/Tier1Def.asset": return TierDef(name, ItemTier.Tier1, ColorCatalog.ColorIndex.Tier1Item);
-                case "RoR2/Base/Common/Tier2Def.asset": return TierDef(name, ItemTier.Tier2, ColorCatalog.ColorIndex.Tier2Item);
-                case "RoR2/Base/Common/Tier3Def.asset": return TierDef(name, ItemTier.Tier3, ColorCatalog.ColorIndex.Tier3Item);
-                case "RoR2/Base/Common/LunarTierDef.asset": return TierDef(name, ItemTier.Lunar, ColorCatalog.ColorIndex.LunarItem);
+                case "RoR2/Base/Common/Tier1Def.asset": return TierDef(name, ItemTier.Tier1);
+                case "RoR2/Base/Common/Tier2Def.asset": return TierDef(name, ItemTier.Tier2);
+                case "RoR2/Base/Common/Tier3Def.asset": return TierDef(name, ItemTier.Tier3);
+                case "RoR2/Base/Common/LunarTierDef.asset": return TierDef(name, ItemTier.Lunar);
                 case "RoR2/Base/Common/VFX/matGlow2Soft.mat": return GlowMaterial(name);
                 case "RoR2/Base/Shaders/HGStandard.shader": return Shader.Find("Hopoo Games/Deferred/Standard");
                 case "RoR2/Base/moon2/moon2.asset": return Moon(name);
                 case "RoR2/Base/SceneGroups/loopSgStage1.asset": return FirstStages(name);
             }
-            // Any other material address (a skin's material) is a plain standard material.
-            return type == typeof(Material) ? Lit(name, Color.gray) : null;
+            return null;
         }
 
         // ---- building blocks
@@ -166,9 +164,7 @@ namespace Host
             skills.primary = go.AddComponent<GenericSkill>();
             go.AddComponent<CameraTargetParams>();
             go.AddComponent<SfxLocator>();
-            var rewards = go.AddComponent<DeathRewards>();
-            rewards.goldReward = 10;
-            rewards.expReward = 10;
+            go.AddComponent<DeathRewards>().expReward = 10;
             go.AddComponent<EquipmentSlot>();
             go.AddComponent<AkGameObj>();
             go.AddComponent<AssignTeamFilterToProjectile>();
@@ -277,10 +273,7 @@ namespace Host
             go.AddComponent<BaseAI>();
             var chase = go.AddComponent<AISkillDriver>();
             chase.customName = "Chase";
-            chase.skillSlot = SkillSlot.None;
-            chase.moveTargetType = AISkillDriver.TargetType.CurrentEnemy;
             chase.movementType = walker ? AISkillDriver.MovementType.ChaseMoveTarget : AISkillDriver.MovementType.Stop;
-            chase.maxDistance = float.PositiveInfinity;
             return go;
         }
 
@@ -340,24 +333,23 @@ namespace Host
 
         // ---- effects
 
-        // A spawned effect (EffectManager) or, without that, a local one (a charge, a flame)
-        // whose particle children are named parts.
-        private static GameObject Effect(string name, bool spawned, params string[] parts)
+        // An effect spawned through EffectManager (localDuration 0), or a local one (a charge, a
+        // flame) that lasts localDuration seconds; parts are its named particle children.
+        private static GameObject Effect(string name, float localDuration, params string[] parts)
         {
             GameObject go = Prefab(name);
-            if (spawned)
+            if (localDuration <= 0f)
             {
                 go.AddComponent<EffectComponent>();
                 go.AddComponent<VFXAttributes>();
             }
             else
             {
-                go.AddComponent<ScaleParticleSystemDuration>().newDuration = 1f;
+                go.AddComponent<ScaleParticleSystemDuration>().newDuration = localDuration;
             }
             Mesh(go, "Flash", Vector3.zero, Glowing("mat" + name, new Color(1f, 0.6f, 0.3f)));
             foreach (string part in parts)
             {
-                if (part == "Flash") continue;
                 GameObject child = Child(go, part, Vector3.zero);
                 child.AddComponent<ParticleSystem>();
                 var particles = child.GetComponent<ParticleSystemRenderer>();
@@ -383,12 +375,11 @@ namespace Host
             return go;
         }
 
-        private static ItemTierDef TierDef(string name, ItemTier tier, ColorCatalog.ColorIndex color)
+        private static ItemTierDef TierDef(string name, ItemTier tier)
         {
             var def = ScriptableObject.CreateInstance<ItemTierDef>();
             def.name = name;
             def.tier = tier;
-            def.colorIndex = color;
             return def;
         }
 

@@ -48,15 +48,15 @@ namespace RoR2
             }
         }
 
-        // The highest-priority live override (the first one on a tie), else the current stage's
-        // boss track while a boss fight is on, else its main track.
+        // The highest-priority live override (the latest on a tie), else the current stage's boss
+        // track while a boss fight is on, else its main track.
         private MusicTrackDef currentTrack
         {
             get
             {
                 MusicTrackOverride best = null;
                 foreach (var o in MusicTrackOverride.instancesList)
-                    if (o.track && (!best || o.priority > best.priority)) best = o;
+                    if (o.track && (!best || o.priority >= best.priority)) best = o;
                 if (best) return best.track;
                 var scene = SceneCatalog.mostRecentSceneDef;
                 if (!scene) return null;

@@ -12,9 +12,7 @@ namespace RoR2
     [Flags]
     public enum ConVarFlags
     {
-        None = 0,
-        ExecuteOnServer = 1,
-        Cheat = 2
+        None = 0
     }
 
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]

@@ -54,8 +54,7 @@ namespace RoR2
         public Transform dropPosition;
         public PickupDropTable dropTable;
 
-        [NonSerialized]
-        public CombatSquad combatSquad;
+        CombatSquad combatSquad;
         // The bosses' own pickups, gathered as they join; overridden when one of them says so.
         readonly List<PickupIndex> bossDrops = new List<PickupIndex>();
         bool bossDropsOverride;

@@ -53,7 +53,7 @@ namespace RoR2
     {
         public PickupIndex pickupIndex = PickupIndex.none;
 
-        public static GenericPickupController CreatePickup(UniquePickup pickup, Vector3 position)
+        internal static GenericPickupController CreatePickup(UniquePickup pickup, Vector3 position)
         {
             var go = new GameObject("GenericPickup");
             go.transform.position = position;

@@ -21,7 +21,6 @@ namespace RoR2
     public static partial class LocalUserManager
     {
         static readonly List<LocalUser> localUsers = new List<LocalUser>();
-        public static ReadOnlyCollection<LocalUser> readOnlyLocalUsersList => localUsers.AsReadOnly();
 
         internal static void AddUser(LocalUser user) => localUsers.Add(user);
 

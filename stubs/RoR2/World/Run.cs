@@ -62,6 +62,15 @@ namespace RoR2
                 instance = null;
         }
 
+        // The run's players' masters and their HUDs end with it.
+        void OnDestroy()
+        {
+            foreach (var player in PlayerCharacterMasterController.instances.ToArray())
+                Destroy(player.gameObject);
+            foreach (var panel in FindObjectsOfType<ObjectivePanelController>())
+                Destroy(panel.gameObject);
+        }
+
         void Start()
         {
             SetupPlayers();

@@ -41,9 +41,12 @@ internal static class EndIsland
     /// <summary>
     /// The pillars that carry the summoning sites, about a quarter turn apart. They end in a wide
     /// crying-obsidian crown, so the roof shulkers 3.2 m from the crystal have a floor, and they
-    /// get ground nodes on top.
+    /// get ground nodes on top. They stand SummonPillarHeight tall, so the ground around one is
+    /// within reach of its crystal: nodes 12-18 m from it (teleportnear site), a player beside it
+    /// within WakeDistance of the site's foot, and its shatter blast (18 m) on the guard ring.
     /// </summary>
     public static readonly int[] SummonPillars = { 0, 3, 5, 8 };
+    const float SummonPillarHeight = 12f;
 
     // Ten pillars 36° apart on a ring. The first sits at 80°, so the dragon's entrance comes in
     // through the gap at 98° and leaves through the one at 278°, and the gateway 26 m out on +z
@@ -94,13 +97,14 @@ internal static class EndIsland
         {
             float a = (FirstPillarAngle + i * 360f / PillarCount) * Mathf.Deg2Rad;
             var foot = new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * PillarRing;
-            // Radii 3 to 5 m and heights 22 to 38 m, mixed around the ring.
+            // Radii 3 to 5 m and heights 22 to 38 m, mixed around the ring; summoning pillars lower.
+            bool summon = System.Array.IndexOf(SummonPillars, i) >= 0;
             float r = 3f + i % 3;
-            float h = 22f + 4f * (i * 3 % 5);
+            float h = summon ? SummonPillarHeight : 22f + 4f * (i * 3 % 5);
             var center = foot + Vector3.up * (h * 0.5f);
             obsidian.Add((center, new Vector3(r * 2f, h, r * 1.2f), true));
             obsidian.Add((center, new Vector3(r * 1.2f, h, r * 2f), true));
-            if (System.Array.IndexOf(SummonPillars, i) >= 0)
+            if (summon)
                 crowns.Add((foot + Vector3.up * (h - 0.75f), new Vector3(r * 2f + 3f, 1.5f, r * 2f + 3f), true));
             pillars.Add(new Pillar { basePos = Origin + foot, crystalPos = Origin + foot + Vector3.up * h, radius = r });
         }

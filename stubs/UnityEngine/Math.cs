@@ -817,6 +817,8 @@ namespace UnityEngine
     {
         private static System.Random rng = new System.Random(12345);
 
+        public static void InitState(int seed) => rng = new System.Random(seed);
+
         public static float value => (float)rng.NextDouble();
         public static float Range(float min, float max) => min + (float)rng.NextDouble() * (max - min);
         public static int Range(int min, int max) => max <= min ? min : rng.Next(min, max);

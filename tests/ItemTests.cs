@@ -31,11 +31,11 @@ namespace TheEnd.Tests
             });
         }
 
-        // Counts the hits that land on the body while the action runs.
-        private static int Landed(CharacterBody victim, System.Action action)
+        // Counts the hits that land on the body while the action runs (by inflictors of that name).
+        private static int Landed(CharacterBody victim, System.Action action, string by = "")
         {
             int landed = 0;
-            System.Action<DamageReport> count = r => landed += r.victimBody == victim ? 1 : 0;
+            System.Action<DamageReport> count = r => landed += r.victimBody == victim && (by == "" || r.damageInfo.inflictor && r.damageInfo.inflictor.name.StartsWith(by)) ? 1 : 0;
             GlobalEventManager.onServerDamageDealt += count;
             try { action(); }
             finally { GlobalEventManager.onServerDamageDealt -= count; }
@@ -136,12 +136,7 @@ namespace TheEnd.Tests
             Assert.Contains("hatchling=True", World.Type("theend giveegg 1"));
             World.Type("theend spawnmob enderman");
             var enemy = Mobs("EndermanBody").Single();
-            int hits = 0;
-            System.Action<DamageReport> count = r => hits += r.victimBody == enemy && r.damageInfo.inflictor && r.damageInfo.inflictor.name.StartsWith("Hatchling") ? 1 : 0;
-            GlobalEventManager.onServerDamageDealt += count;
-            World.Type("wait 6");
-            GlobalEventManager.onServerDamageDealt -= count;
-            Assert.True(hits > 0);
+            Assert.True(Landed(enemy, () => World.Type("wait 6"), "Hatchling") > 0);
             var hatchling = GameObject.Find("DragonHatchling").transform;
             Assert.True(Vector3.Distance(hatchling.position, Player.corePosition) < 6f);
             Assert.NotNull(hatchling.GetComponentInChildren<TheEndMod.Dragon.DragonAnimator>());
@@ -304,15 +299,16 @@ namespace TheEnd.Tests
             Player.baseDamage = 1f;
             Player.baseAttackSpeed = 2f;
             World.Type("theend giveegg 2", "theend spawnmob shulker");
-            var charges = new HashSet<ProjectileController>();
+            var charges = new Dictionary<ProjectileController, float>();
             for (float end = Time.time + 4f; Time.time < end;)
             {
                 World.Type("wait 0.05");
-                charges.UnionWith(All<ProjectileController>("HatchlingChargeProjectile"));
+                foreach (var charge in All<ProjectileController>("HatchlingChargeProjectile"))
+                    charges[charge] = charge.GetComponent<ProjectileDamage>().damage;
             }
             // Shots at 1.5, 2.5 and 3.5 s.
             Assert.Equal(3, charges.Count);
-            Assert.All(charges.Where(c => c), c => Assert.Equal(Player.damage * 7f, c.GetComponent<ProjectileDamage>().damage, 3));
+            Assert.All(charges.Values, damage => Assert.Equal(Player.damage * 7f, damage, 3));
         }
     }
 }

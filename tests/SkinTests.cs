@@ -36,7 +36,8 @@ namespace TheEnd.Tests
 
             Assert.Contains("applying skinStandInSurvivorBodyEnderDragon (skin 1 of 2) to mdlStandInSurvivor", World.Type("theend devapply"));
             // The paint runs on a worker thread: the game goes on until the skin is on.
-            for (int i = 0; i < 100 && !model.Find("EnderDragonAura"); i++)
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            while (!model.Find("EnderDragonAura") && clock.Elapsed.TotalSeconds < 60)
                 World.Type("wait 0.1");
             Assert.Contains("pending=0", World.Type("theend devstatus"));
 

@@ -1,6 +1,7 @@
 // Stand-in for the game's encounters: a CombatSquad of masters reports its defeat once every
 // member's body is dead; a BossGroup beside it drops the reward then (the bosses' own pickups,
-// its drop table, or an item of the reward tier) as droplets over its drop position. Also the
+// its drop table, or an item of the reward tier) as droplets over its drop position, and the boss
+// fight is over: the encounter object goes (and the stage's boss music with it). Also the
 // teleporter, charged after it is used, and the combat directors (which spawn nothing here).
 using System;
 using System.Collections.Generic;
@@ -85,7 +86,8 @@ namespace RoR2
             bossDropsOverride |= rewards.overrideBossDropRewards;
         }
 
-        // One drop per participating player (or one), fanned out around the drop position.
+        // One drop per participating player (or one), fanned out around the drop position; then the
+        // fight is over and the encounter goes.
         void DropRewards()
         {
             int count = scaleRewardsByPlayerCount && Run.instance ? Mathf.Max(1, Run.instance.participatingPlayerCount) : 1;
@@ -104,6 +106,7 @@ namespace RoR2
                 Vector3 velocity = Quaternion.AngleAxis(360f * i / count, Vector3.up) * new Vector3(0f, 20f, count > 1 ? 5f : 0f);
                 PickupDropletController.CreatePickupDroplet(new UniquePickup(drop), at, velocity);
             }
+            Destroy(gameObject);
         }
 
         static PickupIndex RandomItemOfTier(ItemTier tier)

@@ -608,8 +608,7 @@ namespace TheEndMod.Dragon
             EntityStates.EntityState state = breath
                 ? (EntityStates.EntityState)new DragonBreath()
                 : new FireEnderCharge();
-            // At InterruptPriority.Any the attack starts only when the weapon is free (perchhold
-            // keeps it so); a busy weapon keeps its own attack.
+            // InterruptPriority.Any forces the attack even if the weapon is busy.
             weapon.SetInterruptState(state, InterruptPriority.Any);
             float start = Time.time;
             float[] schedule = breath

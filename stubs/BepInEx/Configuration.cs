@@ -19,10 +19,6 @@ namespace BepInEx.Configuration
         // Values read from the file that no Bind has claimed yet; kept so a save does not drop them.
         readonly Dictionary<(string section, string key), string> orphans = new Dictionary<(string, string), string>();
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null)
-        {
-        }
-
         internal ConfigFile(string configPath, bool saveOnInit, BepInPlugin owner)
         {
             ConfigFilePath = configPath;

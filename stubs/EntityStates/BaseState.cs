@@ -12,8 +12,6 @@ namespace EntityStates
     {
         protected float damageStat;
         protected float attackSpeedStat = 1f;
-        protected float critStat;
-        protected float moveSpeedStat;
 
         public override void OnEnter()
         {
@@ -22,8 +20,6 @@ namespace EntityStates
             {
                 damageStat = characterBody.damage;
                 attackSpeedStat = characterBody.attackSpeed;
-                critStat = characterBody.crit;
-                moveSpeedStat = characterBody.moveSpeed;
             }
         }
 

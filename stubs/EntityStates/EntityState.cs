@@ -30,7 +30,6 @@ namespace EntityStates
         protected bool isAuthority => true;
 
         protected CharacterBody characterBody => outer.commonComponents.characterBody;
-        protected HealthComponent healthComponent => outer.commonComponents.healthComponent;
         protected TeamComponent teamComponent => outer.commonComponents.teamComponent;
         protected SkillLocator skillLocator => outer.commonComponents.skillLocator;
         protected InputBankTest inputBank => outer.commonComponents.inputBank;

@@ -1,5 +1,5 @@
-// Stand-in for the kinematic character controller's motor: the body's capsule, placing the body,
-// and a short time in which the body may not stick to the ground (read by CharacterMotor).
+// Stand-in for the kinematic character controller's motor: the body's capsule and a short time
+// in which the body may not stick to the ground (read by CharacterMotor).
 using UnityEngine;
 
 namespace KinematicCharacterController
@@ -24,11 +24,6 @@ namespace KinematicCharacterController
             c.radius = radius;
             c.height = height;
             c.center = new Vector3(0f, yOffset, 0f);
-        }
-
-        public void SetPosition(Vector3 position)
-        {
-            transform.position = position;
         }
 
         public void ForceUnground(float time = 0.1f)

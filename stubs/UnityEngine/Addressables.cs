@@ -2,7 +2,6 @@
 // for the address (Host.GameContent.Load); asset references keep their key. Also the Playables
 // director type, which the plug-in imports.
 using System;
-using System.Threading.Tasks;
 using UnityEngine.ResourceManagement.AsyncOperations;
 
 namespace UnityEngine.ResourceManagement.AsyncOperations
@@ -35,15 +34,7 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         public AsyncOperationStatus Status => op != null ? op.status : AsyncOperationStatus.None;
         public bool IsDone => op != null;
         public bool IsValid() => op != null && op.valid;
-        public Task<TObject> Task => System.Threading.Tasks.Task.FromResult(Result);
         public TObject WaitForCompletion() => Result;
-
-        // The load is already complete: a handler runs as soon as it is added.
-        public event Action<AsyncOperationHandle<TObject>> Completed
-        {
-            add { value?.Invoke(this); }
-            remove { }
-        }
 
         internal void Release()
         {
@@ -76,7 +67,6 @@ namespace UnityEngine.AddressableAssets
 
         public virtual object RuntimeKey => m_AssetGUID;
         public virtual bool RuntimeKeyIsValid() => !string.IsNullOrEmpty(m_AssetGUID);
-        public AsyncOperationHandle<TObject> LoadAssetAsync<TObject>() => Addressables.LoadAssetAsync<TObject>(this);
         public override string ToString() => "[" + m_AssetGUID + "]";
     }
 
@@ -84,7 +74,6 @@ namespace UnityEngine.AddressableAssets
     public partial class AssetReferenceT<TObject> : AssetReference where TObject : Object
     {
         public AssetReferenceT(string guid) : base(guid) { }
-        public AsyncOperationHandle<TObject> LoadAssetAsync() => LoadAssetAsync<TObject>();
     }
 
     [Serializable]

@@ -17,13 +17,6 @@ namespace Host
         internal static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
         private static readonly List<(UnityEngine.Object obj, float due)> pendingDestroys = new List<(UnityEngine.Object, float)>();
 
-        internal sealed class Invocation
-        {
-            public readonly string method;
-            public readonly float due;
-            public Invocation(string method, float due) { this.method = method; this.due = due; }
-        }
-
         internal static void ScheduleDestroy(UnityEngine.Object obj, float delay)
         {
             pendingDestroys.Add((obj, Time.time + Math.Max(0f, delay)));
@@ -51,17 +44,6 @@ namespace Host
             foreach (MonoBehaviour b in all) ResumeCoroutines(b, false);
             Phase(all, "LateUpdate");
             foreach (MonoBehaviour b in all) ResumeCoroutines(b, true);
-
-            foreach (MonoBehaviour b in all)
-            {
-                if (b.destroyed || b.invokes.Count == 0 || !b.gameObject.live) continue;
-                foreach (Invocation inv in b.invokes.ToArray())
-                {
-                    if (Time.time + 1e-5f < inv.due || b.destroyed) continue;
-                    b.invokes.Remove(inv);
-                    Lifecycle.Send(b, inv.method);
-                }
-            }
 
             DestroyDue();
         }
@@ -244,7 +226,7 @@ namespace UnityEngine
                 foreach (Component c in g.components)
                 {
                     c.destroyed = true;
-                    if (c is MonoBehaviour mb) { mb.StopAllCoroutines(); mb.invokes.Clear(); }
+                    if (c is MonoBehaviour mb) mb.StopAllCoroutines();
                 }
             }
             GameObject.all.RemoveAll(g => g.destroyed);
@@ -256,7 +238,7 @@ namespace UnityEngine
             if (c is Behaviour b && b.awoken) Send(b, "OnDestroy");
             c.destroyed = true;
             c.gameObject.components.Remove(c);
-            if (c is MonoBehaviour mb) { mb.StopAllCoroutines(); mb.invokes.Clear(); }
+            if (c is MonoBehaviour mb) mb.StopAllCoroutines();
         }
     }
 
@@ -277,11 +259,7 @@ namespace UnityEngine
         private static void Print(object message) { Console.WriteLine("[Unity] " + message); }
 
         public static void Log(object message) { Print(message); }
-        public static void Log(object message, Object context) { Print(message); }
         public static void LogWarning(object message) { Print(message); }
-        public static void LogWarning(object message, Object context) { Print(message); }
-        public static void LogError(object message) { Print(message); }
-        public static void LogError(object message, Object context) { Print(message); }
         public static void LogException(Exception exception) { Print(exception); }
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for Unity's networking (UNet), one host: NetworkServer.active is set by the host,
-// Spawn registers an object and gives it a netId, authority is always local, NetworkWriter and
-// NetworkReader really write and read bytes. Nothing is sent anywhere.
+// Spawn registers an object and gives it a netId, NetworkWriter and NetworkReader really write
+// and read bytes. Nothing is sent anywhere.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -18,7 +18,6 @@ namespace UnityEngine.Networking
         public uint Value => m_Value;
         public bool IsEmpty() => m_Value == 0;
         public static NetworkInstanceId Invalid => new NetworkInstanceId(uint.MaxValue);
-        public static NetworkInstanceId Zero => new NetworkInstanceId(0);
 
         public static bool operator ==(NetworkInstanceId a, NetworkInstanceId b) => a.m_Value == b.m_Value;
         public static bool operator !=(NetworkInstanceId a, NetworkInstanceId b) => a.m_Value != b.m_Value;
@@ -38,13 +37,6 @@ namespace UnityEngine.Networking
     public partial class NetworkBehaviour : MonoBehaviour
     {
         [NonSerialized] private uint m_DirtyBits;
-
-        public NetworkIdentity netIdentity => GetComponent<NetworkIdentity>();
-        public NetworkInstanceId netId => netIdentity ? netIdentity.netId : NetworkInstanceId.Zero;
-        public bool isServer => NetworkServer.active;
-        public bool isClient => NetworkClient.active;
-        public bool hasAuthority => true;
-        public uint syncVarDirtyBits => m_DirtyBits;
 
         public void SetDirtyBit(uint dirtyBit) { m_DirtyBits |= dirtyBit; }
 
@@ -76,12 +68,6 @@ namespace UnityEngine.Networking
         }
     }
 
-    public static partial class NetworkClient
-    {
-        // One host: its local client runs whenever the server does.
-        public static bool active => NetworkServer.active;
-    }
-
     public partial class NetworkWriter
     {
         private readonly MemoryStream stream = new MemoryStream();
@@ -89,22 +75,10 @@ namespace UnityEngine.Networking
 
         public NetworkWriter() { w = new BinaryWriter(stream, Encoding.UTF8, true); }
 
-        public byte[] ToArray() => stream.ToArray();
-
         public void Write(byte value) { w.Write(value); }
         public void Write(bool value) { w.Write(value); }
-        public void Write(int value) { w.Write(value); }
-        public void Write(uint value) { w.Write(value); }
         public void Write(float value) { w.Write(value); }
-        public void Write(string value)
-        {
-            byte[] bytes = Encoding.UTF8.GetBytes(value ?? "");
-            w.Write((ushort)bytes.Length);
-            w.Write(bytes);
-        }
         public void Write(Vector3 value) { Write(value.x); Write(value.y); Write(value.z); }
-        public void Write(Quaternion value) { Write(value.x); Write(value.y); Write(value.z); Write(value.w); }
-        public void Write(Color value) { Write(value.r); Write(value.g); Write(value.b); Write(value.a); }
         public void Write(NetworkInstanceId value) { WritePackedUInt32(value.Value); }
         public void Write(GameObject value)
         {
@@ -130,28 +104,16 @@ namespace UnityEngine.Networking
     public partial class NetworkReader
     {
         private readonly BinaryReader r;
-        private readonly MemoryStream stream;
 
         public NetworkReader(byte[] buffer)
         {
-            stream = new MemoryStream(buffer ?? new byte[0], false);
-            r = new BinaryReader(stream, Encoding.UTF8);
+            r = new BinaryReader(new MemoryStream(buffer ?? new byte[0], false), Encoding.UTF8);
         }
-        public NetworkReader(NetworkWriter writer) : this(writer.ToArray()) { }
 
         public byte ReadByte() => r.ReadByte();
         public bool ReadBoolean() => r.ReadBoolean();
-        public int ReadInt32() => r.ReadInt32();
-        public uint ReadUInt32() => r.ReadUInt32();
         public float ReadSingle() => r.ReadSingle();
-        public string ReadString()
-        {
-            int n = r.ReadUInt16();
-            return Encoding.UTF8.GetString(r.ReadBytes(n));
-        }
         public Vector3 ReadVector3() => new Vector3(ReadSingle(), ReadSingle(), ReadSingle());
-        public Quaternion ReadQuaternion() => new Quaternion(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
-        public Color ReadColor() => new Color(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
         public NetworkInstanceId ReadNetworkId() => new NetworkInstanceId(ReadPackedUInt32());
         public GameObject ReadGameObject()
         {

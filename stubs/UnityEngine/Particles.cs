@@ -1,5 +1,5 @@
 // Stand-in for Unity's ParticleSystem, as data: the modules are views that write through to the
-// system's settings; Play/Stop only set its state (no particle is simulated or drawn).
+// system's settings; Play and Stop do nothing (no particle is simulated or drawn).
 using System;
 
 namespace UnityEngine
@@ -8,7 +8,6 @@ namespace UnityEngine
     {
         Constant,
         Curve,
-        TwoCurves,
         TwoConstants
     }
 
@@ -16,16 +15,13 @@ namespace UnityEngine
     {
         Color,
         Gradient,
-        TwoColors,
-        TwoGradients,
-        RandomColor
+        TwoColors
     }
 
     public enum ParticleSystemSimulationSpace
     {
         Local,
-        World,
-        Custom
+        World
     }
 
     public enum ParticleSystemScalingMode
@@ -37,36 +33,24 @@ namespace UnityEngine
 
     public enum ParticleSystemShapeType
     {
-        Sphere = 0,
-        Hemisphere = 2,
         Cone = 4,
-        Box = 5,
-        Mesh = 6,
-        Circle = 10,
-        Edge = 12
+        Box = 5
     }
 
     public enum ParticleSystemNoiseQuality
     {
         Low,
-        Medium,
         High
     }
 
     public enum ParticleSystemStopBehavior
     {
-        StopEmittingAndClear,
-        StopEmitting
+        StopEmittingAndClear
     }
 
     public enum ParticleSystemRenderMode
     {
-        Billboard,
-        Stretch,
-        HorizontalBillboard,
-        VerticalBillboard,
-        Mesh,
-        None
+        Billboard
     }
 
     public sealed partial class ParticleSystem : Component
@@ -104,7 +88,6 @@ namespace UnityEngine
         }
 
         [SerializeField] internal Settings settings = new Settings();
-        [NonSerialized] private bool? playing;
 
         public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule(this);
@@ -113,27 +96,8 @@ namespace UnityEngine
         public SizeOverLifetimeModule sizeOverLifetime => new SizeOverLifetimeModule(this);
         public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
 
-        public bool isPlaying => playing ?? (settings.playOnAwake && gameObject.activeInHierarchy);
-
-        public void Play() { Play(true); }
-        public void Play(bool withChildren) { ForEach(withChildren, p => p.playing = true); }
-        public void Stop() { Stop(true); }
-        public void Stop(bool withChildren) { Stop(withChildren, ParticleSystemStopBehavior.StopEmitting); }
-        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) { ForEach(withChildren, p => p.playing = false); }
-        public void Clear() { }
-        public void Clear(bool withChildren) { }
-
-        private void ForEach(bool withChildren, Action<ParticleSystem> act)
-        {
-            if (withChildren)
-            {
-                foreach (ParticleSystem p in GetComponentsInChildren<ParticleSystem>(true)) act(p);
-            }
-            else
-            {
-                act(this);
-            }
-        }
+        public void Play(bool withChildren) { }
+        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) { }
 
         [Serializable]
         public partial struct MinMaxCurve
@@ -162,10 +126,6 @@ namespace UnityEngine
                 m_CurveMax = curve;
             }
 
-            public ParticleSystemCurveMode mode { get { return m_Mode; } set { m_Mode = value; } }
-            public float constant { get { return m_ConstantMax; } set { m_ConstantMax = value; } }
-            public AnimationCurve curve { get { return m_CurveMax; } set { m_CurveMax = value; } }
-
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
 
@@ -175,7 +135,6 @@ namespace UnityEngine
             [SerializeField] private ParticleSystemGradientMode m_Mode;
             [SerializeField] private Color m_ColorMin;
             [SerializeField] private Color m_ColorMax;
-            [SerializeField] private Gradient m_GradientMin;
             [SerializeField] private Gradient m_GradientMax;
 
             public MinMaxGradient(Color color) : this()
@@ -194,19 +153,11 @@ namespace UnityEngine
                 m_Mode = ParticleSystemGradientMode.Gradient;
                 m_GradientMax = gradient;
             }
-            public MinMaxGradient(Gradient min, Gradient max) : this()
-            {
-                m_Mode = ParticleSystemGradientMode.TwoGradients;
-                m_GradientMin = min;
-                m_GradientMax = max;
-            }
 
             public ParticleSystemGradientMode mode { get { return m_Mode; } set { m_Mode = value; } }
             public Color color { get { return m_ColorMax; } set { m_ColorMax = value; } }
-            public Gradient gradient { get { return m_GradientMax; } set { m_GradientMax = value; } }
 
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
-            public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
         }
 
         public partial struct MainModule

@@ -1,6 +1,6 @@
 // Stand-in for Unity's physics: colliders (their world box is the axis-aligned box around the
 // shape as placed by the transform), Rigidbody as plain data (nothing integrates it), LayerMask, and
-// the queries (Raycast, SphereCast, OverlapSphere...) tested against the enabled colliders' world
+// the queries (Raycast, OverlapSphere) tested against the enabled colliders' world
 // boxes on active objects, nearest hit first. No engine moves or collides anything.
 using System;
 using System.Collections.Generic;
@@ -11,37 +11,25 @@ namespace UnityEngine
     public enum QueryTriggerInteraction
     {
         UseGlobal,
-        Ignore,
-        Collide
+        Ignore
     }
 
     [Flags]
     public enum RigidbodyConstraints
     {
         None = 0,
-        FreezePositionX = 2,
-        FreezePositionY = 4,
-        FreezePositionZ = 8,
-        FreezeRotationX = 16,
-        FreezeRotationY = 32,
-        FreezeRotationZ = 64,
-        FreezePosition = 14,
-        FreezeRotation = 112,
         FreezeAll = 126
     }
 
     public enum RigidbodyInterpolation
     {
         None,
-        Interpolate,
-        Extrapolate
+        Interpolate
     }
 
     [Serializable]
     public partial struct LayerMask
     {
-        [SerializeField] private int m_Mask;
-
         // Layer names; the game's stand-in part may name its own layers here.
         internal static readonly string[] names = new string[32];
 
@@ -54,11 +42,6 @@ namespace UnityEngine
             names[5] = "UI";
         }
 
-        public int value { get { return m_Mask; } set { m_Mask = value; } }
-
-        public static implicit operator int(LayerMask mask) => mask.m_Mask;
-        public static implicit operator LayerMask(int value) => new LayerMask { m_Mask = value };
-
         public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? names[layer] ?? "" : "";
     }
 
@@ -69,7 +52,6 @@ namespace UnityEngine
 
         public bool enabled { get { return m_Enabled; } set { m_Enabled = value; } }
         public bool isTrigger { get { return m_IsTrigger; } set { m_IsTrigger = value; } }
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>(true);
 
         // The shape's box in the transform's own space.
         internal virtual Bounds LocalBox => new Bounds(Vector3.zero, Vector3.zero);
@@ -90,8 +72,6 @@ namespace UnityEngine
                 return b;
             }
         }
-
-        public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
     }
 
     public partial class BoxCollider : Collider
@@ -99,7 +79,6 @@ namespace UnityEngine
         [SerializeField] private Vector3 m_Center;
         [SerializeField] private Vector3 m_Size = Vector3.one;
 
-        public Vector3 center { get { return m_Center; } set { m_Center = value; } }
         public Vector3 size { get { return m_Size; } set { m_Size = value; } }
         internal override Bounds LocalBox => new Bounds(m_Center, m_Size);
     }
@@ -109,7 +88,6 @@ namespace UnityEngine
         [SerializeField] private Vector3 m_Center;
         [SerializeField] private float m_Radius = 0.5f;
 
-        public Vector3 center { get { return m_Center; } set { m_Center = value; } }
         public float radius { get { return m_Radius; } set { m_Radius = value; } }
 
         internal override Bounds LocalBox
@@ -137,7 +115,6 @@ namespace UnityEngine
         public Vector3 center { get { return m_Center; } set { m_Center = value; } }
         public float radius { get { return m_Radius; } set { m_Radius = value; } }
         public float height { get { return m_Height; } set { m_Height = value; } }
-        public int direction { get { return m_Direction; } set { m_Direction = value; } }
 
         internal override Bounds LocalBox
         {
@@ -152,15 +129,12 @@ namespace UnityEngine
 
     public partial class Rigidbody : Component
     {
-        [SerializeField] private float m_Mass = 1f;
         [SerializeField] private float m_Drag;
         [SerializeField] private bool m_UseGravity = true;
         [SerializeField] private bool m_IsKinematic;
         [SerializeField] private RigidbodyInterpolation m_Interpolate;
         [SerializeField] private RigidbodyConstraints m_Constraints;
 
-        public Vector3 velocity { get; set; }
-        public float mass { get { return m_Mass; } set { m_Mass = value; } }
         public float drag { get { return m_Drag; } set { m_Drag = value; } }
         public bool useGravity { get { return m_UseGravity; } set { m_UseGravity = value; } }
         public bool isKinematic { get { return m_IsKinematic; } set { m_IsKinematic = value; } }
@@ -179,8 +153,6 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; internal set; }
-        public Transform transform => collider ? collider.transform : null;
-        public Rigidbody rigidbody => collider ? collider.attachedRigidbody : null;
     }
 
     public static partial class Physics
@@ -205,10 +177,9 @@ namespace UnityEngine
             }
         }
 
-        // Ray against a box grown by radius; false when the ray starts inside it.
-        private static bool Cast(Bounds box, Vector3 origin, Vector3 dir, float radius, float maxDistance, out float distance, out Vector3 normal)
+        // Ray against a box; false when the ray starts inside it.
+        private static bool Cast(Bounds box, Vector3 origin, Vector3 dir, float maxDistance, out float distance, out Vector3 normal)
         {
-            box.Expand(radius * 2f);
             distance = 0f;
             normal = Vector3.zero;
             if (box.Contains(origin)) return false;
@@ -238,7 +209,7 @@ namespace UnityEngine
             return true;
         }
 
-        private static List<RaycastHit> CastAll(Vector3 origin, Vector3 direction, float radius, float maxDistance, int layerMask, QueryTriggerInteraction triggers)
+        private static List<RaycastHit> CastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction triggers)
         {
             var hits = new List<RaycastHit>();
             if (direction.sqrMagnitude < 1e-12f) return hits;
@@ -246,9 +217,8 @@ namespace UnityEngine
             foreach (Collider col in Candidates(layerMask, triggers))
             {
                 Bounds box = col.bounds;
-                if (!Cast(box, origin, dir, radius, maxDistance, out float d, out Vector3 n)) continue;
-                Vector3 at = origin + dir * d;
-                hits.Add(new RaycastHit { point = radius > 0f ? box.ClosestPoint(at) : at, normal = n, distance = d, collider = col });
+                if (!Cast(box, origin, dir, maxDistance, out float d, out Vector3 n)) continue;
+                hits.Add(new RaycastHit { point = origin + dir * d, normal = n, distance = d, collider = col });
             }
             hits.Sort((a, b) => a.distance.CompareTo(b.distance));
             return hits;
@@ -262,19 +232,10 @@ namespace UnityEngine
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => First(CastAll(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
+            => First(CastAll(origin, direction, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => CastAll(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction).Count > 0;
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => First(CastAll(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => SphereCast(ray.origin, radius, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
+            => CastAll(origin, direction, maxDistance, layerMask, queryTriggerInteraction).Count > 0;
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Candidates(layerMask, queryTriggerInteraction).Where(c => c.bounds.SqrDistance(position) <= radius * radius).ToArray();

@@ -11,31 +11,18 @@ namespace UnityEngine.Rendering
     public enum ShadowCastingMode
     {
         Off,
-        On,
-        TwoSided,
-        ShadowsOnly
+        On
     }
 
     public enum BlendMode
     {
-        Zero,
-        One,
-        DstColor,
-        SrcColor,
-        OneMinusDstColor,
-        SrcAlpha,
-        OneMinusSrcColor,
-        DstAlpha,
-        OneMinusDstAlpha,
-        SrcAlphaSaturate,
-        OneMinusSrcAlpha
+        SrcAlpha = 5,
+        OneMinusSrcAlpha = 10
     }
 
     public enum CullMode
     {
-        Off,
-        Front,
-        Back
+        Off
     }
 }
 
@@ -44,43 +31,19 @@ namespace UnityEngine
     public enum CameraClearFlags
     {
         Skybox = 1,
-        Color = 2,
-        SolidColor = 2,
-        Depth = 3,
-        Nothing = 4
+        SolidColor = 2
     }
 
     public enum RenderingPath
     {
         UsePlayerSettings = -1,
-        VertexLit,
-        Forward,
-        DeferredLighting,
         DeferredShading
-    }
-
-    public enum LightType
-    {
-        Spot,
-        Directional,
-        Point,
-        Area
     }
 
     [Flags]
     public enum MaterialGlobalIlluminationFlags
     {
-        None = 0,
-        RealtimeEmissive = 1,
-        BakedEmissive = 2,
-        EmissiveIsBlack = 4,
-        AnyEmissive = 3
-    }
-
-    public enum GradientMode
-    {
-        Blend,
-        Fixed
+        EmissiveIsBlack = 4
     }
 
     public sealed partial class Shader : Object
@@ -110,10 +73,8 @@ namespace UnityEngine
         private Shader m_Shader;
         private readonly Dictionary<string, float> floats = new Dictionary<string, float>();
         private readonly Dictionary<string, Color> colors = new Dictionary<string, Color>();
-        private readonly Dictionary<string, Vector4> vectors = new Dictionary<string, Vector4>();
         private readonly Dictionary<string, Texture> textures = new Dictionary<string, Texture>();
         private readonly Dictionary<string, Vector2> offsets = new Dictionary<string, Vector2>();
-        private readonly Dictionary<string, Vector2> scales = new Dictionary<string, Vector2>();
         private readonly List<string> keywords = new List<string>();
         private int m_RenderQueue = -1;
 
@@ -142,27 +103,19 @@ namespace UnityEngine
         public bool enableInstancing { get; set; }
         public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; } = MaterialGlobalIlluminationFlags.EmissiveIsBlack;
 
-        public Color color { get { return GetColor("_Color"); } set { SetColor("_Color", value); } }
         public Texture mainTexture { get { return GetTexture("_MainTex"); } set { SetTexture("_MainTex", value); } }
 
         public bool HasProperty(string name)
-            => floats.ContainsKey(name) || colors.ContainsKey(name) || vectors.ContainsKey(name) || textures.ContainsKey(name)
+            => floats.ContainsKey(name) || colors.ContainsKey(name) || textures.ContainsKey(name)
                 || (m_Shader != null && m_Shader.properties.Contains(name));
 
         public void SetFloat(string name, float value) { floats[name] = value; }
         public float GetFloat(string name) => floats.TryGetValue(name, out float v) ? v : 0f;
-        public void SetInt(string name, int value) { floats[name] = value; }
-        public int GetInt(string name) => (int)GetFloat(name);
         public void SetColor(string name, Color value) { colors[name] = value; }
-        public Color GetColor(string name) => colors.TryGetValue(name, out Color c) ? c : vectors.TryGetValue(name, out Vector4 v) ? (Color)v : default;
-        public void SetVector(string name, Vector4 value) { vectors[name] = value; }
-        public Vector4 GetVector(string name) => vectors.TryGetValue(name, out Vector4 v) ? v : colors.TryGetValue(name, out Color c) ? (Vector4)c : default;
+        public Color GetColor(string name) => colors.TryGetValue(name, out Color c) ? c : default;
         public void SetTexture(string name, Texture value) { textures[name] = value; }
         public Texture GetTexture(string name) => textures.TryGetValue(name, out Texture t) ? t : null;
         public void SetTextureOffset(string name, Vector2 value) { offsets[name] = value; textures.TryAdd(name, null); }
-        public Vector2 GetTextureOffset(string name) => offsets.TryGetValue(name, out Vector2 v) ? v : Vector2.zero;
-        public void SetTextureScale(string name, Vector2 value) { scales[name] = value; textures.TryAdd(name, null); }
-        public Vector2 GetTextureScale(string name) => scales.TryGetValue(name, out Vector2 v) ? v : Vector2.one;
 
         public string[] shaderKeywords
         {
@@ -170,17 +123,14 @@ namespace UnityEngine
             set { keywords.Clear(); keywords.AddRange(value.Distinct()); }
         }
         public void EnableKeyword(string keyword) { if (!keywords.Contains(keyword)) keywords.Add(keyword); }
-        public void DisableKeyword(string keyword) { keywords.Remove(keyword); }
         public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
 
         public void CopyPropertiesFromMaterial(Material mat)
         {
             foreach (var p in mat.floats) floats[p.Key] = p.Value;
             foreach (var p in mat.colors) colors[p.Key] = p.Value;
-            foreach (var p in mat.vectors) vectors[p.Key] = p.Value;
             foreach (var p in mat.textures) textures[p.Key] = p.Value;
             foreach (var p in mat.offsets) offsets[p.Key] = p.Value;
-            foreach (var p in mat.scales) scales[p.Key] = p.Value;
             shaderKeywords = mat.shaderKeywords;
             m_RenderQueue = mat.m_RenderQueue;
             enableInstancing = mat.enableInstancing;
@@ -213,18 +163,8 @@ namespace UnityEngine
         public Vector3[] vertices { get { return (Vector3[])m_Vertices.Clone(); } set { m_Vertices = (Vector3[])value.Clone(); } }
         public Vector3[] normals { get { return (Vector3[])m_Normals.Clone(); } set { m_Normals = (Vector3[])value.Clone(); } }
         public Vector2[] uv { get { return (Vector2[])m_UV.Clone(); } set { m_UV = (Vector2[])value.Clone(); } }
-        public Color[] colors { get { return (Color[])m_Colors.Clone(); } set { m_Colors = (Color[])value.Clone(); } }
         public Matrix4x4[] bindposes { get { return (Matrix4x4[])m_Bindposes.Clone(); } set { m_Bindposes = (Matrix4x4[])value.Clone(); } }
         public Bounds bounds { get { return m_Bounds; } set { m_Bounds = value; } }
-        public int subMeshCount
-        {
-            get { return m_Submeshes.Count; }
-            set
-            {
-                while (m_Submeshes.Count < value) m_Submeshes.Add(new int[0]);
-                if (value < m_Submeshes.Count) m_Submeshes.RemoveRange(value, m_Submeshes.Count - value);
-            }
-        }
         public int[] triangles
         {
             get { return m_Submeshes.SelectMany(s => s).ToArray(); }
@@ -236,23 +176,16 @@ namespace UnityEngine
         }
 
         public void SetVertices(List<Vector3> inVertices) { m_Vertices = inVertices.ToArray(); }
-        public void SetVertices(Vector3[] inVertices) { m_Vertices = (Vector3[])inVertices.Clone(); }
         public void SetNormals(List<Vector3> inNormals) { m_Normals = inNormals.ToArray(); }
-        public void SetNormals(Vector3[] inNormals) { m_Normals = (Vector3[])inNormals.Clone(); }
         public void SetColors(List<Color> inColors) { m_Colors = inColors.ToArray(); }
-        public void SetColors(List<Color32> inColors) { m_Colors = inColors.Select(c => (Color)c).ToArray(); }
-        public void SetColors(Color[] inColors) { m_Colors = (Color[])inColors.Clone(); }
         public void SetUVs(int channel, List<Vector2> uvs)
         {
             if (channel == 0) m_UV = uvs.ToArray();
         }
-        public void SetUVs(int channel, Vector2[] uvs) { SetUVs(channel, uvs.ToList()); }
         public void SetTriangles(List<int> tris, int submesh) { SetTriangles(tris.ToArray(), submesh, true); }
-        public void SetTriangles(List<int> tris, int submesh, bool calculateBounds) { SetTriangles(tris.ToArray(), submesh, calculateBounds); }
-        public void SetTriangles(int[] tris, int submesh) { SetTriangles(tris, submesh, true); }
         public void SetTriangles(int[] tris, int submesh, bool calculateBounds)
         {
-            if (submesh >= m_Submeshes.Count) subMeshCount = submesh + 1;
+            while (m_Submeshes.Count <= submesh) m_Submeshes.Add(new int[0]);
             m_Submeshes[submesh] = (int[])tris.Clone();
             if (calculateBounds) RecalculateBounds();
         }
@@ -319,11 +252,6 @@ namespace UnityEngine
             get { return m_Materials.Length > 0 ? Instance(0) : null; }
             set { sharedMaterial = value; if (value != null) instances.Add(value); }
         }
-        public Material[] materials
-        {
-            get { return Enumerable.Range(0, m_Materials.Length).Select(Instance).ToArray(); }
-            set { sharedMaterials = value; foreach (Material m in value) if (m != null) instances.Add(m); }
-        }
 
         // The box of what the renderer draws, in its own space.
         internal virtual Bounds LocalBounds => new Bounds(Vector3.zero, Vector3.zero);
@@ -350,22 +278,8 @@ namespace UnityEngine
     public partial class MeshFilter : Component
     {
         [SerializeField] private Mesh m_Mesh;
-        [NonSerialized] private bool instanced;
 
-        public Mesh sharedMesh { get { return m_Mesh; } set { m_Mesh = value; instanced = false; } }
-        public Mesh mesh
-        {
-            get
-            {
-                if (m_Mesh != null && !instanced)
-                {
-                    m_Mesh = (Mesh)Object.Instantiate(m_Mesh);
-                    instanced = true;
-                }
-                return m_Mesh;
-            }
-            set { m_Mesh = value; instanced = true; }
-        }
+        public Mesh sharedMesh { get { return m_Mesh; } set { m_Mesh = value; } }
     }
 
     public partial class MeshRenderer : Renderer
@@ -395,7 +309,6 @@ namespace UnityEngine
     {
         [SerializeField] private Vector3[] m_Positions = new Vector3[0];
         [SerializeField] private bool m_UseWorldSpace = true;
-        [SerializeField] private bool m_Loop;
         [SerializeField] private float m_StartWidth = 1f;
         [SerializeField] private float m_EndWidth = 1f;
         [SerializeField] private Color m_StartColor = Color.white;
@@ -407,9 +320,7 @@ namespace UnityEngine
             set { Array.Resize(ref m_Positions, Math.Max(0, value)); }
         }
         public void SetPosition(int index, Vector3 position) { m_Positions[index] = position; }
-        public Vector3 GetPosition(int index) => m_Positions[index];
         public bool useWorldSpace { get { return m_UseWorldSpace; } set { m_UseWorldSpace = value; } }
-        public bool loop { get { return m_Loop; } set { m_Loop = value; } }
         public float startWidth { get { return m_StartWidth; } set { m_StartWidth = value; } }
         public float endWidth { get { return m_EndWidth; } set { m_EndWidth = value; } }
         public Color startColor { get { return m_StartColor; } set { m_StartColor = value; } }
@@ -440,12 +351,10 @@ namespace UnityEngine
 
     public sealed partial class Light : Behaviour
     {
-        [SerializeField] private LightType m_Type = LightType.Point;
         [SerializeField] private Color m_Color = Color.white;
         [SerializeField] private float m_Intensity = 1f;
         [SerializeField] private float m_Range = 10f;
 
-        public LightType type { get { return m_Type; } set { m_Type = value; } }
         public Color color { get { return m_Color; } set { m_Color = value; } }
         public float intensity { get { return m_Intensity; } set { m_Intensity = value; } }
         public float range { get { return m_Range; } set { m_Range = value; } }
@@ -458,7 +367,6 @@ namespace UnityEngine
         [SerializeField] private int m_CullingMask = -1;
         [SerializeField] private CameraClearFlags m_ClearFlags = CameraClearFlags.Skybox;
         [SerializeField] private Color m_BackgroundColor = new Color(0.19f, 0.3f, 0.47f, 0f);
-        [SerializeField] private float m_Depth;
         [SerializeField] private RenderingPath m_RenderingPath = RenderingPath.UsePlayerSettings;
         [SerializeField] private bool m_AllowHDR = true;
         [NonSerialized] private RenderTexture m_TargetTexture;
@@ -468,7 +376,6 @@ namespace UnityEngine
         public int cullingMask { get { return m_CullingMask; } set { m_CullingMask = value; } }
         public CameraClearFlags clearFlags { get { return m_ClearFlags; } set { m_ClearFlags = value; } }
         public Color backgroundColor { get { return m_BackgroundColor; } set { m_BackgroundColor = value; } }
-        public float depth { get { return m_Depth; } set { m_Depth = value; } }
         public RenderingPath renderingPath { get { return m_RenderingPath; } set { m_RenderingPath = value; } }
         public bool allowHDR { get { return m_AllowHDR; } set { m_AllowHDR = value; } }
         public RenderTexture targetTexture { get { return m_TargetTexture; } set { m_TargetTexture = value; } }
@@ -510,35 +417,10 @@ namespace UnityEngine
         [SerializeField] private GradientColorKey[] m_ColorKeys = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
         [SerializeField] private GradientAlphaKey[] m_AlphaKeys = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
 
-        public GradientMode mode { get; set; }
-        public GradientColorKey[] colorKeys { get { return (GradientColorKey[])m_ColorKeys.Clone(); } set { m_ColorKeys = value.OrderBy(k => k.time).ToArray(); } }
-        public GradientAlphaKey[] alphaKeys { get { return (GradientAlphaKey[])m_AlphaKeys.Clone(); } set { m_AlphaKeys = value.OrderBy(k => k.time).ToArray(); } }
-
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
         {
-            this.colorKeys = colorKeys;
-            this.alphaKeys = alphaKeys;
-        }
-
-        public Color Evaluate(float time)
-        {
-            Color c = Key(m_ColorKeys.Select(k => (k.time, (Vector4)k.color)).ToArray(), time);
-            c.a = Key(m_AlphaKeys.Select(k => (k.time, new Vector4(k.alpha, 0f, 0f, 0f))).ToArray(), time).x;
-            return c;
-        }
-
-        private Vector4 Key((float time, Vector4 value)[] keys, float t)
-        {
-            if (keys.Length == 0) return Vector4.one;
-            if (t <= keys[0].time) return keys[0].value;
-            for (int i = 1; i < keys.Length; i++)
-            {
-                if (t > keys[i].time) continue;
-                if (mode == GradientMode.Fixed) return keys[i].value;
-                float span = keys[i].time - keys[i - 1].time;
-                return Vector4.Lerp(keys[i - 1].value, keys[i].value, span > 0f ? (t - keys[i - 1].time) / span : 1f);
-            }
-            return keys[keys.Length - 1].value;
+            m_ColorKeys = colorKeys.OrderBy(k => k.time).ToArray();
+            m_AlphaKeys = alphaKeys.OrderBy(k => k.time).ToArray();
         }
     }
 
@@ -550,7 +432,6 @@ namespace UnityEngine
         public float inTangent;
         public float outTangent;
 
-        public Keyframe(float time, float value) { this.time = time; this.value = value; inTangent = 0f; outTangent = 0f; }
         public Keyframe(float time, float value, float inTangent, float outTangent)
         {
             this.time = time; this.value = value; this.inTangent = inTangent; this.outTangent = outTangent;
@@ -565,28 +446,10 @@ namespace UnityEngine
         public AnimationCurve(params Keyframe[] keys) { m_Keys = keys.OrderBy(k => k.time).ToArray(); }
         public AnimationCurve() : this(new Keyframe[0]) { }
 
-        public Keyframe[] keys { get { return (Keyframe[])m_Keys.Clone(); } set { m_Keys = value.OrderBy(k => k.time).ToArray(); } }
-        public int length => m_Keys.Length;
-
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
         {
             float slope = timeEnd != timeStart ? (valueEnd - valueStart) / (timeEnd - timeStart) : 0f;
             return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, slope), new Keyframe(timeEnd, valueEnd, slope, 0f));
-        }
-        // Hermite interpolation between the keys around time, with their tangents; clamped outside.
-        public float Evaluate(float time)
-        {
-            if (m_Keys.Length == 0) return 0f;
-            if (time <= m_Keys[0].time) return m_Keys[0].value;
-            Keyframe last = m_Keys[m_Keys.Length - 1];
-            if (time >= last.time) return last.value;
-            int i = 1;
-            while (m_Keys[i].time < time) i++;
-            Keyframe a = m_Keys[i - 1], b = m_Keys[i];
-            float dt = b.time - a.time, t = (time - a.time) / dt;
-            float t2 = t * t, t3 = t2 * t;
-            return (2f * t3 - 3f * t2 + 1f) * a.value + (t3 - 2f * t2 + t) * a.outTangent * dt
-                + (-2f * t3 + 3f * t2) * b.value + (t3 - t2) * b.inTangent * dt;
         }
     }
 }

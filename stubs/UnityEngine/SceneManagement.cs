@@ -9,8 +9,7 @@ namespace UnityEngine.SceneManagement
 {
     public enum LoadSceneMode
     {
-        Single,
-        Additive
+        Single
     }
 
     public partial struct Scene : IEquatable<Scene>
@@ -19,10 +18,7 @@ namespace UnityEngine.SceneManagement
 
         internal Scene(int handle) { m_Handle = handle; }
 
-        public int handle => m_Handle;
         public string name => SceneManager.names.TryGetValue(m_Handle, out string n) ? n : null;
-        public bool isLoaded => SceneManager.loaded.Contains(m_Handle);
-        public bool IsValid() => SceneManager.names.ContainsKey(m_Handle);
 
         public GameObject[] GetRootGameObjects()
         {
@@ -30,8 +26,6 @@ namespace UnityEngine.SceneManagement
             return GameObject.all.Where(g => !g.destroyed && g.transform.parentRaw == null && g.sceneHandle == h).ToArray();
         }
 
-        public static bool operator ==(Scene a, Scene b) => a.m_Handle == b.m_Handle;
-        public static bool operator !=(Scene a, Scene b) => a.m_Handle != b.m_Handle;
         public bool Equals(Scene o) => m_Handle == o.m_Handle;
         public override bool Equals(object o) => o is Scene s && Equals(s);
         public override int GetHashCode() => m_Handle;
@@ -59,23 +53,17 @@ namespace UnityEngine.SceneManagement
         public static void LoadScene(string sceneName) { LoadScene(sceneName, LoadSceneMode.Single); }
         public static void LoadScene(string sceneName, LoadSceneMode mode)
         {
-            if (mode == LoadSceneMode.Single)
+            foreach (int h in loaded.Where(h => h != DontDestroyOnLoadHandle).ToArray())
             {
-                foreach (int h in loaded.Where(h => h != DontDestroyOnLoadHandle).ToArray())
-                {
-                    foreach (GameObject go in new Scene(h).GetRootGameObjects()) Object.DestroyImmediate(go);
-                    loaded.Remove(h);
-                }
+                foreach (GameObject go in new Scene(h).GetRootGameObjects()) Object.DestroyImmediate(go);
+                loaded.Remove(h);
             }
             int handle = ++lastHandle;
             names[handle] = sceneName;
             loaded.Add(handle);
             var scene = new Scene(handle);
-            if (mode == LoadSceneMode.Single) activeHandle = handle;
-            int before = activeHandle;
             activeHandle = handle;
             populateScene?.Invoke(scene);
-            activeHandle = before;
             sceneLoaded?.Invoke(scene, mode);
         }
     }

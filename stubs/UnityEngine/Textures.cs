@@ -14,42 +14,33 @@ namespace UnityEngine
         Alpha8 = 1,
         RGB24 = 3,
         RGBA32 = 4,
-        ARGB32 = 5,
         RGBAHalf = 17,
         RGBAFloat = 20,
         DXT1 = 10,
-        DXT5 = 12,
-        BC7 = 25
+        DXT5 = 12
     }
 
     public enum FilterMode
     {
         Point,
-        Bilinear,
-        Trilinear
+        Bilinear
     }
 
     public enum TextureWrapMode
     {
         Repeat,
-        Clamp,
-        Mirror,
-        MirrorOnce
+        Clamp
     }
 
     public enum RenderTextureFormat
     {
         ARGB32 = 0,
-        Depth = 1,
-        ARGBHalf = 2,
-        Default = 7,
-        ARGBFloat = 11
+        Default = 7
     }
 
     public enum RenderTextureReadWrite
     {
         Default,
-        Linear,
         sRGB
     }
 
@@ -76,7 +67,6 @@ namespace UnityEngine
         public TextureWrapMode wrapModeV { get { return m_WrapV; } set { m_WrapV = value; } }
         public int anisoLevel { get { return m_Aniso; } set { m_Aniso = value; } }
         public virtual int mipmapCount => 1;
-        public virtual bool isReadable => true;
 
         internal void Allocate(int w, int h)
         {
@@ -124,7 +114,6 @@ namespace UnityEngine
         private static Texture2D white;
 
         private Texture2D() { }
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
         {
@@ -147,8 +136,6 @@ namespace UnityEngine
             }
         }
 
-        public TextureFormat format => m_Format;
-        public override bool isReadable => m_Readable;
         public override int mipmapCount
         {
             get
@@ -187,21 +174,8 @@ namespace UnityEngine
 
         public Color GetPixel(int x, int y) { Readable(); return Texel(x, y); }
         public Color[] GetPixels() { Readable(); return (Color[])pixels.Clone(); }
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
-        {
-            Readable();
-            var block = new Color[blockWidth * blockHeight];
-            for (int j = 0; j < blockHeight; j++)
-                for (int i = 0; i < blockWidth; i++) block[j * blockWidth + i] = pixels[(y + j) * width + x + i];
-            return block;
-        }
         public Color32[] GetPixels32() { Readable(); return pixels.Select(c => (Color32)c).ToArray(); }
 
-        public void SetPixel(int x, int y, Color color)
-        {
-            Readable();
-            if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = Store(color);
-        }
         public void SetPixels(Color[] colors) { SetPixels(0, 0, width, height, colors); }
         public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
         {
@@ -255,7 +229,6 @@ namespace UnityEngine
         private static readonly List<RenderTexture> pool = new List<RenderTexture>();
         [NonSerialized] private bool temporaryInUse;
 
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth, format, RenderTextureReadWrite.Default) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite)
         {
@@ -267,8 +240,6 @@ namespace UnityEngine
         public static RenderTexture active { get; set; }
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
-        public bool Create() => true;
-        public void Release() { }
 
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0,
             RenderTextureFormat format = RenderTextureFormat.Default, RenderTextureReadWrite readWrite = RenderTextureReadWrite.Default)
@@ -292,8 +263,7 @@ namespace UnityEngine
 
     public static partial class Graphics
     {
-        // Copies the source's pixels into the target, scaled to its size (with a material too: there
-        // is no shader to run).
+        // Copies the source's pixels into the target, scaled to its size.
         public static void Blit(Texture source, RenderTexture dest)
         {
             if (dest == null || source == null) return;
@@ -309,8 +279,6 @@ namespace UnityEngine
                 }
             }
         }
-        public static void Blit(Texture source, RenderTexture dest, Material mat) { Blit(source, dest); }
-        public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) { Blit(source, dest); }
     }
 
     public sealed partial class Sprite : Object
@@ -322,18 +290,11 @@ namespace UnityEngine
 
         private Sprite() { }
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
             => new Sprite { m_Texture = texture, m_Rect = rect, m_Pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), m_PixelsPerUnit = pixelsPerUnit };
 
         public Texture2D texture => m_Texture;
-        public Rect rect => m_Rect;
         public Rect textureRect => m_Rect;
-        public Vector2 pivot => m_Pivot;
-        public float pixelsPerUnit => m_PixelsPerUnit;
-        public Bounds bounds
-            => new Bounds(new Vector3((m_Rect.width / 2f - m_Pivot.x) / m_PixelsPerUnit, (m_Rect.height / 2f - m_Pivot.y) / m_PixelsPerUnit, 0f),
-                new Vector3(m_Rect.width / m_PixelsPerUnit, m_Rect.height / m_PixelsPerUnit, 0f));
     }
 
     public static partial class Screen

@@ -39,9 +39,6 @@ namespace RoR2
         // Seconds the spawned effect lasts; 0 keeps it until someone removes it.
         public float lifetime = 2f;
 
-        [NonSerialized]
-        public EffectData effectData;
-
         private void Start()
         {
             if (lifetime > 0f) Destroy(gameObject, lifetime);
@@ -71,7 +68,6 @@ namespace RoR2
             GameObject effect = UnityEngine.Object.Instantiate(effectPrefab, effectData.origin, effectData.rotation);
             var component = effect.GetComponent<EffectComponent>();
             if (!component) return;
-            component.effectData = effectData;
             if (component.applyScale) effect.transform.localScale = Vector3.one * effectData.scale;
         }
 
@@ -114,7 +110,6 @@ namespace RoR2
     {
         public float amplitude;
         public float frequency;
-        public float cycleOffset;
     }
 
     public partial class ShakeEmitter : MonoBehaviour

@@ -30,16 +30,14 @@ namespace RoR2
     {
         Default,
         Bleed,
-        Heal,
         Item,
         WeakPoint
     }
 
-    // Which procs a chain of hits has already run; the stand-in's hits start every chain empty.
+    // Which procs a chain of hits has already run; the stand-in runs no procs, so it holds nothing.
     [Serializable]
     public partial struct ProcChainMask
     {
-        public uint mask;
     }
 
     public partial class DamageInfo
@@ -53,7 +51,6 @@ namespace RoR2
         public float procCoefficient = 1f;
         public DamageColorIndex damageColorIndex;
         public DamageTypeCombo damageType;
-        public ProcChainMask procChainMask;
         public bool rejected;
     }
 

@@ -1,7 +1,7 @@
 // Stand-in for the game's teams: TeamIndex, TeamMask (a set of teams), TeamComponent (a body's
 // team, with the live members of each team), TeamManager (each team's experience and level),
 // FriendlyFireManager (whether a hit on a team counts: never on one's own team here) and
-// TeamFilter (the team a projectile or zone belongs to).
+// TeamFilter (on projectile prefabs; the stand-in keeps a projectile's team on its controller).
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using UnityEngine;
@@ -143,6 +143,5 @@ namespace RoR2
 
     public partial class TeamFilter : MonoBehaviour
     {
-        public TeamIndex teamIndex = TeamIndex.None;
     }
 }

@@ -12,7 +12,6 @@ namespace RoR2
 {
     public enum SceneType
     {
-        Invalid = -1,
         Stage
     }
 

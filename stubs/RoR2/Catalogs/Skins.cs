@@ -140,8 +140,6 @@ namespace RoR2
     {
         static readonly List<SkinDef> skins = new List<SkinDef>();
 
-        public static int skinCount => skins.Count;
-
         // Hooked: the catalog's own part gathers the skins of every registered body's model.
         public static IEnumerator Init() => global::On.RoR2.SkinCatalog.RunInit(InitOwn);
 

@@ -47,7 +47,6 @@ namespace RoR2
     {
         public enum ColorIndex
         {
-            None,
             Equipment
         }
     }

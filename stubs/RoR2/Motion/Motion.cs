@@ -16,7 +16,6 @@ namespace RoR2
             public bool wasDown;
 
             public bool justPressed => down && !wasDown;
-            public bool justReleased => !down && wasDown;
 
             public void PushState(bool newState)
             {
@@ -135,12 +134,6 @@ namespace RoR2
         {
             body = GetComponent<CharacterBody>();
             if (!Motor) Motor = GetComponent<KinematicCharacterMotor>();
-        }
-
-        // Pushes the body: the velocity changes by force / mass.
-        public void ApplyForce(Vector3 force)
-        {
-            velocity += force / Mathf.Max(1f, mass);
         }
 
         private void FixedUpdate()

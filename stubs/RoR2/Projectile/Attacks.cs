@@ -99,7 +99,6 @@ namespace RoR2
     {
         public enum SortMode
         {
-            None,
             Distance,
             Angle
         }

@@ -202,6 +202,19 @@ namespace RoR2.Projectile
         public Transform target;
     }
 
+    // A projectile's age, counted over the physics steps: once it reaches lifetime the projectile
+    // is destroyed (and Expired says so).
+    internal static class ProjectileAge
+    {
+        internal static bool Expired(MonoBehaviour projectile, ref float age, float lifetime)
+        {
+            age += Time.fixedDeltaTime;
+            bool expired = age >= lifetime;
+            if (expired) Object.Destroy(projectile.gameObject);
+            return expired;
+        }
+    }
+
     // Flies along its forward at desiredForwardSpeed (kept to its turning forward each step when
     // updateAfterFiring, else launched once and falling when its rigidbody uses gravity); gone
     // after lifetime seconds.
@@ -222,12 +235,7 @@ namespace RoR2.Projectile
         private void FixedUpdate()
         {
             float dt = Time.fixedDeltaTime;
-            age += dt;
-            if (age >= lifetime)
-            {
-                Destroy(gameObject);
-                return;
-            }
+            if (ProjectileAge.Expired(this, ref age, lifetime)) return;
             if (updateAfterFiring)
             {
                 velocity = transform.forward * desiredForwardSpeed;
@@ -373,12 +381,7 @@ namespace RoR2.Projectile
         private void FixedUpdate()
         {
             float dt = Time.fixedDeltaTime;
-            age += dt;
-            if (age >= lifetime)
-            {
-                Destroy(gameObject);
-                return;
-            }
+            if (ProjectileAge.Expired(this, ref age, lifetime)) return;
             resetTimer -= dt;
             if (resetTimer <= 0f)
             {

@@ -20,7 +20,6 @@ namespace RoR2
         internal struct CommonComponents
         {
             public CharacterBody characterBody;
-            public HealthComponent healthComponent;
             public TeamComponent teamComponent;
             public SkillLocator skillLocator;
             public InputBankTest inputBank;
@@ -39,7 +38,6 @@ namespace RoR2
             commonComponents = new CommonComponents
             {
                 characterBody = GetComponent<CharacterBody>(),
-                healthComponent = GetComponent<HealthComponent>(),
                 teamComponent = GetComponent<TeamComponent>(),
                 skillLocator = GetComponent<SkillLocator>(),
                 inputBank = GetComponent<InputBankTest>(),

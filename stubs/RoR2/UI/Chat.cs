@@ -1,6 +1,5 @@
 // Stand-in for the game's chat: a broadcast message is built into its text (tokens resolved
 // through Language) and printed as "[Chat] text".
-using System.Collections.Generic;
 using System.Linq;
 
 namespace RoR2
@@ -26,14 +25,10 @@ namespace RoR2
             }
         }
 
-        static readonly List<string> log = new List<string>();
-        public static IReadOnlyList<string> readOnlyLog => log;
-
         public static void SendBroadcastChat(ChatMessageBase message) => AddMessage(message.ConstructChatString());
 
         public static void AddMessage(string text)
         {
-            log.Add(text);
             System.Console.WriteLine("[Chat] " + text);
         }
     }

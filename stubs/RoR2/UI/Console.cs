@@ -26,12 +26,9 @@ namespace RoR2
     public partial struct ConCommandArgs
     {
         public List<string> userArgs;
-        public NetworkUser sender;
-        public string commandName;
 
         public int Count => userArgs.Count;
         public string this[int i] => userArgs[i];
-        public string GetArgString(int i) => userArgs[i];
     }
 
     public partial class Console : MonoBehaviour
@@ -61,7 +58,7 @@ namespace RoR2
                 Debug.Log($"Command \"{name}\" not found.");
                 return;
             }
-            var args = new ConCommandArgs { userArgs = words, sender = sender, commandName = command.attribute.commandName };
+            var args = new ConCommandArgs { userArgs = words };
             try
             {
                 command.method.Invoke(null, new object[] { args });

@@ -54,8 +54,6 @@ namespace RoR2.UI
         readonly List<ObjectiveTracker> trackers = new List<ObjectiveTracker>();
         string shown = "";
 
-        public IReadOnlyList<ObjectiveTracker> objectiveTrackers => trackers;
-
         void Update()
         {
             sources.Clear();

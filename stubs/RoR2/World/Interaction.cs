@@ -10,7 +10,6 @@ namespace RoR2
     public enum Interactability
     {
         Disabled,
-        ConditionsNotMet,
         Available
     }
 

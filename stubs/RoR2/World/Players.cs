@@ -55,8 +55,6 @@ namespace RoR2
             instancesList.Remove(this);
         }
 
-        public CharacterBody GetCurrentBody() => master ? master.GetBody() : null;
-
         // A new unlock is kept and announced; one the player has is ignored.
         public void ServerHandleUnlock(UnlockableDef unlockableDef)
         {

@@ -185,12 +185,10 @@ namespace RoR2
 
     public partial class RoR2Application : MonoBehaviour
     {
-        public static RoR2Application instance { get; private set; }
         public static event Action onFixedUpdate;
 
         void Awake()
         {
-            instance = this;
             DontDestroyOnLoad(gameObject);
             if (!GetComponent<Console>())
                 gameObject.AddComponent<Console>();

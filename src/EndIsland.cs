@@ -130,15 +130,6 @@ internal static class EndIsland
         sky.AddComponent<MeshRenderer>().sharedMaterial = Assets.Lit("matEndSky", PixelTextures.StarSky,
             Color.black, 0f, PixelTextures.StarSky, Color.white, 1f);
 
-        // The scene's own lights went off with its roots, so the island brings one.
-        var lamp = new GameObject("Light");
-        lamp.transform.SetParent(island.transform, false);
-        lamp.transform.localPosition = Vector3.up * 120f;
-        var light = lamp.AddComponent<Light>();
-        light.color = new Color(0.85f, 0.8f, 1f);
-        light.range = 400f;
-        light.intensity = 1.2f;
-
         var graph = GroundNodes();
         island.AddComponent<SceneInfo>().groundNodes = graph;
 

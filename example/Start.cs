@@ -1,7 +1,8 @@
 // The start: plays BepInEx's and the game's part around the plug-in, and no more. BepInEx creates
 // the plug-in on its manager object; the game loads its content, runs its catalog set-up, starts a
-// run with one local player on a stage-5 map, charges its teleporter and takes the player into The
-// End; typed lines then go to the game's console, and `wait <seconds>` lets the game run.
+// run with one local player on a stage-5 map, charges its teleporter and walks the player into the
+// portal the plug-in opened beside it; typed lines then go to the game's console, and
+// `wait <seconds>` lets the game run.
 using System.Globalization;
 using BepInEx;
 using RoR2;
@@ -41,9 +42,18 @@ namespace Example
                 Host.Loop.Step();
         }
 
+        // The player walks into the portal the plug-in opened beside the teleporter and uses it,
+        // and the game steps until the next stage has loaded; with no portal the player stays put.
         public static void EnterTheEnd()
         {
-            Run.instance.AdvanceStage(SceneCatalog.FindSceneDef("space"));
+            var portal = Object.FindObjectOfType<SceneExitController>();
+            if (!portal)
+                return;
+            var stage = SceneCatalog.mostRecentSceneDef;
+            TeleportHelper.TeleportBody(user.cachedBody, portal.transform.position);
+            user.cachedBody.GetComponent<Interactor>().AttemptInteraction(portal.gameObject);
+            for (int i = 0; i < 500 && SceneCatalog.mostRecentSceneDef == stage; i++)
+                Host.Loop.Step();
             Host.Loop.Step();
         }
 

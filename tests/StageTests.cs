@@ -14,7 +14,7 @@ namespace TheEnd.Tests
     public class StageTests
     {
         // Job 3: the charged stage-5 teleporter opens a portal beside it, and using it takes the
-        // player to The End.
+        // player (as the start walks it in) to The End.
         [Fact]
         public void Stage5TeleporterOpensThePortalToTheEnd()
         {
@@ -25,8 +25,7 @@ namespace TheEnd.Tests
             Assert.Equal(14f, Vector3.Distance(portal.transform.position, TeleporterInteraction.instance.transform.position), 2);
             Assert.Contains("portals=[PortalTheEnd", World.Type("theend portalstatus"));
 
-            Start.user.cachedBody.GetComponent<Interactor>().AttemptInteraction(portal.gameObject);
-            World.Type("wait 2");
+            Start.EnterTheEnd();
             Assert.Same(EndStage.sceneDef, SceneCatalog.mostRecentSceneDef);
             Assert.True(EndIsland.root);
         }
@@ -51,6 +50,9 @@ namespace TheEnd.Tests
             Assert.Equal(TeleporterInteraction.ActivationState.Charged, TeleporterInteraction.instance.activationState);
             Assert.DoesNotContain("portal hums open", run);
             Assert.Contains("portals=[]", World.Type("theend portalstatus"));
+            var stageDef = SceneCatalog.mostRecentSceneDef;
+            Start.EnterTheEnd();
+            Assert.Same(stageDef, SceneCatalog.mostRecentSceneDef);
         }
 
         // Job 4: entering "space" switches off what the scene loads with and builds the island,

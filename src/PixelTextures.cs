@@ -92,7 +92,7 @@ namespace TheEndMod
                     for (int x = 0; x < 1024; x++)
                     {
                         // nebula wisps: two seamless noise octaves tiled in u
-                        float n = Cloud(x / 64f, y / 64f, 16) * 0.65f + Cloud(x / 24f, y / 24f, 42) * 0.35f;
+                        float n = Cloud(x / 64f, y / 64f, 16) * 0.65f + Cloud(x * 42 / 1024f, y / 24f, 42) * 0.35f;
                         // The wisp strength is zero for n up to 0.375 and full at n = 1; n = 0.5
                         // gives 0.2. At the poles it is scaled to 40%.
                         Color col = baseC + new Color(0.06f, 0.02f, 0.09f) * Mathf.Clamp01(n * 1.6f - 0.6f) * (1f - dist * 0.6f);

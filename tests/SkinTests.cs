@@ -73,6 +73,30 @@ namespace TheEnd.Tests
             Assert.Contains(DragonSkins.unlockable, user.unlockables);
         }
 
+        // Job 20, the paint: the pattern tile meets itself at its edges, so where a texture repeats
+        // it the hairline cracks run on and no seam shows. At DetailRepeat 3, 1536 texels take one
+        // tile texel each; the cracks are widened and the other grooves off to make them plain.
+        [Fact]
+        public void PaintedCracksShowNoSeamWhereTheTileRepeats()
+        {
+            const int w = 1536, h = 512;
+            float veins = EnderPaint.VeinDensity, grooves = EnderPaint.GrooveShare, width = EnderPaint.TileFineWidth, groove = EnderPaint.Groove, fine = EnderPaint.FineCracks;
+            var albedo = new Color32[w * h];
+            try
+            {
+                EnderPaint.VeinDensity = 0; EnderPaint.GrooveShare = 0; EnderPaint.TileFineWidth = 4; EnderPaint.Groove = 1; EnderPaint.FineCracks = 1;
+                var grey = Enumerable.Repeat(new Color32(128, 128, 128, 255), w * h).ToArray();
+                EnderPaint.Paint(new EnderPaint.Source { material = "mat", texture = "TrimSheet", baseColor = Color.white }, grey, null, w, h, albedo, new Color32[w * h]);
+            }
+            finally
+            {
+                EnderPaint.VeinDensity = veins; EnderPaint.GrooveShare = grooves; EnderPaint.TileFineWidth = width; EnderPaint.Groove = groove; EnderPaint.FineCracks = fine;
+            }
+            // How much the shade changes from one column to the next, over all rows.
+            double Step(int x) => Enumerable.Range(0, h).Sum(y => Math.Abs(albedo[y * w + x].g - albedo[y * w + x + 1].g));
+            Assert.InRange(Step(EnderPaint.TileN - 1), 0, 1.5 * Enumerable.Range(0, w - 1).Average(Step));
+        }
+
         // Issue 3, boxes: a mob's parts are boxes of 6 outward faces at the size given, their UVs
         // tiled one texture per 16 units.
         [Fact]

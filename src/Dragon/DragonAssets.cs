@@ -27,8 +27,8 @@ namespace TheEndMod.Dragon
 
         static readonly Dictionary<GameObject, GameObject> purpleEffects = new Dictionary<GameObject, GameObject>();
 
-        // one gradient strip shared by all recolored materials
-        static Texture2D purpleRamp;
+        // one gradient strip per color, shared by all materials recolored with it
+        static readonly Dictionary<Color, Texture2D> ramps = new Dictionary<Color, Texture2D>();
 
         public static void Init()
         {
@@ -215,15 +215,13 @@ namespace TheEndMod.Dragon
 
         // Gradient strip: transparent black at the bottom, half the color in
         // the lower middle, the full color above it and a pale pink-white top.
-        // Built once and shared.
+        // Built once per color and shared.
         static Texture2D Ramp(Color c)
         {
-            // The first caller's color is the only one ever baked. Later calls return the same
-            // strip whatever color they pass.
-            if (purpleRamp) return purpleRamp;
+            if (ramps.TryGetValue(c, out Texture2D ramp)) return ramp;
 
-            purpleRamp = new Texture2D(256, 8, TextureFormat.RGBA32, false);
-            purpleRamp.wrapMode = TextureWrapMode.Clamp;
+            ramp = new Texture2D(256, 8, TextureFormat.RGBA32, false);
+            ramp.wrapMode = TextureWrapMode.Clamp;
 
             Color[] pixels = new Color[256 * 8];
             for (int x = 0; x < 256; x++)
@@ -242,9 +240,9 @@ namespace TheEndMod.Dragon
                 }
             }
 
-            purpleRamp.SetPixels(pixels);
-            purpleRamp.Apply();
-            return purpleRamp;
+            ramp.SetPixels(pixels);
+            ramp.Apply();
+            return ramps[c] = ramp;
         }
 
         public static void Recolor(GameObject root, Color purple)

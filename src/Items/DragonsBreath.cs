@@ -50,7 +50,7 @@ namespace TheEndMod.Items
             }, new Color(1f, 0.45f, 0.9f));
 
             itemDef = EndItems.MakeItem(Name, "RoR2/Base/Common/Tier1Def.asset",
-                new[] { ItemTag.Damage, ItemTag.SprintRelated },
+                new[] { ItemTag.Damage, ItemTag.OnKillEffect },
                 Icon(), model);
             EndItems.Tokens(Name, "Bottled Dragon's Breath",
                 "Killing an enemy leaves a lingering pool of dragon's breath.",

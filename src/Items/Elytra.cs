@@ -27,7 +27,7 @@ namespace TheEndMod.Items
             frame = Assets.Lit("matElytraFrame", PixelTextures.Obsidian, Color.white, 0.5f);
 
             itemDef = EndItems.MakeItem(Name, "RoR2/Base/Common/Tier3Def.asset",
-                new[] { ItemTag.Utility, ItemTag.OnKillEffect }, Icon(), PickupModel());
+                new[] { ItemTag.Utility }, Icon(), PickupModel());
             EndItems.Tokens(Name, Name,
                 "Hold Jump while falling to glide. No more fall damage.",
                 "Hold <style=cIsUtility>Jump</style> while falling to spread your wings and <style=cIsUtility>glide</style> " +

@@ -138,7 +138,7 @@ namespace TheEndMod.Mobs
                 ? (1f + Run.instance.difficultyCoefficient / 4f) * Mathf.Sqrt(EndSpawner.Players)
                 : 1f;
             var spawned = EndSpawner.Spawn(masterPrefab, pos, lookAt, null, mult);
-            if (!spawned) return null;
+            if (!spawned) { UnityEngine.Object.Destroy(go); return null; }
             var squad = go.GetComponent<CombatSquad>();
             squad.AddMember(spawned);
             if (onDefeated != null) squad.onDefeatedServer += onDefeated;

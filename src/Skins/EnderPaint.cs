@@ -479,7 +479,7 @@ internal static class EnderPaint
         else if (oef < VeinDensity + GrooveShare * (1 - VeinDensity)) x.groove = onEdge * .8f;
 
         // hairline cracks on a finer grid, sparse and cloud-gated
-        Crack(cpx * 1.03f, cpy * 1.03f, FineCells, 2000, out var fe, out var fid);
+        Crack(cpx, cpy, FineCells, 2000, out var fe, out var fid);
         var fon = 1f - Smooth(TileFineWidth * .5f, TileFineWidth, fe);
         var fShow = Smooth(.5f, .78f, Cloud(px, py, 6, 47));
         // Only 40% of fine walls show, and 40% of those also glow.

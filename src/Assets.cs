@@ -24,10 +24,9 @@ namespace TheEndMod
         /// <summary>Synchronous addressables load.</summary>
         public static T Load<T>(string address) where T : UnityEngine.Object
         {
-            var h = Addressables.LoadAssetAsync<T>(address);
             // Blocks the calling thread until the load finishes. The handle is never released, so
             // the asset stays loaded.
-            return h.WaitForCompletion();
+            return Addressables.LoadAssetAsync<T>(address).WaitForCompletion();
         }
 
         public static Material Lit(string name, Texture2D albedo, Color tint, float smoothness = .1f, Texture2D emission = null, Color? emissionColor = null, float emissionPower = 0f)

@@ -118,7 +118,7 @@ namespace TheEndMod
                     string aiInfo = ai ? $" ai[enemy={(ai.currentEnemy != null && ai.currentEnemy.characterBody ? ai.currentEnemy.characterBody.name.Replace("(Clone)", "") : "none")} los={(ai.currentEnemy != null && ai.currentEnemy.hasLoS)} driver={(ai.skillDriverEvaluation.dominantSkillDriver ? ai.skillDriverEvaluation.dominantSkillDriver.customName : "none")} state={(ai.stateMachine && ai.stateMachine.state != null ? ai.stateMachine.state.GetType().Name : "?")} move={(b.inputBank ? b.inputBank.moveVector.magnitude : 0f):F2}]" : "";
                     // Tests every buff index, because the body exposes no list of its active
                     // buffs.
-                    var buffs = string.Join(",", Enumerable.Range(0, (int)BuffCatalog.buffCount).Where(i => b.HasBuff((BuffIndex)i))
+                    var buffs = string.Join(",", Enumerable.Range(0, BuffCatalog.buffCount).Where(i => b.HasBuff((BuffIndex)i))
                         .Select(i => BuffCatalog.GetBuffDef((BuffIndex)i).name));
                     return $"{b.name.Replace("(Clone)", "")} lvl={b.level:F0} hp={b.healthComponent.combinedHealth:F0}/{b.healthComponent.fullCombinedHealth:F0} armor={b.armor:F0} elite={b.isElite} body={(body ? body.state.GetType().Name : "?")} weapon={(weapon ? weapon.state.GetType().Name : "?")} @{b.footPosition:F0} buffs=[{buffs}]{aiInfo}";
                 });
@@ -268,7 +268,7 @@ namespace TheEndMod
             var player = Player;
             if (!player)
                 return "no player";
-            player.AddTimedBuff(Levitation.buff, 1.6f);
+            player.AddTimedBuff(Levitation.buff, Levitation.Duration);
             return "levitating; " + PlayerStatus();
         }
 
@@ -331,7 +331,7 @@ namespace TheEndMod
             if (!player)
                 return "no player";
             var motor = player.characterMotor;
-            var buffs = string.Join(",", Enumerable.Range(0, (int)BuffCatalog.buffCount)
+            var buffs = string.Join(",", Enumerable.Range(0, BuffCatalog.buffCount)
                 .Where(i => player.HasBuff((BuffIndex)i)).Select(i => BuffCatalog.GetBuffDef((BuffIndex)i).name));
             return $"{player.name.Replace("(Clone)", "")} pos={player.footPosition:F1} vel={(motor ? motor.velocity : Vector3.zero):F1} grounded={(motor ? motor.isGrounded : false)} speed={player.moveSpeed:F1} buffs=[{buffs}] elytra={player.GetComponent<ElytraBehavior>() != null} chorusBlinks={ChorusFruit.blinksThisRun} pearlTeleports={EnderPearl.teleports}";
         }

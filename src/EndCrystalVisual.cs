@@ -35,7 +35,7 @@ internal class EndCrystalVisual : MonoBehaviour
         }
         // Snaps to the body's pose in world space, even when the model transform sits offset from
         // the body.
-        var host = (bool)body ? body.transform : transform.parent;
+        var host = body ? body.transform : transform.parent;
         if (host) transform.SetPositionAndRotation(host.position, host.rotation);
 
         // Cancels the parent's scale so the cubes keep their world size; the 0.001 floor stops a
@@ -80,7 +80,7 @@ internal class EndCrystalVisual : MonoBehaviour
         outer.localRotation = Quaternion.Euler(t * 40f, t * 60f, 0f);
         inner.localRotation = Quaternion.Euler(-t * 70f, 0f, t * 50f);
         // Bobs between 0.9 and 1.5 units over a period of about 3.14 seconds.
-        float hover = 1.2f + Mathf.Sin(t * 2f) * 0.3f;
+        float hover = EndCrystals.CoreHeight + Mathf.Sin(t * 2f) * 0.3f;
         inner.localPosition = outer.localPosition = new Vector3(0, hover, 0);
 
         var healer = EndCrystalHealing.currentHealer;

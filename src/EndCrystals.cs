@@ -43,26 +43,26 @@ internal static class EndCrystals
         // Health stays at the base values set here rather than the game's per-level formula.
         body.autoCalculateLevelStats = false;
 
-        var model = crystalBodyPrefab.GetComponent<ModelLocator>();
-        var hp = model ? model.modelTransform : null;
+        var modelLocator = crystalBodyPrefab.GetComponent<ModelLocator>();
+        var modelTransform = modelLocator ? modelLocator.modelTransform : null;
 
         Awakening.SummoningCrystal.HidePot(crystalBodyPrefab);
 
         // Without a model transform the crystal gets no visual, renderer clearing or core hurt
         // box, but it is still registered as a body.
-        if (hp)
+        if (modelTransform)
         {
             var visual = new GameObject("EndCrystalVisual");
-            visual.transform.SetParent(hp, false);
+            visual.transform.SetParent(modelTransform, false);
             visual.AddComponent<EndCrystalVisual>();
 
-            var cm = hp.GetComponent<CharacterModel>();
+            var cm = modelTransform.GetComponent<CharacterModel>();
             // Emptying the renderer infos leaves EndCrystalVisual's own meshes as the only visible
             // part.
             if (cm)
                 cm.baseRendererInfos = new CharacterModel.RendererInfo[0];
 
-            Awakening.SummoningCrystal.AddCoreHurtBox(crystalBodyPrefab, hp, CoreHeight, 2.2f);
+            Awakening.SummoningCrystal.AddCoreHurtBox(crystalBodyPrefab, modelTransform, CoreHeight, 2.2f);
         }
 
         var rb = crystalBodyPrefab.GetComponent<Rigidbody>();

@@ -155,14 +155,14 @@ namespace TheEndMod.Awakening
                 switch (s.state)
                 {
                     case SiteState.Dormant:
-                        bool popped = players.Any(b => Vector3.Distance(b.footPosition, s.pos) < WakeDistance);
+                        bool playerNear = players.Any(b => Vector3.Distance(b.footPosition, s.pos) < WakeDistance);
                         // The first site wakes on its own 7 s after Start, even if no player walks
                         // up to it.
                         bool first = !anyAwakened && now >= firstAwakenAt && s == next;
                         // A cascade waits until no site is Guarded or Exposed, then wakes the
                         // nearest dormant one 6 s after the last shatter.
                         bool cascade = !hasGuarded && nextCascade > 0f && now >= nextCascade && s == next;
-                        if (popped || first || cascade) Awaken(s, now);
+                        if (playerNear || first || cascade) Awaken(s, now);
                         break;
                     case SiteState.Guarded:
                         // For the first 2 s after awakening the guard list is not pruned, so
@@ -199,7 +199,7 @@ namespace TheEndMod.Awakening
             nextCascade = -1f;
             int sh = shattered;
             int n = EndSpawner.Players;
-            int mean = 2;
+            int countMultiplier = 2;
             // This is the last site when every other site has already left Dormant, so it gets the
             // warden set instead of a pack.
             bool last = sites.All(o => o == s || o.state != SiteState.Dormant);
@@ -211,28 +211,28 @@ namespace TheEndMod.Awakening
             if (last)
             {
                 s.warden = true;
-                EndSpawner.FindGround(s.pos, s.guardMin, s.guardMax, out Vector3 pose);
-                var w = Warden.SpawnBoss(pose, aggro);
+                EndSpawner.FindGround(s.pos, s.guardMin, s.guardMax, out Vector3 pos);
+                var w = Warden.SpawnBoss(pos, aggro);
                 if (w) s.guards.Add(w);
                 // Roof shulkers become elite only once at least two crystals have shattered.
-                RoofShulkers(s, mean, aggro, sh >= 2 ? mean : 0);
-                Guard(s, Endermite.masterPrefab, (2 + n) * mean, s.guardMin, s.guardMax, aggro);
+                RoofShulkers(s, countMultiplier, aggro, sh >= 2 ? countMultiplier : 0);
+                Guard(s, Endermite.masterPrefab, (2 + n) * countMultiplier, s.guardMin, s.guardMax, aggro);
                 Chat.SendBroadcastChat(new Chat.SimpleChatMessage { baseToken = "THEEND_WARDEN_RISES" });
             }
             else
             {
-                // One enderman pair, or two once two sites have shattered or three or more players
-                // are in. For example sh=0, n=2 gives 1, which becomes packCount 2.
-                int endermen = 1 + ((sh < 2 && n < 3) ? 0 : 1);
-                int packCount = (endermen) * mean;
-                // With n=2 and sh=1: packBase 2 gives 4 endermen, packMax (2+2+1)*2 gives 10
+                // One shulker pair, or two once two sites have shattered or three or more players
+                // are in. For example sh=0, n=2 gives 1, which becomes shulkerCount 2.
+                int shulkerPairs = 1 + ((sh < 2 && n < 3) ? 0 : 1);
+                int shulkerCount = (shulkerPairs) * countMultiplier;
+                // With n=2 and sh=1: packBase 2 gives 4 endermen, endermiteCount (2+2+1)*2 gives 10
                 // endermites, and packElites 1 makes the first 2 endermen elite.
                 int packBase = 1 + (n + sh) / 2;
-                int packMax = (2 + n + sh) * mean;
+                int endermiteCount = (2 + n + sh) * countMultiplier;
                 int packElites = Mathf.Min(sh, 2);
-                Guard(s, EndermanBody.masterPrefab, packBase * mean, s.guardMin, s.guardMax, aggro, Mathf.Min(packElites, 1) * mean);
-                RoofShulkers(s, packCount, aggro, packElites >= 2 ? mean : 0);
-                Guard(s, Endermite.masterPrefab, packMax, s.guardMin, s.guardMax, aggro);
+                Guard(s, EndermanBody.masterPrefab, packBase * countMultiplier, s.guardMin, s.guardMax, aggro, Mathf.Min(packElites, 1) * countMultiplier);
+                RoofShulkers(s, shulkerCount, aggro, packElites >= 2 ? countMultiplier : 0);
+                Guard(s, Endermite.masterPrefab, endermiteCount, s.guardMin, s.guardMax, aggro);
                 Chat.SendBroadcastChat(new Chat.SimpleChatMessage { baseToken = "THEEND_SITE_AWAKEN" });
             }
             PlayCue(Cue.SiteAwaken, s.top);
@@ -348,14 +348,14 @@ namespace TheEndMod.Awakening
             ambientTimer -= Time.fixedDeltaTime;
             if (ambientTimer > 0f) return;
             int n = EndSpawner.Players;
-            int a = 2;
+            int countMultiplier = 2;
             // The interval shrinks with player count: 1 player gives 8–12 s, 5 players give about
             // 5–7.5 s.
             ambientTimer = Random.Range(8f, 12f) / (1f + 0.15f * (n - 1));
             ambient.RemoveAll(m => !EndSpawner.Alive(m));
             // The cap is (3+2n)*2 live ambient mobs, for example 14 at n=2; timers keep ticking
             // while the cap holds.
-            if (ambient.Count >= (3 + 2 * n) * a) return;
+            if (ambient.Count >= (3 + 2 * n) * countMultiplier) return;
             var bodies = EndSpawner.PlayerBodies();
             if (bodies.Count == 0) return;
             var target = bodies[Random.Range(0, bodies.Count)];
@@ -364,7 +364,7 @@ namespace TheEndMod.Awakening
             float roll = Random.value;
             if (roll < 0.55f)
             {
-                int k = (2 + n / 2) * a;
+                int k = (2 + n / 2) * countMultiplier;
                 for (int i = 0; i < k; i++)
                 {
                     EndSpawner.FindGround(drop, 0f, 6f, out Vector3 p);
@@ -374,7 +374,7 @@ namespace TheEndMod.Awakening
             }
             else if (roll < 0.85f || shattered == 0)
             {
-                for (int i = 0; i < a; i++)
+                for (int i = 0; i < countMultiplier; i++)
                 {
                     Vector3 p = drop;
                     if (i > 0) EndSpawner.FindGround(drop, 3f, 8f, out p);
@@ -385,7 +385,7 @@ namespace TheEndMod.Awakening
             }
             else
             {
-                for (int i = 0; i < a; i++)
+                for (int i = 0; i < countMultiplier; i++)
                 {
                     Vector3 p = drop;
                     if (i > 0) EndSpawner.FindGround(drop, 3f, 8f, out p);
@@ -701,19 +701,19 @@ namespace TheEndMod.Awakening
         class AwakenTracker : ObjectivePanelController.ObjectiveTracker
         {
             EndAwakening Src => sourceDescriptor.source as EndAwakening;
-            int a = -1, b = -1;
+            int shownShattered = -1, shownTotal = -1;
             public AwakenTracker() { isPrimary = true; }
             public override string GenerateString()
             {
                 var s = Src;
-                if (s) { a = s.shattered; b = s.total; }
-                return RoR2.Language.GetStringFormatted("THEEND_OBJECTIVE_AWAKEN", a, b);
+                if (s) { shownShattered = s.shattered; shownTotal = s.total; }
+                return RoR2.Language.GetStringFormatted("THEEND_OBJECTIVE_AWAKEN", shownShattered, shownTotal);
             }
             /// <summary>
             /// Dirty until first built, then only when the counts change. A lost source keeps the
             /// last counts shown.
             /// </summary>
-            public override bool IsDirty() => cachedString == null || (Src && (Src.shattered != a || Src.total != b));
+            public override bool IsDirty() => cachedString == null || (Src && (Src.shattered != shownShattered || Src.total != shownTotal));
         }
 
         class ArrivalTracker : ObjectivePanelController.ObjectiveTracker
@@ -724,16 +724,16 @@ namespace TheEndMod.Awakening
         class PillarTracker : ObjectivePanelController.ObjectiveTracker
         {
             EndAwakening Src => sourceDescriptor.source as EndAwakening;
-            int a = -1, b = -1;
+            int shownAlive = -1, shownTotal = -1;
             public PillarTracker() { isPrimary = true; }
             public override string GenerateString()
             {
                 var s = Src;
-                if (s) { a = s.pillarAlive; b = s.pillarTotal; }
+                if (s) { shownAlive = s.pillarAlive; shownTotal = s.pillarTotal; }
                 // Shows destroyed pillars, total minus alive, against the total.
-                return RoR2.Language.GetStringFormatted("THEEND_OBJECTIVE_PILLARS", b - a, b);
+                return RoR2.Language.GetStringFormatted("THEEND_OBJECTIVE_PILLARS", shownTotal - shownAlive, shownTotal);
             }
-            public override bool IsDirty() => cachedString == null || (Src && (Src.pillarAlive != a || Src.pillarTotal != b));
+            public override bool IsDirty() => cachedString == null || (Src && (Src.pillarAlive != shownAlive || Src.pillarTotal != shownTotal));
         }
 
         class SlayTracker : ObjectivePanelController.ObjectiveTracker

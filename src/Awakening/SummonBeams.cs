@@ -18,7 +18,7 @@ namespace TheEndMod.Awakening
 
         public static void Show(EndAwakening aw)
         {
-            if (!(bool)mat)
+            if (!mat)
                 mat = Assets.Lit("matSummonSky", PixelTextures.White, new Color(0.5f, 0.1f, 0.8f),
                                  0f, PixelTextures.White, new Color(0.6f, 0.15f, 1f), 2.2f);
             var root = new GameObject("SummonBeams"); var s = root.AddComponent<SummonBeams>();

@@ -390,9 +390,9 @@ namespace TheEndMod.Dragon
                     if (!throat[i]) continue;
                     // Throat segments light up in order. With 4 segments and throatGlow 0.5,
                     // segments 0 and 1 are full and segment 2 is off.
-                    float alive = Mathf.Clamp01(throatGlow * throat.Length - i);
-                    throat[i].localScale = alive > 0.01f
-                        ? new Vector3(alive, 1f, alive) * (1f + 0.08f * Mathf.Sin(t * 18f - i))
+                    float lit = Mathf.Clamp01(throatGlow * throat.Length - i);
+                    throat[i].localScale = lit > 0.01f
+                        ? new Vector3(lit, 1f, lit) * (1f + 0.08f * Mathf.Sin(t * 18f - i))
                         : Vector3.zero;
                 }
             }

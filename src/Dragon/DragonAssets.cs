@@ -245,7 +245,7 @@ namespace TheEndMod.Dragon
             return ramps[c] = ramp;
         }
 
-        public static void Recolor(GameObject root, Color purple)
+        public static void Recolor(GameObject root, Color color)
         {
             foreach (Renderer renderer in root.GetComponentsInChildren<Renderer>(true))
             {
@@ -255,7 +255,7 @@ namespace TheEndMod.Dragon
                 for (int i = 0; i < mats.Length; i++)
                 {
                     if (!mats[i]) continue;
-                    mats[i] = Tint(mats[i], purple);
+                    mats[i] = Tint(mats[i], color);
                 }
                 renderer.sharedMaterials = mats;
             }
@@ -267,7 +267,7 @@ namespace TheEndMod.Dragon
                 // Gradient start colors cannot give a single alpha, so they become fully opaque.
                 float alpha = start.mode == ParticleSystemGradientMode.Color ? start.color.a : 1f;
                 main.startColor = new ParticleSystem.MinMaxGradient(
-                    new Color(purple.r, purple.g, purple.b, alpha));
+                    new Color(color.r, color.g, color.b, alpha));
 
                 ParticleSystem.ColorOverLifetimeModule over = particle.colorOverLifetime;
                 if (over.enabled)
@@ -280,29 +280,29 @@ namespace TheEndMod.Dragon
 
             foreach (Light light in root.GetComponentsInChildren<Light>(true))
             {
-                light.color = purple;
+                light.color = color;
             }
 
             foreach (TrailRenderer trail in root.GetComponentsInChildren<TrailRenderer>(true))
             {
-                trail.startColor = purple;
-                trail.endColor = new Color(purple.r, purple.g, purple.b, 0f);
+                trail.startColor = color;
+                trail.endColor = new Color(color.r, color.g, color.b, 0f);
             }
 
             foreach (LineRenderer line in root.GetComponentsInChildren<LineRenderer>(true))
             {
-                line.startColor = purple;
-                line.endColor = purple;
+                line.startColor = color;
+                line.endColor = color;
             }
         }
 
         static readonly Dictionary<(Material, Color), Material> tinted = new Dictionary<(Material, Color), Material>();
 
-        static Material Tint(Material source, Color purple)
+        static Material Tint(Material source, Color color)
         {
             // The cache is keyed by source and color, so the same material tinted twice is cloned
             // only once.
-            if (tinted.TryGetValue((source, purple), out Material existing)) return existing;
+            if (tinted.TryGetValue((source, color), out Material existing)) return existing;
 
             // Edits go to a copy, so the vanilla material stays unchanged.
             Material m = new Material(source);
@@ -312,13 +312,13 @@ namespace TheEndMod.Dragon
             // alpha keeps shaping the silhouette
             if (m.HasProperty("_RemapTex"))
             {
-                m.SetTexture("_RemapTex", Ramp(purple));
+                m.SetTexture("_RemapTex", Ramp(color));
             }
 
             if (m.HasProperty("_TintColor"))
             {
                 Color tint = m.GetColor("_TintColor");
-                m.SetColor("_TintColor", new Color(purple.r, purple.g, purple.b, tint.a));
+                m.SetColor("_TintColor", new Color(color.r, color.g, color.b, tint.a));
             }
 
             if (m.HasProperty("_Color"))
@@ -326,15 +326,15 @@ namespace TheEndMod.Dragon
                 Color c = m.GetColor("_Color");
                 float lum = c.grayscale;
                 m.SetColor("_Color", new Color(
-                    purple.r * (0.5f + lum), purple.g * (0.5f + lum), purple.b * (0.5f + lum), c.a));
+                    color.r * (0.5f + lum), color.g * (0.5f + lum), color.b * (0.5f + lum), c.a));
             }
 
             if (m.HasProperty("_EmColor"))
             {
-                m.SetColor("_EmColor", purple);
+                m.SetColor("_EmColor", color);
             }
 
-            tinted[(source, purple)] = m;
+            tinted[(source, color)] = m;
             return m;
         }
     }

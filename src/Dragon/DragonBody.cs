@@ -185,13 +185,6 @@ namespace TheEndMod.Dragon
             // On death, only the weapon machine is forced idle; the body machine runs DragonDeath.
             deathBehavior.idleStateMachine = new[] { weaponSM };
 
-            // -- CameraTargetParams so followers keep distance.
-            var ctp = bodyPrefab.GetComponent<CameraTargetParams>();
-            if (ctp)
-            {
-                ctp.cameraParams = ctp.cameraParams; // keep vagrant default; fine for a flying giant.
-            }
-
             SetupSkills();
 
             // -- Register entity states with the content manager.
@@ -361,7 +354,7 @@ namespace TheEndMod.Dragon
                       * Mathf.Sqrt(Mathf.Max(1, run.livingPlayerCount))
                       * (1f + averageScore * Mathf.Max(0f, TheEndPlugin.dragonItemScaling.Value))
                       * Mathf.Max(0.1f, TheEndPlugin.dragonHealthMultiplier.Value);
-            float abilityMult = 1f + run.difficultyCoefficient / 30f;
+            float damageMult = 1f + run.difficultyCoefficient / 30f;
 
             // Each BoostHp item adds 10% health, so (m - 1) * 10 items turn the multiplier back
             // into a stack count: m = 12 gives 110 items, about 12x health. A multiplier below 1
@@ -369,8 +362,8 @@ namespace TheEndMod.Dragon
             int healthItems = Mathf.Max(0, Mathf.RoundToInt((m - 1f) * 10f));
             master.inventory.GiveItemPermanent(RoR2Content.Items.BoostHp, healthItems);
             // Same 10%-per-item conversion for damage, but growing slowly: difficultyCoefficient 6
-            // gives abilityMult 1.2 and 2 BoostDamage items.
-            master.inventory.GiveItemPermanent(RoR2Content.Items.BoostDamage, Mathf.Max(0, Mathf.RoundToInt((abilityMult - 1f) * 10f)));
+            // gives damageMult 1.2 and 2 BoostDamage items.
+            master.inventory.GiveItemPermanent(RoR2Content.Items.BoostDamage, Mathf.Max(0, Mathf.RoundToInt((damageMult - 1f) * 10f)));
             var body = master.GetBody();
             // The items only take effect once stats are recalculated; the log line below reads the
             // body's level after this call.

@@ -246,11 +246,11 @@ namespace TheEndMod.Dragon
                 case Mode.Climbing:
                     // It climbs along its current horizontal heading. Straight-vertical flight has
                     // no horizontal part, so it falls back to facing forward.
-                    Vector3 up = Vector3.ProjectOnPlane(velocity, Vector3.up).normalized;
-                    if (up.sqrMagnitude < 0.01f) up = transform.forward;
+                    Vector3 heading = Vector3.ProjectOnPlane(velocity, Vector3.up).normalized;
+                    if (heading.sqrMagnitude < 0.01f) heading = transform.forward;
                     // The goal sits 60 m ahead and 45 m up, and it moves with the dragon, so it is
                     // never reached. Only the timer ends the climb.
-                    Steer(transform.position + up * 60f + Vector3.up * 45f, ClimbSpeed * speedMult, turnRateDeg: 80f, dt);
+                    Steer(transform.position + heading * 60f + Vector3.up * 45f, ClimbSpeed * speedMult, turnRateDeg: 80f, dt);
                     if (modeTimer > modeDuration) SetMode(Mode.Circling, UnityEngine.Random.Range(8f, 13f));
                     break;
 
@@ -290,7 +290,7 @@ namespace TheEndMod.Dragon
 
                 case Mode.Perched:
                     MoveTo(perchPoint + Vector3.up * PerchHeightOffset);
-                    FaceTowards(TargetPosition, dt, turnRateOverride > 0f ? turnRateOverride : 45f);
+                    FaceTowards(TargetPosition, dt, turnRateOverride > 0f ? turnRateOverride : PerchTurnRate);
                     TryAttack(primaryOnly: false);
                     // Lift-off is triggered by losing more than 20% of full combined health since
                     // landing. With 10000 full health that is more than 2000.
@@ -606,7 +606,7 @@ namespace TheEndMod.Dragon
             Directory.CreateDirectory(outDir);
             var weapon = EntityStateMachine.FindByCustomName(dragon.gameObject, "Weapon");
             EntityStates.EntityState state = breath
-                ? (EntityStates.EntityState)new DragonBreath()
+                ? new DragonBreath()
                 : new FireEnderCharge();
             // InterruptPriority.Any forces the attack even if the weapon is busy.
             weapon.SetInterruptState(state, InterruptPriority.Any);

@@ -194,14 +194,14 @@ namespace TheEndMod.Dragon
             int mask = RoR2.LayerIndex.world.mask;
             for (int ai = 0; ai <= hfAngular; ai++)
             {
-                // ex sweeps from -halfAngle to +halfAngle across the samples, in degrees off
+                // angleDeg sweeps from -halfAngle to +halfAngle across the samples, in degrees off
                 // forward.
-                float ex = -halfAngle + 2f * halfAngle * ai / hfAngular;
+                float angleDeg = -halfAngle + 2f * halfAngle * ai / hfAngular;
                 float carry = fallbackY;
                 bool hit = false;
                 for (int ri = 0; ri <= hfRadial; ri++)
                 {
-                    Vector3 probe = Polar(rMax * ri / hfRadial, ex);
+                    Vector3 probe = Polar(rMax * ri / hfRadial, angleDeg);
                     probe.y = rayStartY;
                     float y;
                     // Only world geometry is hit and triggers are ignored, within 80 units below
@@ -273,13 +273,13 @@ namespace TheEndMod.Dragon
                 for (int ai = 0; ai <= angular; ai++)
                 {
                     float fa = (float)ai / angular;
-                    float ex = -halfAngle + 2f * halfAngle * fa;
+                    float angleDeg = -halfAngle + 2f * halfAngle * fa;
                     for (int ri = 0; ri <= layer.radial; ri++)
                     {
                         float fr = (float)ri / layer.radial;
                         float r = Mathf.Lerp(layer.r0, layer.r1, fr);
-                        Vector3 v = Polar(r, ex);
-                        v.y = HeightAt(r, ex) + lift;
+                        Vector3 v = Polar(r, angleDeg);
+                        v.y = HeightAt(r, angleDeg) + lift;
                         verts.Add(v);
                         // map the layer across its region's cell in the atlas
                         uvs.Add(new Vector2(((int)layer.region * Cell + 0.5f + fr * (Cell - 1)) / 64f,

@@ -139,14 +139,9 @@ namespace RoR2
         }
     }
 
-    public partial class CharacterCameraParams : ScriptableObject
-    {
-    }
-
     // How cameras that follow this body frame it.
     public partial class CameraTargetParams : MonoBehaviour
     {
-        public CharacterCameraParams cameraParams;
     }
 
     // The body's own sounds (the host has no audio, so they are only named).

@@ -172,14 +172,14 @@ namespace TheEndMod.Mobs
         private static void ResizeCapsule(GameObject body, CapsuleCollider capsule, float radius, float height)
         {
             // Keep the feet on the floor.
-            float footY = capsule.center.y - capsule.height * 0.5f + height * 0.5f;
+            float centerY = capsule.center.y - capsule.height * 0.5f + height * 0.5f;
             capsule.radius = radius;
             capsule.height = height;
-            capsule.center = new Vector3(0f, footY, 0f);
+            capsule.center = new Vector3(0f, centerY, 0f);
             try
             {
                 var kcm = body.GetComponent<KinematicCharacterMotor>();
-                if (kcm) kcm.SetCapsuleDimensions(radius, height, footY);
+                if (kcm) kcm.SetCapsuleDimensions(radius, height, centerY);
             }
             catch (Exception ex) { TheEndPlugin.log.LogWarning("capsule resize: " + ex.Message); }
         }

@@ -169,7 +169,7 @@ namespace TheEndMod.Mobs
             core.transform.SetParent(ghost.transform, false);
             // Three crossed bars around a small cube, so the bullet reads as a pixel star.
             core.transform.localScale = Vector3.one * 0.09f;
-            MeshUtil.BoxBuilder star = new MeshUtil.BoxBuilder(0.0625f);
+            MeshUtil.BoxBuilder star = new MeshUtil.BoxBuilder(BoxModel.Px);
             star.Box(Vector3.zero, new Vector3(6f, 2f, 2f));
             star.Box(Vector3.zero, new Vector3(2f, 6f, 2f));
             star.Box(Vector3.zero, new Vector3(2f, 2f, 6f));

@@ -41,7 +41,7 @@ namespace TheEndMod.Mobs
             // It rises into place once after spawning.
             rise = Mathf.MoveTowards(rise, 1f, dt * 1.6f);
             // Begins 16 model pixels below its place (about 1.76 units) and rises over about 0.6s.
-            transform.localPosition = new Vector3(0f, (rise - 1f) * 16f * 0.11f, 0f);
+            transform.localPosition = new Vector3(0f, (rise - 1f) * 16f * Shulker.PixelScale, 0f);
         }
 
         private float peekTimer = 2f;

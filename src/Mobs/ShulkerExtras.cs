@@ -75,7 +75,7 @@ namespace TheEndMod.Mobs
                 force = 200f,
                 crit = RollCrit(),
                 target = t,
-                speedOverride = 11f
+                speedOverride = Shulker.BulletSpeed
             };
             ProjectileManager.instance.FireProjectile(info);
         }
@@ -146,11 +146,11 @@ namespace TheEndMod.Mobs
             // ShulkerBulletTag apply the buff, so other damage from the shulker does nothing.
             GlobalEventManager.onServerDamageDealt += report =>
             {
-                var inf = report.damageInfo;
-                var atk = inf != null ? inf.inflictor : null;
+                var damageInfo = report.damageInfo;
+                var inflictor = damageInfo != null ? damageInfo.inflictor : null;
                 var v = report.victimBody;
-                if (!atk || !v) return;
-                if (!atk.GetComponent<ShulkerBulletTag>()) return;
+                if (!inflictor || !v) return;
+                if (!inflictor.GetComponent<ShulkerBulletTag>()) return;
                 // Champions and bodies that ignore knockup are never lifted.
                 if (v.isChampion || (v.bodyFlags & CharacterBody.BodyFlags.IgnoreKnockup) != 0) return;
                 // The buff does not stack, so each new hit gives a fresh 1.6 s instead of a longer

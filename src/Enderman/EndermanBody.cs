@@ -303,12 +303,12 @@ namespace TheEndMod.Enderman
                     // Dark face from x 4 to 27 and y 2 to 27 on a purple border; rows start at the
                     // bottom.
                     if (x >= 4 && x < 28 && y >= 2 && y < 28) c = new Color(0.07f, 0.06f, 0.08f);
-                    bool mouth = y >= 15 && y < 18 && (x >= 6 && x < 14 || x >= 18 && x < 26);
-                    bool eyes = y >= 15 && y < 18 && (x == 9 || x == 10 || x == 21 || x == 22);
-                    if (mouth) c = new Color(0.8f, 0.25f, 1f);
-                    // Eyes come after the mouth band, so their two-pixel columns brighten it from
+                    bool eyes = y >= 15 && y < 18 && (x >= 6 && x < 14 || x >= 18 && x < 26);
+                    bool pupils = y >= 15 && y < 18 && (x == 9 || x == 10 || x == 21 || x == 22);
+                    if (eyes) c = new Color(0.8f, 0.25f, 1f);
+                    // Pupils come after the eye bands, so their two-pixel columns brighten them from
                     // inside.
-                    if (eyes) c = new Color(1f, 0.75f, 1f);
+                    if (pupils) c = new Color(1f, 0.75f, 1f);
                     px[y * 32 + x] = c;
                 }
             tex.SetPixels(px);

@@ -119,7 +119,7 @@ namespace TheEndMod.Enderman
             go.transform.localPosition = localPos;
             // Builds the mesh in local pixel units and gives it the skin material when none is
             // passed.
-            var b = new MeshUtil.BoxBuilder(0.0625f);
+            var b = new MeshUtil.BoxBuilder(Mobs.BoxModel.Px);
             build(b);
             go.AddComponent<MeshFilter>().sharedMesh = b.ToMesh("mesh" + name);
             var mr = go.AddComponent<MeshRenderer>();

@@ -219,7 +219,7 @@ namespace TheEndMod.Enderman
         bool wave66, wave33, crystalWave, hadCrystals, done;
         float tick;
 
-        const int X = 2; // endermen per player at base wave size
+        const int PerPlayer = 2; // endermen per player at base wave size
 
         public static void Init()
         {
@@ -265,8 +265,8 @@ namespace TheEndMod.Enderman
             if (dragon.mode == DragonController.Mode.Perched && lastMode != DragonController.Mode.Perched)
             {
                 // With 2 players this asks for (1 + 2) * 2 = 6 endermen and 6 endermites.
-                SpawnWave((1 + Players) * X, "THEEND_ENDERMEN_PERCH");
-                SpawnExtras(Endermite.masterPrefab, (1 + Players) * X);
+                SpawnWave((1 + Players) * PerPlayer, "THEEND_ENDERMEN_PERCH");
+                SpawnExtras(Endermite.masterPrefab, (1 + Players) * PerPlayer);
             }
             lastMode = dragon.mode;
 
@@ -276,15 +276,15 @@ namespace TheEndMod.Enderman
             if (!wave66 && f < 0.66f)
             {
                 wave66 = true;
-                SpawnWave((2 + Players) * X, "THEEND_ENDERMEN_WAVE1");
+                SpawnWave((2 + Players) * PerPlayer, "THEEND_ENDERMEN_WAVE1");
                 SpawnExtras(Shulker.masterPrefab, 2);
             }
             if (!wave33 && f < 0.33f)
             {
                 wave33 = true;
-                SpawnWave((3 + Players) * X, "THEEND_ENDERMEN_WAVE2");
+                SpawnWave((3 + Players) * PerPlayer, "THEEND_ENDERMEN_WAVE2");
                 SpawnExtras(Shulker.masterPrefab, 2);
-                SpawnExtras(Endermite.masterPrefab, (2 + Players) * X);
+                SpawnExtras(Endermite.masterPrefab, (2 + Players) * PerPlayer);
             }
 
             // A crystal wave needs crystals to have been seen alive at least once, so a stage that
@@ -293,7 +293,7 @@ namespace TheEndMod.Enderman
             else if (hadCrystals && !crystalWave)
             {
                 crystalWave = true;
-                SpawnWave((2 + Players) * X, "THEEND_ENDERMEN_CRYSTALS");
+                SpawnWave((2 + Players) * PerPlayer, "THEEND_ENDERMEN_CRYSTALS");
             }
         }
 
@@ -306,15 +306,15 @@ namespace TheEndMod.Enderman
             alive.RemoveAll(m => !m || !m.GetBody() || !m.GetBody().healthComponent.alive);
             // The cap bounds living endermen across all waves; with 2 players it is (4 + 4) * 2 =
             // 16, and a wave asking for more is cut to the free space, or to zero when full.
-            int worldCap = (4 + 2 * Players) * X;
+            int worldCap = (4 + 2 * Players) * PerPlayer;
             // n can go negative when the list exceeds the cap; the loop then runs zero times.
             int n = Mathf.Min(count, worldCap - alive.Count);
-            int done = 0;
+            int spawned = 0;
             for (int i = 0; i < n; i++)
-                if (SpawnOne()) done++;
-            if (done > 0 && chatToken != null)
+                if (SpawnOne()) spawned++;
+            if (spawned > 0 && chatToken != null)
                 Chat.SendBroadcastChat(new Chat.SimpleChatMessage { baseToken = chatToken });
-            return done;
+            return spawned;
         }
 
         static CharacterMaster SpawnOne()
@@ -374,18 +374,18 @@ namespace TheEndMod.Enderman
             extras.RemoveAll(m => !EndSpawner.Alive(m));
             var players = EndSpawner.PlayerBodies();
             if (players.Count == 0) return 0;
-            int worldCap = (3 + 2 * Players) * X;
+            int worldCap = (3 + 2 * Players) * PerPlayer;
             int n = Mathf.Min(count, worldCap - extras.Count);
-            int done = 0;
+            int spawned = 0;
             for (int i = 0; i < n; i++)
             {
                 CharacterBody anchor = players[UnityEngine.Random.Range(0, players.Count)];
                 // A failed ground search skips that spawn, so fewer than count may appear.
                 if (!EndSpawner.FindGround(anchor.footPosition, 18f, 40f, out Vector3 p, HullClassification.Human, 14f)) continue;
                 CharacterMaster m = EndSpawner.Spawn(masterPrefab, p, anchor.footPosition, null, 1f, 6u, TeamIndex.Monster);
-                if (m) { extras.Add(m); done++; }
+                if (m) { extras.Add(m); spawned++; }
             }
-            return done;
+            return spawned;
         }
 
         public static void DespawnAll()

@@ -50,7 +50,7 @@ namespace TheEndMod.Items
                 });
             }, new Color(0.8f, 0.5f, 1f));
 
-            itemDef = EndItems.MakeItem(Name, "RoR2/Base/Common/LunarTierDef.asset",
+            itemDef = EndItems.MakeItem(Name, EndItems.Lunar,
                 new[] { ItemTag.Utility }, Icon(), pickup);
             EndItems.Tokens(Name, "Chorus Fruit",
                 "Blink away from incoming hits... <color=#FF7F7F>but every blink leaves you crippled.</color>",

@@ -44,7 +44,7 @@ namespace TheEndMod.Items
             itemDef.pickupToken = "THEEND_ITEM_DRAGONEGG_PICKUP";
             itemDef.descriptionToken = "THEEND_ITEM_DRAGONEGG_DESC";
             itemDef.loreToken = "THEEND_ITEM_DRAGONEGG_LORE";
-            itemDef._itemTierDef = Assets.Load<ItemTierDef>("RoR2/Base/Common/Tier3Def.asset");
+            itemDef._itemTierDef = Assets.Load<ItemTierDef>(EndItems.Tier3);
             itemDef.tags = new[] { ItemTag.Damage };
             itemDef.canRemove = true;
             itemDef.hidden = false;
@@ -122,7 +122,7 @@ namespace TheEndMod.Items
             var root = new GameObject("PickupDragonEgg");
             var model = new GameObject("mdlDragonEgg");
             model.transform.SetParent(root.transform, false);
-            var b = new MeshUtil.BoxBuilder(0.0625f);
+            var b = new MeshUtil.BoxBuilder(Mobs.BoxModel.Px);
             // Each row is two crossed boxes, one wide in x and one in z, with the other axis 2
             // narrower, giving rounded corners; a half-width of 3 gives boxes 6 by 4 and 4 by 6.
             for (int i = 0; i < EggProfile.Length; i++)
@@ -164,8 +164,8 @@ namespace TheEndMod.Items
                     float ax = Mathf.Abs(X);
                     // Cells within the row's half-width are filled; the top and bottom rows are
                     // trimmed by half a cell to round the tips.
-                    bool edge = ax < r - (row == 0 || row == 15 ? 0.5f : 0.0f);
-                    if (!edge)
+                    bool inside = ax < r - (row == 0 || row == 15 ? 0.5f : 0.0f);
+                    if (!inside)
                     {
                         coarse[col, row] = Color.clear;
                         continue;
@@ -191,15 +191,15 @@ namespace TheEndMod.Items
                     // colour.
                     if (c.a == 0f)
                     {
-                        bool out_ = false;
-                        for (int dy = -1; dy <= 1 && !out_; dy++)
-                            for (int dx = -1; dx <= 1 && !out_; dx++)
+                        bool outline = false;
+                        for (int dy = -1; dy <= 1 && !outline; dy++)
+                            for (int dx = -1; dx <= 1 && !outline; dx++)
                             {
                                 int nx = cx + dx, ny = cy + dy;
                                 if (nx >= 0 && ny >= 0 && nx < 16 && ny < 16 && coarse[nx, ny].a > 0f)
-                                    out_ = true;
+                                    outline = true;
                             }
-                        if (out_) c = new Color(0.8f, 0.4f, 1f, 0.9f);
+                        if (outline) c = new Color(0.8f, 0.4f, 1f, 0.9f);
                     }
                     px[y * 128 + x] = c;
                 }

@@ -49,7 +49,7 @@ namespace TheEndMod.Items
                 EndItems.Mesh(mdl, "Cork", cork, b => b.Box(new Vector3(0, +6, 0), new Vector3(3, 2, 3)));
             }, new Color(1f, 0.45f, 0.9f));
 
-            itemDef = EndItems.MakeItem(Name, "RoR2/Base/Common/Tier1Def.asset",
+            itemDef = EndItems.MakeItem(Name, EndItems.Tier1,
                 new[] { ItemTag.Damage, ItemTag.OnKillEffect },
                 Icon(), model);
             EndItems.Tokens(Name, "Bottled Dragon's Breath",

@@ -26,7 +26,7 @@ namespace TheEndMod.Items
                 PixelTextures.Membrane, new Color(0.45f, 0.30f, 0.65f), 0.25f);
             frame = Assets.Lit("matElytraFrame", PixelTextures.Obsidian, Color.white, 0.5f);
 
-            itemDef = EndItems.MakeItem(Name, "RoR2/Base/Common/Tier3Def.asset",
+            itemDef = EndItems.MakeItem(Name, EndItems.Tier3,
                 new[] { ItemTag.Utility }, Icon(), PickupModel());
             EndItems.Tokens(Name, Name,
                 "Hold Jump while falling to glide. No more fall damage.",

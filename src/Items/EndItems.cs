@@ -141,7 +141,7 @@ namespace TheEndMod.Items
             go.transform.localRotation = rot ?? Quaternion.identity;
             // 0.0625 is one sixteenth, so a 16-texel texture spans 16 pixel units of box, one texel
             // per pixel.
-            var b = new MeshUtil.BoxBuilder(0.0625f);
+            var b = new MeshUtil.BoxBuilder(BoxModel.Px);
             build(b);
             go.AddComponent<MeshFilter>().sharedMesh = b.ToMesh("mesh" + name);
             go.AddComponent<MeshRenderer>().sharedMaterial = mat;

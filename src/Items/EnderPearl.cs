@@ -20,7 +20,7 @@ namespace TheEndMod.Items
         public static GameObject pearlProjectile;
 
         /// <summary>
-        /// Counts every completed pearl landing on this side, never reset in the shown code;
+        /// Counts every completed pearl landing on this side and is never reset;
         /// lastTeleport holds the destination of the most recent one.
         /// </summary>
         public static int teleports;

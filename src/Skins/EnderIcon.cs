@@ -56,7 +56,7 @@ namespace TheEndMod.Skins
             // disc, leaving 14px each side.
             const int C = 14;                          // offset of the cell art inside the disc
             var px = new Color[S * S];
-            var eyeMem = new Color(0.72f, 0.25f, 1.0f);
+            var eyeGlow = new Color(0.72f, 0.25f, 1.0f);
             for (int y = 0; y < S; y++)
             {
                 for (int x = 0; x < S; x++)
@@ -78,7 +78,7 @@ namespace TheEndMod.Skins
                     float eye = Mathf.Min(DistToCells(x, y, 3, 7, 4, 1, 5, C), DistToCells(x, y, 13, 7, 4, 1, 5, C));
                     // Glow falls off with distance: 0.55 at the edge of an eye block, about 0.2 at
                     // 5px out.
-                    c += eyeMem * (0.55f * Mathf.Exp(-eye / 5f));     // glow around the eyes
+                    c += eyeGlow * (0.55f * Mathf.Exp(-eye / 5f));     // glow around the eyes
                     // Integer division is safe here only because the x >= C and y >= C checks
                     // below reject negative offsets first.
                     int cx = (x - C) / 5, cy = (y - C) / 5;

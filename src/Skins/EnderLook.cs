@@ -61,7 +61,7 @@ namespace TheEndMod.Skins
             // the task starts.
             j.main = ReadBack(j.mainTex, w, h);
             // Emission pixels are only read when there are eyes to paint from them.
-            var em2 = j.emTex && j.eyeAmount > 0f ? ReadBack(j.emTex, w, h) : null;
+            var emPixels = j.emTex && j.eyeAmount > 0f ? ReadBack(j.emTex, w, h) : null;
             var alb = j.alb = new Color32[w * h];
             var emis = j.emis = new Color32[w * h];
             // Everything the painter needs is copied into locals here so the task never touches
@@ -71,9 +71,9 @@ namespace TheEndMod.Skins
             var main = j.main;
             if (Threaded)
                 // paint on the thread pool; Finish waits for it
-                j.paint = System.Threading.Tasks.Task.Run(() => EnderPaint.Paint(info, main, em2, w, h, alb, emis));
+                j.paint = System.Threading.Tasks.Task.Run(() => EnderPaint.Paint(info, main, emPixels, w, h, alb, emis));
             else
-                EnderPaint.Paint(info, main, em2, w, h, alb, emis);
+                EnderPaint.Paint(info, main, emPixels, w, h, alb, emis);
             return j;
         }
 

@@ -269,7 +269,7 @@ internal static class EnderPaint
           {
             var vs = tx.vein * veinAmount;
             // Veins pull albedo toward a dimmed vein colour, capped at full replacement. Their
-            // glow is added to emission without a cap; B clamps it at the end.
+            // glow is added to emission without a cap; ToByte clamps it at the end.
             var vm = Mathf.Min(1f, vs * VeinAlbedo);
             ar += (VeinColor.r * 0.6f - ar) * vm;
             ag += (VeinColor.g * 0.6f - ag) * vm;
@@ -333,8 +333,8 @@ internal static class EnderPaint
         }
 
         // Source alpha is carried through unchanged. Emission is always opaque.
-        alb[idx] = new Color32(B(ar), B(ag), B(ab), c.a);
-        emis[idx] = new Color32(B(er), B(eg), B(eb), 255);
+        alb[idx] = new Color32(ToByte(ar), ToByte(ag), ToByte(ab), c.a);
+        emis[idx] = new Color32(ToByte(er), ToByte(eg), ToByte(eb), 255);
       }
     }
   }
@@ -461,22 +461,22 @@ internal static class EnderPaint
     for (var row = 0; row < N; row++)
       for (var col = 0; col < N; col++)
       {
-        ref var x = ref t[row * N + col];
+        ref var texel = ref t[row * N + col];
         var px = col + .5f; var py = row + .5f;
-        x.shade = ScaleShadeAt(px, py, cw, rh, R) - 1f;
+        texel.shade = ScaleShadeAt(px, py, cw, rh, R) - 1f;
 
         // cloud-warped crack lattice: one cell = one plate, walls between = cracks
         var cpx = px + (Cloud(px, py, 6, 23) - .5f) * 2f * TileWarp + (Cloud(px, py, 24, 37) - .5f) * 0.8f * TileWarp;
         var cpy = py + (Cloud(px, py, 6, 29) - .5f) * 2f * TileWarp + (Cloud(px, py, 24, 41) - .5f) * 0.8f * TileWarp;
-        Crack(cpx, cpy, CrackCells, 1000, out var ee, out var eid);
-        var oef = Hash01(eid, 77);
-        var onEdge = 1f - Smooth(TileVeinWidth * .5f, TileVeinWidth, ee);
-        var halo = 1f - Smooth(TileVeinWidth, TileVeinWidth * TileHalo, ee);
+        Crack(cpx, cpy, CrackCells, 1000, out var edgeDist, out var eid);
+        var edgeRoll = Hash01(eid, 77);
+        var onEdge = 1f - Smooth(TileVeinWidth * .5f, TileVeinWidth, edgeDist);
+        var halo = 1f - Smooth(TileVeinWidth, TileVeinWidth * TileHalo, edgeDist);
         var vn = .5f + .5f * Cloud(px, py, 3, 31);
         // VeinDensity is the share of cell walls that become veins, each with a groove and a faint
         // halo. GrooveShare of the remaining walls get a groove only.
-        if (oef < VeinDensity) { x.groove = onEdge; x.vein = Mathf.Max(onEdge, halo * .3f) * vn; }
-        else if (oef < VeinDensity + GrooveShare * (1 - VeinDensity)) x.groove = onEdge * .8f;
+        if (edgeRoll < VeinDensity) { texel.groove = onEdge; texel.vein = Mathf.Max(onEdge, halo * .3f) * vn; }
+        else if (edgeRoll < VeinDensity + GrooveShare * (1 - VeinDensity)) texel.groove = onEdge * .8f;
 
         // hairline cracks on a finer grid, sparse and cloud-gated
         Crack(cpx, cpy, FineCells, 2000, out var fe, out var fid);
@@ -486,20 +486,20 @@ internal static class EnderPaint
         if (fon > 0 && Hash01(fid, 91) < 0.4f)
         {
           var fine = fon * fShow * FineCracks;
-          x.groove = Mathf.Min(1f, x.groove + fine * .7f);
-          if (Hash01(fid, 92) < .4f) x.vein = Mathf.Max(x.vein, fine * .6f * vn);
+          texel.groove = Mathf.Min(1f, texel.groove + fine * .7f);
+          if (Hash01(fid, 92) < .4f) texel.vein = Mathf.Max(texel.vein, fine * .6f * vn);
         }
 
         // cool/warm tint cloud plus high-frequency mottle
         var warm = Smooth(.25f, .75f, Cloud(px, py, 3, 11) * .7f + Cloud(px, py, 7, 13) * .3f);
         var mottle = 1f + (Cloud(px, py, 32, 17) * .6f + Cloud(px, py, 64, 19) * .4f - .5f) * 2f * Mottle;
-        x.tr = Mathf.LerpUnclamped(TintCool.r, TintWarm.r, warm) * mottle;
-        x.tg = Mathf.LerpUnclamped(TintCool.g, TintWarm.g, warm) * mottle;
-        x.tb = Mathf.LerpUnclamped(TintCool.b, TintWarm.b, warm) * mottle;
+        texel.tr = Mathf.LerpUnclamped(TintCool.r, TintWarm.r, warm) * mottle;
+        texel.tg = Mathf.LerpUnclamped(TintCool.g, TintWarm.g, warm) * mottle;
+        texel.tb = Mathf.LerpUnclamped(TintCool.b, TintWarm.b, warm) * mottle;
         // Per-texel star roll; Paint compares it against the star chance.
-        x.starRoll = Hash01(col * 7 + 3, row * 13 + 5);
+        texel.starRoll = Hash01(col * 7 + 3, row * 13 + 5);
         // About 5% of texels are star candidates, each given colour 1 or 2 at even odds.
-        x.star = x.starRoll < .05f ? (Hash01(col + 101, row + 59) < .5f ? 1f : 2f) : 0f;
+        texel.star = texel.starRoll < .05f ? (Hash01(col + 101, row + 59) < .5f ? 1f : 2f) : 0f;
       }
     tile = t;
   }
@@ -609,7 +609,7 @@ internal static class EnderPaint
   /// <summary>
   /// Rounds to nearest and clamps, so out-of-range HDR sums saturate rather than wrap.
   /// </summary>
-  public static byte B(float v) => (byte)Mathf.Clamp((int)(v * 255f + .5f), 0, 255);
+  public static byte ToByte(float v) => (byte)Mathf.Clamp((int)(v * 255f + .5f), 0, 255);
 
   public static float Smooth(float lo, float hi, float x)
   {
@@ -625,6 +625,6 @@ internal static class EnderPaint
     var a = x * 374761393 + y * 668265263 + 1337;
     var b = (a ^ (int)((uint)a >> 13)) * 1274126177;
     // Only the low 16 bits are kept, so the result is in 0..1 with both ends reachable.
-    return (uint)((b ^ (int)((uint)b >> 16)) & 65535) / 65535f;
+    return ((b ^ (int)((uint)b >> 16)) & 65535) / 65535f;
   }
 }

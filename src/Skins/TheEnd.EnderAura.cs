@@ -162,23 +162,23 @@ namespace TheEndMod.Skins
             {
                 // Prefer the bind pose so the wings are placed against the rest skeleton rather
                 // than whatever animation frame is live when Attach runs.
-                bool prime = RestPose(root, chest, out chestInModel);
+                bool fromBindPose = RestPose(root, chest, out chestInModel);
                 float restH = Vector3.Dot(root.TransformPoint(chestInModel.GetColumn(3)) - root.position, up);
                 float curH = Vector3.Dot(chest.position - root.position, up);
                 // a bind pose that disagrees wildly with the live bone is a stale or
                 // foreign skeleton - trust the live bone instead
-                if (prime && Mathf.Abs(restH - curH) > 0.3f * Mathf.Max(curH, 0.3f))
+                if (fromBindPose && Mathf.Abs(restH - curH) > 0.3f * Mathf.Max(curH, 0.3f))
                 {
                     // Fall back to the live chest matrix in model space; restH is reset so height
                     // comes from the bone's current position.
                     chestInModel = root.worldToLocalMatrix * chest.localToWorldMatrix;
-                    prime = false;
+                    fromBindPose = false;
                     restH = curH;
                 }
                 // Chest height is taken as about 72% of body height, so restH 1.3 gives height 1.3
                 // / 0.72 = 1.81; the clamp keeps tiny or huge rigs within 0.8 to 4.5.
                 height = Mathf.Clamp(restH / 0.72f, 0.8f, 4.5f);
-                profile = "h=" + height.ToString("F2") + " chest=" + chest.name + " bind=" + prime
+                profile = "h=" + height.ToString("F2") + " chest=" + chest.name + " bind=" + fromBindPose
                     + " restH=" + restH.ToString("F2") + " curH=" + curH.ToString("F2")
                     + " scale=" + unit.ToString("F3");
             }
@@ -370,14 +370,14 @@ namespace TheEndMod.Skins
             if (fit.z <= 0f) return;
 
             float unit = Mathf.Max(0.0001f, root.lossyScale.y);
-            Vector3 back = Quaternion.Inverse(root.rotation) * up;   // unit vector in root space
+            Vector3 upInRoot = Quaternion.Inverse(root.rotation) * up;   // unit vector in root space
             Vector3 dir = Quaternion.Inverse(root.rotation) * fwd;   // unit vector in root space
 
             // placement built in root space, then expressed relative to the chest bone
-            Vector3 offset = back * (fit.y * height / unit) - dir * (fit.x * height / unit);
+            Vector3 offset = upInRoot * (fit.y * height / unit) - dir * (fit.x * height / unit);
             // Placement is built at the chest rest position; it is then put into chest space so
             // the wings follow the animated chest.
-            Matrix4x4 placement = Matrix4x4.TRS((Vector3)chestInModel.GetColumn(3) + offset, Quaternion.LookRotation(dir, back), Vector3.one * (fit.z * height / unit));
+            Matrix4x4 placement = Matrix4x4.TRS((Vector3)chestInModel.GetColumn(3) + offset, Quaternion.LookRotation(dir, upInRoot), Vector3.one * (fit.z * height / unit));
             Matrix4x4 trsInChest = chestInModel.inverse * placement;
 
             GameObject wingsRoot = new GameObject("EnderDragonWings");
@@ -556,10 +556,10 @@ namespace TheEndMod.Skins
                 {
                     float f;
                     // Edge pixels form the dim border; corners are cleared to round it off.
-                    bool ray = x == 0 || y == 0 || x == 7 || y == 7;
+                    bool border = x == 0 || y == 0 || x == 7 || y == 7;
                     if (x == 0 && y == 0 || x == 0 && y == 7 || x == 7 && y == 0 || x == 7 && y == 7)
                         f = 0f;
-                    else if (ray) f = 0.62f;
+                    else if (border) f = 0.62f;
                     else if (x >= 2 && x <= 3 && y == 5) f = 1f;
                     else if (x == 2 && y == 4) f = 1f;
                     else f = 0.86f;

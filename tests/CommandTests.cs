@@ -1,5 +1,5 @@
-// Issue 6 (the console command `theend <method> [args]`) and job 22 (every other typed command,
-// each once, and the harmless mistakes): what each prints.
+// The console command `theend <method> [args]` and every other typed command, each once, with
+// the harmless mistakes: what each prints.
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -7,7 +7,7 @@ namespace TheEnd.Tests
 {
     public class CommandTests
     {
-        // Issue 6: the method by name in any case, the rest of the line its one argument, nothing
+        // The method by name in any case, the rest of the line its one argument, nothing
         // after it null (the method's own default), an unknown method a warning.
         [Fact]
         public void TheEndCommandRunsTheNamedMethodWithTheRestOfTheLine()
@@ -25,7 +25,7 @@ namespace TheEnd.Tests
             Assert.Contains("[Warning:TheEnd] theend: no command Init", World.Type("theend Init"));
         }
 
-        // Job 22: every other typed command once, in one run, and the harmless mistakes (the
+        // Every other typed command once, in one run, and the harmless mistakes (the
         // unknown item is typed in the test above); each answer as it is printed.
         [Fact]
         public void EveryOtherTypedCommandAnswers()

@@ -14,7 +14,7 @@ using Xunit;
 
 namespace TheEnd.Tests
 {
-    // The Ender Dragon: its arrival after the awakening, its fight and its defeat (jobs 6-8), and
+    // The Ender Dragon: its arrival after the awakening, its fight and its defeat, and
     // its body, model and states as a typed spawn gives them.
     public class DragonTests
     {
@@ -28,7 +28,7 @@ namespace TheEnd.Tests
         // The End entered and its four sites shattered at once; the dragon comes 6 s later.
         private static string Awaken() => World.EnterTheEnd() + World.Type("wait 5", "theend skipawakening");
 
-        // Job 6: beams from the sites, an End Crystal on every pillar, the dragon flying its
+        // Beams from the sites, an End Crystal on every pillar, the dragon flying its
         // entrance, shielded, and the shield broadcast.
         [Fact]
         public void DragonArrivesAfterTheLastShatter()
@@ -46,7 +46,7 @@ namespace TheEnd.Tests
             Assert.Contains(Token("THEEND_SHIELD_UP"), shown);
         }
 
-        // Job 7: the crystals shield it until the last is killed; the endermen come when they
+        // The crystals shield it until the last is killed; the endermen come when they
         // fall, when it lands and as its health passes two thirds and one third.
         [Fact]
         public void CrystalsShieldTheDragonAndEndermenComeAtItsMarks()
@@ -75,7 +75,7 @@ namespace TheEnd.Tests
             Assert.NotEmpty(TheEndMod.Enderman.EndermanWaves.alive);
         }
 
-        // Job 7: a living crystal heals the dragon only within range, but shields it wherever it is.
+        // A living crystal heals the dragon only within range, but shields it wherever it is.
         [Theory]
         [InlineData(30f, true)]
         [InlineData(200f, false)]
@@ -96,7 +96,7 @@ namespace TheEnd.Tests
             Assert.False(Dragon().HasBuff(RoR2Content.Buffs.Immune));
         }
 
-        // Job 7: it flies its spawn, then circles; a forced perch lands it, and a fifth of its health
+        // It flies its spawn, then circles; a forced perch lands it, and a fifth of its health
         // lost there lifts it off again (once an attack begun there ends), less does not.
         [Fact]
         public void DragonChangesModes()
@@ -110,7 +110,7 @@ namespace TheEnd.Tests
             Assert.DoesNotContain("mode=Perched", World.Type("theend dragonstatus"));
         }
 
-        // Job 7 and the dragon's states: each attack swells at the mouth and comes out of it (the
+        // The dragon's states: each attack swells at the mouth and comes out of it (the
         // spit's ball, the breath's flame), hurts the player in front, leaves burning pools (the
         // spit bursts into one) and is captured to PNGs.
         [Theory]
@@ -147,7 +147,7 @@ namespace TheEnd.Tests
             }
         }
 
-        // Job 7: its health follows the players' items (white 1, red 4 a stack).
+        // Its health follows the players' items (white 1, red 4 a stack).
         [Fact]
         public void DragonHealthScalesWithThePlayersItems()
         {
@@ -160,7 +160,7 @@ namespace TheEnd.Tests
             Assert.InRange(Dragon().healthComponent.fullHealth / plain, 1.4f, 1.5f);
         }
 
-        // Job 8: the slain broadcast, the dragon gone, its egg, the exit and the gateway to the
+        // The slain broadcast, the dragon gone, its egg, the exit and the gateway to the
         // next stage; the exit, used twice, ends the run in victory and grants the skin once.
         [Fact]
         public void DragonDefeatOpensTheExitsAndTheExitWinsOnce()

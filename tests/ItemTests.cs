@@ -1,4 +1,4 @@
-// The items (jobs 13-19) through the plug-in as the example starts it: each job as typed in The
+// The items through the plug-in as the example starts it: each job as typed in The
 // End, then the rules they rest on (chance rolls, stacking, cooldowns, the Chorus Fruit's rejection).
 using System.Collections.Generic;
 using System.Linq;
@@ -42,7 +42,7 @@ namespace TheEnd.Tests
             return landed;
         }
 
-        // Job 13: wings on the body, a gliding fall at the item's speed and sink.
+        // Wings on the body, a gliding fall at the item's speed and sink.
         [Fact]
         public void ElytraGlidesWithWingsOpen()
         {
@@ -60,7 +60,7 @@ namespace TheEnd.Tests
             Assert.True(Quaternion.Angle(wings.Find("WingR").localRotation, Quaternion.Euler(18f, 0f, 78f)) < 3.5f);
         }
 
-        // Job 14: some hits fire the shulker's bullet from above the holder, homing on the victim,
+        // Some hits fire the shulker's bullet from above the holder, homing on the victim,
         // for twice the hit per shell.
         [Fact]
         public void ShulkerShellFiresHomingBullets()
@@ -79,7 +79,7 @@ namespace TheEnd.Tests
             Assert.Equal(hit * ShulkerShell.DamagePerStack * 3, bullet.GetComponent<ProjectileDamage>().damage, 2);
         }
 
-        // Job 15: a kill by a holder leaves a breath pool under the victim.
+        // A kill by a holder leaves a breath pool under the victim.
         [Fact]
         public void DragonsBreathLeavesAPoolUnderTheKill()
         {
@@ -94,7 +94,7 @@ namespace TheEnd.Tests
             Assert.Same(Player.gameObject, pool.owner);
         }
 
-        // Job 16: a hit on a holder is sometimes negated: the player blinks to a ground node, crippled.
+        // A hit on a holder is sometimes negated: the player blinks to a ground node, crippled.
         [Fact]
         public void ChorusFruitBlinksAwayFromAHit()
         {
@@ -113,7 +113,7 @@ namespace TheEnd.Tests
             Assert.NotEmpty(near);
         }
 
-        // Job 17: the pearl is thrown; where it lands the player is teleported; then it cools down.
+        // The pearl is thrown; where it lands the player is teleported; then it cools down.
         [Fact]
         public void EnderPearlTeleportsToWhereItLands()
         {
@@ -128,7 +128,7 @@ namespace TheEnd.Tests
             Assert.Contains("executed=False", World.Type("theend useequipment"));
         }
 
-        // Job 18: the hatchling hovers by the player and its charges hit the enemy.
+        // The hatchling hovers by the player and its charges hit the enemy.
         [Fact]
         public void DragonEggHatchlingFollowsAndFires()
         {
@@ -142,7 +142,7 @@ namespace TheEnd.Tests
             Assert.NotNull(hatchling.GetComponentInChildren<TheEndMod.Dragon.DragonAnimator>());
         }
 
-        // Job 19: the mod's items as droplets that land as pickups, and a shulker's or an enderman's
+        // The mod's items as droplets that land as pickups, and a shulker's or an enderman's
         // loot when the player kills enough of them.
         [Theory]
         [InlineData("shulker", "ShulkerBody", "THEEND_ITEM_SHULKERSHELL_NAME", 150)]

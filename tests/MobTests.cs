@@ -10,7 +10,7 @@ using static System.FormattableString;
 
 namespace TheEnd.Tests
 {
-    // Jobs 9-12: the Enderman, the Shulker and Levitation, the Endermite and the Obsidian Warden in
+    // The Enderman, the Shulker and Levitation, the Endermite and the Obsidian Warden in
     // The End as the example enters it; then the rules they rest on.
     public class MobTests
     {
@@ -57,7 +57,7 @@ namespace TheEnd.Tests
         // ---- one test a job, as typed on the example's console
 
         [Fact]
-        public void Job9_EndermenSpawnNearThePlayerAndSlamIt()
+        public void EndermenSpawnNearThePlayerAndSlamIt()
         {
             World.EnterTheEnd();
             string spawned = World.Type("theend spawnmob enderman 2");
@@ -73,7 +73,7 @@ namespace TheEnd.Tests
         }
 
         [Fact]
-        public void Job10_ShulkerBulletLevitatesThePlayer()
+        public void ShulkerBulletLevitatesThePlayer()
         {
             World.EnterTheEnd();
             Assert.Contains("spawned 1 shulker", World.Type("theend spawnmob shulker"));
@@ -94,7 +94,7 @@ namespace TheEnd.Tests
         }
 
         [Fact]
-        public void Job11_EndermitesHopAndBiteThePlayer()
+        public void EndermitesHopAndBiteThePlayer()
         {
             World.EnterTheEnd();
             Assert.Contains("spawned 3 endermite", World.Type("theend spawnmob endermite 3"));
@@ -110,7 +110,7 @@ namespace TheEnd.Tests
         }
 
         [Fact]
-        public void Job12_WardenFightsUnderABossBar()
+        public void WardenFightsUnderABossBar()
         {
             World.EnterTheEnd();
             Assert.Contains("spawned 1 warden", World.Type("theend spawnmob warden"));

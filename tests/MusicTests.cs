@@ -1,4 +1,4 @@
-// Job 21 (and issue 4's music part): The End's tracks listed, a track played over them, and the
+// The End's tracks listed, a track played over them, and the
 // dragon's boss music while it lives.
 using System.Linq;
 using RoR2;

@@ -1,5 +1,5 @@
-// Job 20 (the Ender Dragon skin) and the look the plug-in builds from code: box meshes, pixel-art
-// portraits and icons (issue 3).
+// The Ender Dragon skin and the look the plug-in builds from code: box meshes, pixel-art
+// portraits and icons.
 using System;
 using System.IO;
 using System.IO.Compression;
@@ -16,7 +16,7 @@ namespace TheEnd.Tests
 {
     public class SkinTests
     {
-        // Job 20: the skin catalog's set-up gave the survivor the skin, locked behind its unlock;
+        // The skin catalog's set-up gave the survivor the skin, locked behind its unlock;
         // applying it paints the survivor's own textures purple and adds the aura and the wings;
         // the icon is saved as a PNG.
         [Fact]
@@ -73,7 +73,7 @@ namespace TheEnd.Tests
             Assert.Contains(DragonSkins.unlockable, user.unlockables);
         }
 
-        // Job 20, the paint: the pattern tile meets itself at its edges, so where a texture repeats
+        // The paint: the pattern tile meets itself at its edges, so where a texture repeats
         // it the hairline cracks run on and no seam shows. At DetailRepeat 3, 1536 texels take one
         // tile texel each; the cracks are widened and the other grooves off to make them plain.
         [Fact]
@@ -97,7 +97,7 @@ namespace TheEnd.Tests
             Assert.InRange(Step(EnderPaint.TileN - 1), 0, 1.5 * Enumerable.Range(0, w - 1).Average(Step));
         }
 
-        // Issue 3, boxes: a mob's parts are boxes of 6 outward faces at the size given, their UVs
+        // Boxes: a mob's parts are boxes of 6 outward faces at the size given, their UVs
         // tiled one texture per 16 units.
         [Fact]
         public void MobModelPartsAreOutwardBoxesOfTheGivenSizeTiledPerPixel()
@@ -112,7 +112,7 @@ namespace TheEnd.Tests
             Assert.Equal(48, meshes["Eyes"].vertices.Length);
         }
 
-        // Issue 3, portraits: the first string is the top row, empty cells take the background.
+        // Portraits: the first string is the top row, empty cells take the background.
         [Fact]
         public void PortraitHasItsFirstStringOnTop()
         {
@@ -125,7 +125,7 @@ namespace TheEnd.Tests
             Assert.Equal(new Color32(200, 80, 255, 255), (Color32)portrait.GetPixel(4, 8)); // an eye, row 7
         }
 
-        // Issue 3, icons: 128x128, each cell 8x8, empty cells beside a filled one (diagonals too)
+        // Icons: 128x128, each cell 8x8, empty cells beside a filled one (diagonals too)
         // take the outline, the rest of the ground is clear.
         [Fact]
         public void ItemIconIsOutlinedOnAClearGround()

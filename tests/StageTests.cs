@@ -13,7 +13,7 @@ namespace TheEnd.Tests
 {
     public class StageTests
     {
-        // Job 3: the charged stage-5 teleporter opens a portal beside it, and using it takes the
+        // The charged stage-5 teleporter opens a portal beside it, and using it takes the
         // player (as the start walks it in) to The End.
         [Fact]
         public void Stage5TeleporterOpensThePortalToTheEnd()
@@ -30,7 +30,7 @@ namespace TheEnd.Tests
             Assert.True(EndIsland.root);
         }
 
-        // Job 3: no portal after a stage-4 teleporter, nor after a stage-5 one with the setting off.
+        // No portal after a stage-4 teleporter, nor after a stage-5 one with the setting off.
         [Theory]
         [InlineData(4, true)]
         [InlineData(5, false)]
@@ -55,7 +55,7 @@ namespace TheEnd.Tests
             Assert.Same(stageDef, SceneCatalog.mostRecentSceneDef);
         }
 
-        // Job 4: entering "space" switches off what the scene loads with and builds the island,
+        // Entering "space" switches off what the scene loads with and builds the island,
         // where the player starts; the typed commands answer from it.
         [Fact]
         public void EnteringSpaceBuildsTheIsland()
@@ -78,7 +78,7 @@ namespace TheEnd.Tests
             Assert.InRange(Vector3.Distance(at, EndIsland.Origin), 12f, 18f);
         }
 
-        // Issue 4: typed spawns find ground nodes on the island near the spot ahead of the player.
+        // Typed spawns find ground nodes on the island near the spot ahead of the player.
         [Fact]
         public void SpawnedMobsStandOnTheIsland()
         {
@@ -89,7 +89,7 @@ namespace TheEnd.Tests
             Assert.All(endermen, b => Assert.True(OnGroundNode(b.footPosition), b.footPosition.ToString()));
         }
 
-        // Job 5: the four sites on the summoning pillars go Dormant, Guarded, Exposed, Shattered,
+        // The four sites on the summoning pillars go Dormant, Guarded, Exposed, Shattered,
         // with their broadcasts and the HUD's count; the warden guards the last one.
         [Fact]
         public void TheSummoningSitesAwakenAndShatter()

@@ -10,7 +10,7 @@ namespace TheEnd.Tests
 {
     public class StartTests
     {
-        // Job 1: BepInEx creates the plug-in, its Awake runs every Init and the content reaches the game.
+        // BepInEx creates the plug-in, its Awake runs every Init and the content reaches the game.
         [Fact]
         public void PluginStartRegistersItsContent()
         {
@@ -31,7 +31,7 @@ namespace TheEnd.Tests
             Assert.NotEmpty(ContentManager.unlockableDefs);
         }
 
-        // Job 2: the settings file as the start leaves it, from no file, from a file still on the old
+        // The settings file as the start leaves it, from no file, from a file still on the old
         // default, from a file with a value of the user's own and from one already updated.
         [Theory]
         [InlineData(null, "1.5")]

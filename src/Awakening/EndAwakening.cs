@@ -199,7 +199,7 @@ namespace TheEndMod.Awakening
             nextCascade = -1f;
             int sh = shattered;
             int n = EndSpawner.Players;
-            int countMultiplier = 2;
+            int countMultiplier = EndSpawner.CountMultiplier;
             // This is the last site when every other site has already left Dormant, so it gets the
             // warden set instead of a pack.
             bool last = sites.All(o => o == s || o.state != SiteState.Dormant);
@@ -348,7 +348,7 @@ namespace TheEndMod.Awakening
             ambientTimer -= Time.fixedDeltaTime;
             if (ambientTimer > 0f) return;
             int n = EndSpawner.Players;
-            int countMultiplier = 2;
+            int countMultiplier = EndSpawner.CountMultiplier;
             // The interval shrinks with player count: 1 player gives 8–12 s, 5 players give about
             // 5–7.5 s.
             ambientTimer = Random.Range(8f, 12f) / (1f + 0.15f * (n - 1));
